@@ -1,0 +1,6 @@
+namespace ObvaFen.Views
+{
+    public partial class PhoneBookPage
+    {
+    }
+}

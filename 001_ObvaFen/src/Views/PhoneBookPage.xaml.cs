@@ -1,0 +1,429 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Threading.Tasks;
+using ObvaFen.Models;
+using ObvaFen.Services;
+using ObvaFen.Services.Enums;
+using ObvaFen.Services.Interfaces;
+using ObvaFen.Services.Messages;
+using ObvaFen.Services.singltones;
+using ObvaFen.ViewModels;
+using Plugin.Connectivity;
+using Plugin.Media;
+using Plugin.Media.Abstractions;
+using Xamarin.Essentials;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+using DevicePlatform = Xamarin.Essentials.DevicePlatform;
+
+namespace ObvaFen.Views
+{
+    public partial class PhoneBookPage
+    {
+        public void CallNumberFromKeyboard(LocalPhonePair Number)
+        {
+            var number = new Label { Text = Number.phoneMasked, HorizontalOptions = LayoutOptions.Center, FontAttributes = FontAttributes.Bold, FontSize = 15 };
+            // A null country keeps the previously stored one rather than overwriting it.
+            if (Number.country != null)
+                _lastCalledCountry = Number.country;
+            // These fields are set on the main thread before ShowHowItWorks, because
+            // OpenDialogWindow reads _numberToCall and _targetNumber.
+            Device.BeginInvokeOnMainThread(() =>
+            {
+                _targetNumber = Number.phone;
+            
+                _keyboardViewModel.CloseTappedCommand.Execute(null);
+                _numberToCall = Number.local;
+                CallPhoto.IsVisible = false;
+                CallName.IsVisible = false;
+                CMobileDiscr.Text = "ObvaFen uses forwarding numbers to connect calls. On the next screen, you will see the forwarding number. Tap Call and we will connect you to " + Number.phoneMasked + ".";
+                ShowHowItWorks(number);
+            });
+        }
+
+        private void ShowHowItWorks(View numberView)
+        {
+            if (!dontShowHowIt)
+            {
+                // A null view leaves whatever NumberLayout already shows.
+                if (numberView != null)
+                {
+                    NumberLayout.Children.Clear();
+                    NumberLayout.Children.Add(numberView);
+                }
+                howPopup.IsVisible = true;
+            }
+            else
+            {
+                OpenDialogWindow();
+            }
+        }
+    
+        private void CancelHowItWorks(object sender, EventArgs e)
+        {
+            // The checkbox is stored under "isNeedShowHowIt". While it is true, ShowHowItWorks
+            // skips the popup and goes straight to OpenDialogWindow.
+            dontShowHowIt = ShowAgainCheck.IsChecked;
+            Preferences.Set("isNeedShowHowIt", dontShowHowIt);
+            howPopup.IsVisible = false;
+            _isCalled = false;
+            Console.WriteLine("_iscalled cancel "+ _isCalled);
+        }
+    
+        private void CallFromHowItWorks(object sender, EventArgs e)
+        {
+            // The checkbox is saved and the popup hidden before dialing. The nulls are fine
+            // because CancelHowItWorks ignores its arguments.
+            CancelHowItWorks(null, null);
+            OpenDialogWindow();
+        }
+
+        private void OpenDialogWindow()
+        {
+            // Only "iOS" and "Android" are handled. On any other platform nothing is dialed and
+            // _isCalled is left unchanged.
+            switch (Device.RuntimePlatform)
+            {
+                case "iOS":
+                    // The history record is written on a background task while the dialer opens at
+                    // once without waiting for it. Any failure here is swallowed, so dialing never
+                    // depends on the record.
+                    Task.Run(async () => {
+                        try
+                        {
+                            // Runtime entries are stored with zero minutes and price. CallDateTime
+                            // is UTC, formatted without an offset or fractional seconds.
+                            var res = await NumbersManager.GetInstance().AddRuntimeCallHistory(new CallHistoryMessageModel()
+                            {
+                                CallerID = MessageManager.GetInstance().MyNumber.ToString(),
+                                LocalNumber = _numberToCall,
+                                TargetNumber =_targetNumber,
+                                SellType = "",
+                                CountryFromISO = MessageManager.GetInstance().MyNumber.Country.ISO,
+                                CountryToISO = _lastCalledCountry?.ISO,
+                                CallDateTime = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss"),
+                                Minutes = 0,
+                                Price = 0,
+                                IsRuntime = true
+                            });
+                            var history = res;
+                            // The country is cleared only after the record has captured it, so a
+                            // later call that has no country sends a null CountryToISO.
+                            _lastCalledCountry = null;
+
+                            // HistoryItems is changed on the main thread because the UI is bound
+                            // to it.
+                            Device.BeginInvokeOnMainThread(() =>
+                            {
+                                if (_viewModel.HistoryItems != null)
+                                {
+                                    var historyItem = new HistoryCallViewModel(history);
+                                    _viewModel.HistoryItems.Insert(0, historyItem);
+                            
+                                    _viewModel.HistoryStore.AddItemAsync(historyItem);
+                                
+                                    if (_viewModel.HistoryItems.Count > 1)
+                                    {
+                                        // A day's separator shows only on the newest call of that
+                                        // day. When the new call shares the calendar date of the
+                                        // previous top row, the separator moves from that row to
+                                        // the new one. When the list was empty, the new row gets
+                                        // it.
+                                        var testDate = historyItem.CallDateTime.Date - _viewModel.HistoryItems[1].CallDateTime.Date;
+                                        if (testDate.Days == 0)
+                                        {
+                                            historyItem.IsTextSeparatorVisible = true;
+                                            _viewModel.HistoryItems[1].IsTextSeparatorVisible = false;
+                                        }
+                                    }
+                                    else
+                                        historyItem.IsTextSeparatorVisible = true;
+                                
+                                    // Inserting at index 0 shifts every row, so the size reload
+                                    // runs for each index.
+                                    for (var i = 0; i < _viewModel.HistoryItems.Count; i++)
+                                    {
+                                        if (CustomizerOfUIElements.GetInstance().ReloadSizeRecent != null)
+                                            CustomizerOfUIElements.GetInstance().ReloadSizeRecent(i);
+                                    }
+
+                                    CheckIfAreAnyCalls();
+                                }
+
+                                if (!CrossConnectivity.Current.IsConnected)
+                                    _viewModel.LoadSearchItems.Execute(null);
+                            });
+                        }
+                        catch (Exception)
+                        {
+                        }
+                    });
+                    _isCalled = false;
+                    try
+                    {
+                        // A null number becomes an empty string. PhoneDialer.Open throws
+                        // ArgumentNullException for null or white space, and that is caught below.
+                        PhoneDialer.Open(_numberToCall ?? "");
+                    }
+                    catch (ArgumentNullException anEx)
+                    {
+                        Console.WriteLine("ERROR: Number was null or white space.");
+                    }
+                    catch (FeatureNotSupportedException ex)
+                    {
+                        Console.WriteLine("ERROR: Phone Dialer is not supported on this device.");
+                    }
+                    catch (Exception ex)
+                    {
+                        Console.WriteLine(ex.StackTrace);
+                    }
+                    break;
+            
+                case "Android":
+                    OpenAndroidAlert();
+                    break;
+            }
+        }
+
+        private void OpenAndroidAlert()
+        {
+            Device.BeginInvokeOnMainThread(async () =>
+            {
+                // On Android the forwarding number is shown for confirmation first. Cancel only
+                // clears _isCalled and records nothing.
+                var res = await DisplayAlert("", _numberToCall, "Call", "Cancel");
+                if (res)
+                {
+                    Task.Run(async () => {
+                        var historyCall = await NumbersManager.GetInstance().AddRuntimeCallHistory(new CallHistoryMessageModel()
+                        {
+                            CallerID = MessageManager.GetInstance().MyNumber.ToString(),
+                            LocalNumber = _numberToCall,
+                            TargetNumber = _targetNumber,
+                            SellType = "",
+                            CountryFromISO = MessageManager.GetInstance().MyNumber.Country.ISO,
+                            CountryToISO = _lastCalledCountry?.ISO,
+                            CallDateTime = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss"),
+                            Minutes = 0,
+                            Price = 0,
+                            IsRuntime = true
+                        });
+                        var history = historyCall;
+                        _lastCalledCountry = null;
+
+                        Device.BeginInvokeOnMainThread(() =>
+                        {
+                            var historyItem = new HistoryCallViewModel(history);
+                            _viewModel.HistoryItems.Insert(0, historyItem);
+                            _viewModel.HistoryStore.AddItemAsync(historyItem);
+                            if (_viewModel.HistoryItems.Count > 1)
+                            {
+                                var testDate = historyItem.CallDateTime.Date - _viewModel.HistoryItems[1].CallDateTime.Date;
+                                if (testDate.Days == 0)
+                                {
+                                    historyItem.IsTextSeparatorVisible = true;
+                                    _viewModel.HistoryItems[1].IsTextSeparatorVisible = false;
+                                }
+                            }
+                            else
+                                historyItem.IsTextSeparatorVisible = true;
+                            CheckIfAreAnyCalls();
+                        });
+                    });
+                    _isCalled = false;
+                    // Unlike the iOS path, this check runs right away rather than after the
+                    // history item is inserted.
+                    if (!CrossConnectivity.Current.IsConnected)
+                        _viewModel.LoadSearchItems.Execute(null);
+                    try
+                    {
+                        if (DeviceInfo.Platform == DevicePlatform.iOS)
+                            PhoneDialer.Open(_numberToCall ?? "");
+                        if (DeviceInfo.Platform == DevicePlatform.Android)
+                        {
+                            // The number is URL-encoded before "#" is appended to the tel: URI, so
+                            // a leading "+" is sent as "%2B".
+                            var encodedNumber = WebUtility.UrlEncode(_numberToCall);
+                            Launcher.OpenAsync($"tel:{encodedNumber}#");
+                        }
+                    }
+                    catch (ArgumentNullException anEx)
+                    {
+                        Console.WriteLine("ERROR: Number was null or white space.");
+                    }
+                    catch (FeatureNotSupportedException ex)
+                    {
+                        Console.WriteLine("ERROR: Phone Dialer is not supported on this device.");
+                    }
+                    catch (Exception ex)
+                    {
+                        Console.WriteLine("-----------------------------------------------------");
+                        Console.WriteLine(ex.Message);
+                        Console.WriteLine("-----------------------------------------------------");
+                        Console.WriteLine(ex.StackTrace);
+                    }
+                }
+                else
+                {
+                    _isCalled = false;
+                }
+            });
+        }
+
+        private void DeleteContact(object sender, EventArgs e)
+        {
+            // Deletion only marks the contact and then saves it through the normal save handler.
+            _viewModel.OpenedContact.IsDeleted = true;
+            SaveButtonClicked(null, null);
+            DeletePopUpView.IsVisible = false;
+        }
+
+        private void ShowDeleteContactPopUp(object sender, EventArgs e)
+        {
+            DeletePopUpView.IsVisible = !DeletePopUpView.IsVisible;
+        }
+
+    
+        private void NumberTapped(object sender, ItemTappedEventArgs args)
+        {
+            if (args.Item == null) return;
+            // Only one tap is handled until IsContactTapped is cleared again. This handler never
+            // clears it.
+            if (!NumbersManager.GetInstance().IsContactTapped)
+            {
+                NumbersManager.GetInstance().IsContactTapped = true;
+                Search.Unfocus();
+                var selectedItem = args.Item as ContactInfo;
+                // Any item that is not a ContactInfo is treated as a NumberItem.
+                if (selectedItem == null)
+                    selectedItem = (args.Item as NumberItem).ContactViewModel;
+                _viewModel.HideOrShowMoreNumbers(selectedItem);
+            }
+        }
+
+        private void SearchItemTapped(object sender, ItemTappedEventArgs args)
+        {
+            if (args.Item == null) return;
+            if (!NumbersManager.GetInstance().IsContactTapped)
+            {
+                NumbersManager.GetInstance().IsContactTapped = true;
+                Search.Unfocus();
+                var historyItem = args.Item as HistoryCallViewModel;
+                // History rows that hold a contact number are opened directly. Every other row is
+                // read as a NumberItem.
+                if (historyItem?.IsContactNumber == true)
+                {
+                    _viewModel.HideOrShowMoreNumbersSearch(historyItem);
+                }
+                else
+                {
+                    var contact = (args.Item as NumberItem).ContactViewModel;
+                    if (contact != null)
+                        _viewModel.HideOrShowMoreNumbersSearch(contact);
+                    else
+                        NumbersManager.GetInstance().IsContactTapped = false;
+                }
+            }
+        }
+
+        private void IsVisableContactBttns(bool value)
+        {
+            BackButton.IsVisible = !value;
+            EditButton.IsVisible = !value;
+        }
+        
+        private async void AddPhoto(object sender, EventArgs e)
+        {
+            await CrossMedia.Current.Initialize();
+            PickMediaOptions options = new PickMediaOptions();
+            // Platforms other than Android and iOS keep the default options.
+            switch (Device.RuntimePlatform)
+            {
+                case "Android":
+                    options = new PickMediaOptions()
+                    {
+                        PhotoSize = PhotoSize.Small, MaxWidthHeight = 150,
+                        CompressionQuality = 90
+                    };
+                    break;
+                case "iOS":
+                    options = new PickMediaOptions()
+                    {
+                        PhotoSize = PhotoSize.Small, MaxWidthHeight = 150,
+                        CompressionQuality = 90,
+                        RotateImage = false,
+                        SaveMetaData = false
+                    };
+                    break;
+            }
+
+            MediaFile selected = null;
+            try
+            {
+                selected = await CrossMedia.Current.PickPhotoAsync(options);
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine(ex);
+            }
+            
+            if (selected != null)
+            {
+                // The original dimensions are read from the file path before the stream is
+                // consumed, and the resize uses them.
+                Size size = DependencyService.Get<IOriginalSize>().GetImageSize(selected.Path);
+                byte[] bytes;
+                using (var memoryStream = new MemoryStream())
+                {
+                    selected.GetStream().CopyTo(memoryStream);
+                    // The media file is disposed once its bytes have been copied. Only the byte
+                    // array is used after this.
+                    selected.Dispose();
+                    bytes = memoryStream.ToArray();
+                }
+                if (bytes != null)
+                {
+                    if (bytes.Length > 0)
+                    {
+                        // take size of pic to resize it
+                        var resizedPic = DependencyService.Get<IResizePhoto>().ResizeImage(bytes, size.Width, size.Height);
+                        // to delete previous! vvv
+                        _viewModel.OpenedContact.ChangePhotoSource("",null);
+                        // Every pick writes to the same file name, so its old bytes are read first
+                        // and handed to ChangePhotoSource along with the new path.
+                        string path = DependencyService.Get<ImageStrg>().GetImageStrgPath("temporary.png");
+                        byte[] temp = null;
+                        if (File.Exists(path))
+                        {
+                            temp = File.ReadAllBytes(path);
+                        }
+                        // to delete previous! ^^^
+                        File.WriteAllBytes(path, resizedPic);
+                        _viewModel.OpenedContact.ChangePhotoSource(path, temp);
+                    }
+                }
+            }
+        }
+
+        private void BalanceTapped(object sender, EventArgs e)
+        {
+            // The deposit referral request goes out only once, while IsRefRequestSended stays
+            // true.
+            if (!ProfileManager.GetInstance().IsRefRequestSended)
+            {
+                ProfileManager.GetInstance().IsRefRequestSended = true;
+                MessageManager.GetInstance().SendMessage(RequestType.GET,
+                    EnumHelper.GetEnumDescription(MessageType.DEPOSIT_REF_GET),
+                    ContentType.NONE, null, MessageType.DEPOSIT_REF_GET);
+            }
+        }
+    
+        private void OnTextChanged(object sender, TextChangedEventArgs e)
+        {
+        
+        }
+    }
+}

@@ -1,0 +1,31 @@
+using System;
+using System.Net.Http;
+using System.Threading.Tasks;
+using Android.App;
+using Android.Content;
+using Android.Util;
+
+using Xamarin.Forms.Platform.Android;
+using Xamarin.Forms;
+
+namespace ObvaFen.Droid.Firebase
+{
+    [Service]
+    [IntentFilter(new[] { "com.google.firebase.INSTANCE_ID_EVENT" })]
+    public class myFirebaseIIDService : global::Firebase.Messaging.FirebaseMessagingService
+    {
+        const string TAG = "myFirebaseIIDService";
+
+        // Saves nothing; the token is only passed to SendRegistrationToServer, which does no work,
+        // so this service has no lasting effect.
+        public override async void OnNewToken(string p0)
+        {
+            base.OnNewToken(p0);
+            await SendRegistrationToServer(p0);
+        }
+
+        public async Task SendRegistrationToServer(string token)
+        {
+        }
+    }
+}
