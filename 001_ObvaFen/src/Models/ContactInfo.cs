@@ -1,10 +1,7 @@
 using ObvaFen.CustomRenders;
-using ObvaFen.DataBase;
 using ObvaFen.Models;
 using ObvaFen.Services;
-using ObvaFen.Services.messages;
 using ObvaFen.Services.Messages;
-using ObvaFen.Services.Models.Messages.Out;
 using ObvaFen.Services.singltones;
 using FFImageLoading;
 using FFImageLoading.Svg.Forms;
@@ -22,6 +19,7 @@ using System.ComponentModel;
 using ObvaFen.Services.Interfaces;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
+using BooleanConverter = ObvaFen.Services.BooleanConverter;
 
 namespace ObvaFen.Models
 {

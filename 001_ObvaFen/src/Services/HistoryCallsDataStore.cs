@@ -16,7 +16,7 @@ namespace ObvaFen.Services
     /// </summary>
     public static class EnumHelper
     {
-        public static string GetEnumDescription(Enum value)
+        public static string GetEnumDescription(this Enum value)
         {
             // For a value that matches no single named member, such as a combined flags value, fi
             // is null.

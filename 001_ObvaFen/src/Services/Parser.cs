@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
-using ObvaFen.Helpers;
 using ObvaFen.Models;
 using ObvaFen.Services.Enums;
 using ObvaFen.Services.Interfaces;
@@ -12,7 +11,6 @@ using ObvaFen.Views;
 using Acr.UserDialogs;
 using Xamarin.Essentials;
 using Xamarin.Forms;
-using Xamarin.Forms.Internals;
 
 namespace ObvaFen.Services
 {

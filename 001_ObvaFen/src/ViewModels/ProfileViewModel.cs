@@ -1,9 +1,7 @@
 using ObvaFen.Models;
 using ObvaFen.Services.Enums;
-using ObvaFen.Services.network;
 using ObvaFen.Services.singltones;
 using ObvaFen.Views;
-using System.ComponentModel.DataAnnotations;
 using System.Net.Http;
 using Xamarin.Forms;
 

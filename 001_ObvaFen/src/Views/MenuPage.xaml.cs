@@ -8,6 +8,7 @@ using ObvaFen.Models;
 using ObvaFen.ViewModels;
 using ObvaFen.Services;
 using ObvaFen.Services.singltones;
+using Enums = ObvaFen.Services.Enums;
 using Plugin.Connectivity;
 using Xamarin.Essentials;
 

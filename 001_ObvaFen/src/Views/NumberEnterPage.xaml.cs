@@ -321,9 +321,9 @@ namespace ObvaFen.Views
                             {
                                 permissions.Add(Permission.Phone);
                             }
-                            if (await CrossPermissions.Current.CheckPermissionStatusAsync(Permission.ContactsRead) != PermissionStatus.Granted)
+                            if (await CrossPermissions.Current.CheckPermissionStatusAsync(Permission.Contacts) != PermissionStatus.Granted)
                             {
-                                permissions.Add(Permission.ContactsRead);
+                                permissions.Add(Permission.Contacts);
                             }
                             if (await CrossPermissions.Current.CheckPermissionStatusAsync(Permission.Speech) != PermissionStatus.Granted)
                             {

@@ -1,8 +1,6 @@
 using System;
 using System.Threading.Tasks;
 using ObvaFen.CustomRenders;
-using ObvaFen.Data;
-using ObvaFen.DependencyServices;
 using ObvaFen.Services;
 using ObvaFen.ViewModels;
 using PhoneNumbers;

@@ -1,11 +1,5 @@
-using ObvaFen.Attributes;
-using ObvaFen.BindingModels;
 using ObvaFen.Models;
-using ObvaFen.Resources;
-using ObvaFen.Services.Extensions;
 using ObvaFen.Services.Interfaces;
-using ObvaFen.Services.Navigation;
-using ObvaFen.Utilities;
 using ObvaFen.ViewModels;
 using FFImageLoading.Forms;
 using Plugin.Connectivity;
@@ -14,7 +8,6 @@ using Xamarin.Forms.Xaml;
 
 namespace ObvaFen.Views
 {
-	[XamlCompilation(XamlCompilationOptions.Compile)]
 	public partial class PhoneBookPage : ContentPage
 	{
 	}

@@ -2,7 +2,6 @@ using Acr.UserDialogs;
 using ObvaFen.CustomRenders;
 using ObvaFen.Models;
 using ObvaFen.Services;
-using ObvaFen.Services.Contact;
 using ObvaFen.ViewModels;
 using FFImageLoading.Svg.Forms;
 using FFImageLoading.Transformations;
@@ -18,23 +17,10 @@ using Xamarin.Forms.Xaml;
 
 namespace ObvaFen.Views
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class PhoneBookPage : ContentPage
     {
-        public PhoneBookViewModel Model => BindingContext as PhoneBookViewModel;
+        public ContactsViewModel Model => BindingContext as ContactsViewModel;
         public ObservableCollection<object> _selectedItems;
-        /// <summary>
-        /// Builds the view model before InitializeComponent so XAML bindings resolve against it
-        /// from the start.
-        /// </summary>
-        public PhoneBookPage()
-        {
-            BindingContext = new PhoneBookViewModel();
-
-            _selectedItems = new ObservableCollection<object>();
-            
-            InitializeComponent();
-        }
         public async Task LoadContacts()
         {
             var permissions = new PermissionsService();

@@ -1,33 +1,22 @@
 using ObvaFen.Controls;
 using ObvaFen.ViewModels;
-using ObvaFen.ViewModels.Partial;
 using System;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using ObvaFen.Services;
 using Xamarin.Essentials;
 using ObvaFen.Services.Enums;
-using ObvaFen.Services.Navigation;
 
 namespace ObvaFen.Views
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class PhoneBookPage : ContentPage
     {
-        public PhoneBookPage()
-        {
-            // The binding context is set before InitializeComponent so that bindings created while
-            // the XAML loads resolve against the view model at once.
-            BindingContext = new PhoneBookViewModel();
-            InitializeComponent();
-        }
-
         private void ContactListView_Refreshing (object sender, EventArgs e)
         {
             MessagingCenter.Send<Views.Partial.ContactListMenuView> (new Views.Partial.ContactListMenuView (), "PhoebookUpdated");
         }
 
-        private async void NumberTapped (object sender, ItemTappedEventArgs e)
+        private async void CopyNumberTapped (object sender, ItemTappedEventArgs e)
         {
             if (e.Item == null)
                 return;

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using ObvaFen.CustomRenders;
 using FFImageLoading.Svg.Forms;
 using Xamarin.Forms;
@@ -5,7 +6,6 @@ using Xamarin.Forms.Xaml;
 
 namespace ObvaFen.Views
 {
-	[XamlCompilation(XamlCompilationOptions.Compile)]
 	public partial class PhoneBookPage : ContentPage
 	{
 		private DataTemplate CreatePhoneNumberTemplate()
@@ -45,7 +45,7 @@ namespace ObvaFen.Views
 
 				RelativeLayout.SetYConstraint(rowSpace, Constraint.RelativeToParent(parent => parent.Height * 0));
 
-				grid.Children.Add(rowSpace);
+				((ICollection<View>)grid.Children).Add(rowSpace);
 
 				var numberWithTypeStack = new StackLayout
 				{
@@ -91,7 +91,7 @@ namespace ObvaFen.Views
 				numberLabel.SetBinding(Label.TextProperty, "FormattedNumber");
 				numberWithTypeStack.Children.Add(numberLabel);
 
-				grid.Children.Add(numberWithTypeStack);
+				((ICollection<View>)grid.Children).Add(numberWithTypeStack);
 
 				var availableText = new Label
 				{
@@ -108,7 +108,7 @@ namespace ObvaFen.Views
 				// down if that row grows taller. Its X ignores the stack and is always 12.
 				RelativeLayout.SetYConstraint(availableText, Constraint.RelativeToView(numberWithTypeStack, (parent, view) => view.Height * 1 + 16));
 
-				grid.Children.Add(availableText);
+				((ICollection<View>)grid.Children).Add(availableText);
 
 				var callLayout = new RelativeLayout
 				{
@@ -133,7 +133,7 @@ namespace ObvaFen.Views
 				RelativeLayout.SetXConstraint(expand, Constraint.RelativeToView(callLayout, (parent, view) => view.X * 1 - 20));
 
 				RelativeLayout.SetYConstraint(expand, Constraint.RelativeToView(callLayout, (parent, view) => view.Y * 1 + 12.5));
-				grid.Children.Add(expand);
+				((ICollection<View>)grid.Children).Add(expand);
 
 				RelativeLayout.SetXConstraint(callLayout, Constraint.RelativeToParent(parent => parent.Width * 1 - 45));
 
@@ -157,7 +157,7 @@ namespace ObvaFen.Views
 
 				RelativeLayout.SetYConstraint(callButton, Constraint.RelativeToParent(parent => parent.Height * 0 + 0));
 
-				callLayout.Children.Add(callButton);
+				((ICollection<View>)callLayout.Children).Add(callButton);
 
 				// InputTransparent lets taps pass through the icon to the button beneath it. The
 				// offset of 4 centres the 32-wide icon in the 40-wide button.
@@ -172,9 +172,9 @@ namespace ObvaFen.Views
 				RelativeLayout.SetXConstraint(callImage, Constraint.RelativeToParent(parent => parent.Width * 0 + 4));
 
 				RelativeLayout.SetYConstraint(callImage, Constraint.RelativeToParent(parent => parent.Height * 0 + 4));
-				callLayout.Children.Add(callImage);
+				((ICollection<View>)callLayout.Children).Add(callImage);
 
-				grid.Children.Add(callLayout);
+				((ICollection<View>)grid.Children).Add(callLayout);
 
 				var viewCell = new ViewCell
 				{

@@ -1,9 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
+using System.Windows.Input;
+using ObvaFen.Components;
 using ObvaFen.Models;
 using ObvaFen.Services;
 using ObvaFen.Services.Enums;
@@ -21,8 +24,122 @@ using DevicePlatform = Xamarin.Essentials.DevicePlatform;
 
 namespace ObvaFen.Views
 {
+    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class PhoneBookPage
     {
+        /// <summary>
+        /// While true, ContactsViewModel leaves FoundedHistory alone so the results on screen are
+        /// not overwritten.
+        /// </summary>
+        public static bool IsSearchOpened { get; set; }
+
+        private ContactsViewModel _viewModel;
+        private KeyboardViewModel _keyboardViewModel;
+        private string _numberToCall, _targetNumber;
+        private CountryFlagModel _lastCalledCountry;
+        private EvlaViaPostModel _sendedModel;
+
+        private bool dontShowHowIt;
+        /// <summary>
+        /// Set while a call from a row is being prepared; cleared once it is dialled or cancelled.
+        /// </summary>
+        private bool _isCalled;
+
+        /// <summary>
+        /// Bound by the contact rows (x:Reference PhoneBook): the parameter is the ContactInfo to open.
+        /// </summary>
+        public ICommand OpenContact { get; }
+        /// <summary>
+        /// The number rows' call and long-click buttons: the parameter is the NumberItem.
+        /// </summary>
+        public ICommand CallAction { get; }
+        public ICommand LongClickAction { get; }
+        /// <summary>
+        /// The call buttons of the opened contact's numbers and of the search rows (NumberItem).
+        /// </summary>
+        public ICommand CallContactCmd { get; }
+        /// <summary>
+        /// The call button of a recent call row (HistoryCallViewModel).
+        /// </summary>
+        public ICommand CallRecentCmd { get; }
+
+        /// <summary>
+        /// Builds the view model before InitializeComponent so XAML bindings resolve against it
+        /// from the start.
+        /// </summary>
+        public PhoneBookPage()
+        {
+            // The binding context is set before InitializeComponent so that bindings created while
+            // the XAML loads resolve against the view model at once.
+            BindingContext = _viewModel = new ContactsViewModel();
+
+            _selectedItems = new ObservableCollection<object>();
+
+            OpenContact = new Command<ContactInfo>(contact =>
+            {
+                if (contact == null)
+                    return;
+                _viewModel.OpenedContact = contact;
+                contact.LoadAllNumbers();
+                ContactView.IsVisible = true;
+            });
+            CallAction = new Command<NumberItem>(CallNumberItem);
+            CallContactCmd = new Command<NumberItem>(CallNumberItem);
+            CallRecentCmd = new Command<HistoryCallViewModel>(recent =>
+            {
+                if (recent != null)
+                    CallNumber(recent.TargetNumber, recent.Country, recent.ContactModel?.ViewModel);
+            });
+            LongClickAction = new Command<NumberItem>(async number =>
+            {
+                if (number == null)
+                    return;
+                await Clipboard.SetTextAsync(number.ToString());
+                ToggleMessage();
+            });
+
+            // Builds the XAML first, so the component only ever receives a fully built page.
+            // Builds the markup layout; named elements are null until this runs.
+            InitializeComponent();
+            // Skipped when no shared component exists yet; each new page replaces the previous
+            // ParentPage link.
+            if(PhoneBookComponent.Instance != null)
+            PhoneBookComponent.Instance.ParentPage = this;
+
+            // The stored flag means "don't show the how-it-works popup"; see CancelHowItWorks.
+            dontShowHowIt = Preferences.Get("isNeedShowHowIt", false);
+            ShowAgainCheck.IsChecked = dontShowHowIt;
+
+            RecentList.ItemTemplate = new DataTemplate(LoadRecentDataTemplate);
+
+            _viewModel.CheckIfAreAnyContacts = CheckIfAreAnyContacts;
+            _viewModel.CheckIfAreAnyCalls = CheckIfAreAnyCalls;
+
+            BackButton.Clicked += (sender, e) => ContactView.IsVisible = false;
+            EditButton.Clicked += (sender, e) =>
+            {
+                _viewModel.IsEnabled = true;
+                IsVisableContactBttns(true);
+            };
+
+            KeyboardOpen.Clicked += (sender, e) =>
+            {
+                _keyboardViewModel.SlideOpenCommand.Execute(null);
+            };
+            Keyboard.CallFromKeyboard = CallNumberFromKeyboard;
+            _keyboardViewModel = new KeyboardViewModel();
+            Keyboard.SetBinding(PhoneKeyboardCustom.DefaultHeightProperty, new Binding("DefaultHeight", source: _keyboardViewModel));
+            Keyboard.SetBinding(PhoneKeyboardCustom.IsSlideOpenProperty, new Binding("IsSlide", source: _keyboardViewModel));
+        }
+
+        protected override void OnSizeAllocated(double width, double height)
+        {
+            base.OnSizeAllocated(width, height);
+            // The keyboard's slide logic uses the page height as its default height.
+            _keyboardViewModel.DefaultHeight = height;
+            Keyboard.WidthRequest = width;
+        }
+
         public void CallNumberFromKeyboard(LocalPhonePair Number)
         {
             var number = new Label { Text = Number.phoneMasked, HorizontalOptions = LayoutOptions.Center, FontAttributes = FontAttributes.Bold, FontSize = 15 };
@@ -424,6 +541,112 @@ namespace ObvaFen.Views
         private void OnTextChanged(object sender, TextChangedEventArgs e)
         {
         
+        }
+
+        private void SaveButtonClicked(object sender, EventArgs e)
+        {
+            // DeleteContact comes here too, with the contact already marked deleted.
+            _viewModel.OpenedContact.SaveThisContact();
+            _viewModel.IsEnabled = false;
+            IsVisableContactBttns(false);
+            if (_viewModel.OpenedContact.IsDeleted)
+                ContactView.IsVisible = false;
+        }
+
+        private void CheckIfAreAnyCalls()
+        {
+            Device.BeginInvokeOnMainThread(() => NoCalls.IsVisible = _viewModel.HistoryItems.Count == 0);
+        }
+
+        private void CheckIfAreAnyContacts()
+        {
+            Device.BeginInvokeOnMainThread(() => NoContacts.IsVisible = _viewModel.ContactItems.Count == 0);
+        }
+
+        private void CallNumberItem(NumberItem number)
+        {
+            if (number != null)
+                CallNumber(number.ToString(), number.Country, number.ContactViewModel);
+        }
+
+        /// <summary>
+        /// Calls a number from a row the way the dial pad does: online the forwarding number comes
+        /// from EVLAVIA_POST, offline (or when the server cannot be reached) it is the access number
+        /// followed by the digits, the own number and the PIN.
+        /// </summary>
+        private void CallNumber(string phone, CountryFlagModel country, ContactInfo contact)
+        {
+            if (_isCalled || string.IsNullOrEmpty(phone))
+                return;
+            _isCalled = true;
+            _targetNumber = phone;
+            if (country != null)
+                _lastCalledCountry = country;
+            CallPhoto.Source = contact?.PhotoSource;
+            CallPhoto.IsVisible = contact != null;
+            CallName.Text = contact?.Name;
+            CallName.IsVisible = contact != null;
+
+            if (CrossConnectivity.Current.IsConnected)
+            {
+                MessageManager.GetInstance().RegisterCallBack(HandleCallCallBack);
+                MessageManager.GetInstance().ServerUnable += NoApiAccess;
+                _sendedModel = new EvlaViaPostModel()
+                {
+                    clientregioncode = MessageManager.GetInstance().MyNumber.GetUrlNumber(),
+                    phones = new List<string> { phone }
+                };
+                Acr.UserDialogs.UserDialogs.Instance.ShowLoading("Getting access number");
+                MessageManager.GetInstance().SendMessage(RequestType.POST, EnumHelper.GetEnumDescription(MessageType.EVLAVIA_POST),
+                                                        ContentType.JSON, _sendedModel,
+                                                        MessageType.EVLAVIA_POST);
+            }
+            else
+                AccessNumberCall();
+        }
+
+        private void HandleCallCallBack(MessageType type, object message)
+        {
+            if (type != MessageType.EVLAVIA_POST)
+                return;
+            MessageManager.GetInstance().UnregisterCallBack(HandleCallCallBack);
+            MessageManager.GetInstance().ServerUnable -= NoApiAccess;
+            var localPhone = message as LocalPhonePair;
+            if (localPhone != null && !string.IsNullOrEmpty(localPhone.phone))
+                Device.BeginInvokeOnMainThread(() => ShowCallTo(localPhone.local, localPhone.phoneMasked));
+            else
+                Device.BeginInvokeOnMainThread(AccessNumberCall);
+        }
+
+        private void NoApiAccess()
+        {
+            MessageManager.GetInstance().UnregisterCallBack(HandleCallCallBack);
+            MessageManager.GetInstance().ServerUnable -= NoApiAccess;
+            MessageManager.GetInstance().AbortSendingMessage(_sendedModel, MessageType.EVLAVIA_POST);
+            Device.BeginInvokeOnMainThread(AccessNumberCall);
+        }
+
+        private void AccessNumberCall()
+        {
+            var accessNumber = NumbersManager.GetInstance().GetAccessNumberToCall();
+            if (accessNumber == null)
+            {
+                _isCalled = false;
+                return;
+            }
+            var digits = new string(_targetNumber.Where(c => char.IsDigit(c)).ToArray());
+            var myNumber = MessageManager.GetInstance().MyNumber.GetUrlNumber();
+            if (myNumber.Length > 10)
+                myNumber = myNumber.Substring(myNumber.Length - 10);
+            ShowCallTo(accessNumber.Phones[0] + ",," + digits + "*" + myNumber + ProfileManager.GetInstance().MyProfileLogic.pin + "#",
+                NumbersManager.GetInstance().FormatNumberView(_targetNumber));
+        }
+
+        private void ShowCallTo(string local, string phoneMasked)
+        {
+            _numberToCall = local;
+            CMobileDiscr.Text = "ObvaFen uses forwarding numbers to connect calls. On the next screen, you will see the forwarding number. Tap Call and we will connect you to " + phoneMasked + ".";
+            ShowHowItWorks(new Label { Text = phoneMasked, HorizontalOptions = LayoutOptions.Center, FontAttributes = FontAttributes.Bold, FontSize = 15 });
         }
     }
 }

@@ -1,8 +1,11 @@
+using System;
+using System.Windows.Input;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
 namespace ObvaFen.Views
 {
+    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class PhoneKeyboardCustom : ContentView
     {
         /// <summary>
@@ -21,8 +24,30 @@ namespace ObvaFen.Views
         defaultBindingMode: BindingMode.TwoWay,
         propertyChanged: SlideOpenClose);
 
-        public double DefaultHeight { get; set; }
+        /// <summary>
+        /// Run after each key of the pad is tapped, with the key's text as parameter.
+        /// </summary>
+        public ICommand TappedCommand { get; set; }
 
-        public bool IsSlideOpen { get; set; }
+        /// <summary>
+        /// Run when the pad is swiped down, to close it.
+        /// </summary>
+        public ICommand CloseCommand { get; set; }
+
+        /// <summary>
+        /// Raised when the pad is swiped down.
+        /// </summary>
+        public event EventHandler SwipeDown;
+
+        private void KeyTapped(object sender, EventArgs e)
+        {
+            TappedCommand?.Execute((sender as Button)?.Text);
+        }
+
+        private void PadSwipedDown(object sender, SwipedEventArgs e)
+        {
+            SwipeDown?.Invoke(this, EventArgs.Empty);
+            CloseCommand?.Execute(null);
+        }
     }
 }

@@ -8,6 +8,29 @@ namespace ObvaFen.Views
     public partial class RatesPage : ContentPage
     {
         /// <summary>
+        /// These fields are set only inside InitializeComponent, so they are null until the
+        /// constructor has run it.
+        /// </summary>
+        private LongClickButton MenuButton;
+        private Frame SerachBarFrame;
+        private GeneralSearchBar Search;
+        private LongClickButton AddContact;
+        private Image MyFlag;
+        private ListView RatesScroll;
+        private LongClickButton RecentCalls;
+        private LongClickButton AllContacts;
+        private LongClickButton KeyboardOpen;
+        private PhoneKeyboardCustom Keyboard;
+        private ContentView howPopup;
+        private StackLayout CallPhoto;
+        private Label CallName;
+        private StackLayout NumberLayout;
+        private Label CMobileDiscr;
+        private CheckBox ShowAgainCheck;
+        private Button CancelCall;
+        private Button CallBttn;
+
+        /// <summary>
         /// Builds the page in code; popup and keypad are added after mainGrid so they draw on top.
         /// </summary>
         private void InitializeComponent()

@@ -1,6 +1,4 @@
-using ObvaFen.Common;
 using ObvaFen.CustomRenders;
-using ObvaFen.Localization;
 using ObvaFen.Models;
 using ObvaFen.Services;
 using Plugin.Connectivity;
@@ -10,21 +8,14 @@ using Xamarin.Forms.Xaml;
 
 namespace ObvaFen.Views
 {
-	[XamlCompilation(XamlCompilationOptions.Compile)]
 	public partial class RatesPage : ContentPage
 	{
 	    public static bool fromServiceChange { get; set; }
-        private RatesApiService apiService;
+        private RatesStore apiService;
         private Error currentError;
 
 		public static int SKU { get; set; }
 	    public static int rid { get; set; }
-
-        public RatesPage()
-		{
-			InitializeComponent();
-
-        }
 
         private static DataTemplate CreateRatesCellTemplate(DataTemplate rateTemplate)
         {
@@ -33,7 +24,7 @@ namespace ObvaFen.Views
             return new DataTemplate(() =>
             {
                 var cell = new RatesViewCell();
-                var nameScope = new NameScope();
+                INameScope nameScope = new NameScope();
                 // Each cell gets a private name scope so "Flag" and "RatesView" can be registered
                 // in every cell without clashing between rows.
                 NameScope.SetNameScope(cell, nameScope);

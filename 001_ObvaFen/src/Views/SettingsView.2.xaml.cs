@@ -11,6 +11,28 @@ namespace ObvaFen.Views
     public partial class SettingsView : ContentPage
     {
         /// <summary>
+        /// These fields are set only inside InitializeComponent, so they are null until the
+        /// constructor has run it.
+        /// </summary>
+        private LongClickButton MenuButton;
+        private Frame SerachBarFrame;
+        private GeneralSearchBar Search;
+        private LongClickButton AddContact;
+        private Image MyFlag;
+        private LongClickButton RecentCalls;
+        private LongClickButton AllContacts;
+        private LongClickButton KeyboardOpen;
+        private PhoneKeyboardCustom Keyboard;
+        private ContentView howPopup;
+        private StackLayout CallPhoto;
+        private Label CallName;
+        private StackLayout NumberLayout;
+        private Label CMobileDiscr;
+        private CheckBox ShowAgainCheck;
+        private Button CancelCall;
+        private Button CallBttn;
+
+        /// <summary>
         /// Builds the page in code: grid, hidden dial pad and popup stacked in one absolute layout,
         /// popup last so it draws on top.
         /// </summary>
@@ -320,7 +342,7 @@ namespace ObvaFen.Views
                 TextColor = Color.Black,
                 Margin = new Thickness(20, 23, 20, 0)
             };
-            ZalroRaDiscr = new Label
+            CMobileDiscr = new Label
             {
                 Text = "ObvaFen uses forwarding numbers to connect calls. On the next screen, you will see the forwarding number. Tap Call and we will connect you to +1-555-010-0100.",
                 HorizontalOptions = LayoutOptions.StartAndExpand,
@@ -401,7 +423,7 @@ namespace ObvaFen.Views
             {
                 HorizontalOptions = LayoutOptions.FillAndExpand,
                 VerticalOptions = LayoutOptions.FillAndExpand,
-                Children = { CallPhoto, CallName, NumberLayout, howItWorksLabel, ZalroRaDiscr, showAgainLayout, buttonsLayout }
+                Children = { CallPhoto, CallName, NumberLayout, howItWorksLabel, CMobileDiscr, showAgainLayout, buttonsLayout }
             };
             var popupFrame = new Frame
             {
@@ -458,7 +480,7 @@ namespace ObvaFen.Views
             RegisterName("CallPhoto", CallPhoto);
             RegisterName("CallName", CallName);
             RegisterName("NumberLayout", NumberLayout);
-            RegisterName("ZalroRaDiscr", ZalroRaDiscr);
+            RegisterName("CMobileDiscr", CMobileDiscr);
             RegisterName("ShowAgainCheck", ShowAgainCheck);
             RegisterName("CancelCall", CancelCall);
             RegisterName("CallBttn", CallBttn);

@@ -1,9 +1,7 @@
 using ObvaFen.CustomRenders;
-using ObvaFen.QuametorSdk.Utils;
 using Xamarin.Forms;
 using ObvaFen.Services.Enums;
 using System;
-using ImageTransformations;
 using FFImageLoading.Transformations;
 using ObvaFen.Services.singltones;
 

@@ -13,7 +13,6 @@ using Xamarin.Forms.Xaml;
 
 namespace ObvaFen.Views
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class SmsPage : ContentPage 
     {
         /// <summary>
@@ -37,11 +36,6 @@ namespace ObvaFen.Views
         private CheckBox ShowAgainCheck;
         private Button CancelCall;
         private Button CallBttn;
-
-        public SmsPage()
-        {
-            InitializeComponent();
-        }
 
         /// <summary>
         /// Children added later to the AbsoluteLayout draw on top, so the keyboard and the popup
@@ -606,6 +600,46 @@ namespace ObvaFen.Views
             pageLayout.Children.Add(howPopup);
 
             Content = pageLayout;
+        }
+
+        /// <summary>
+        /// One row of the contact choice list: a check box bound two-way to IsChecked, so a tap on
+        /// the row (ContactTapped) and a tap on the box change the same value, and the contact's
+        /// text beside it.
+        /// </summary>
+        private object CreateContactCell()
+        {
+            var rowLayout = new StackLayout
+            {
+                HorizontalOptions = LayoutOptions.FillAndExpand,
+                VerticalOptions = LayoutOptions.FillAndExpand,
+                Orientation = StackOrientation.Horizontal,
+                Margin = new Thickness(12)
+            };
+
+            var box = new CheckBox
+            {
+                WidthRequest = 25,
+                HeightRequest = 25,
+                VerticalOptions = LayoutOptions.Center,
+                HorizontalOptions = LayoutOptions.Start,
+                Margin = new Thickness(10, 0, 10, 0)
+            };
+            box.SetBinding(CheckBox.IsCheckedProperty, new Binding("IsChecked", BindingMode.TwoWay));
+            rowLayout.Children.Add(box);
+
+            var contactLabel = new Label
+            {
+                FontSize = 13,
+                TextColor = Color.Black,
+                VerticalOptions = LayoutOptions.Center,
+                HorizontalOptions = LayoutOptions.StartAndExpand,
+                LineBreakMode = LineBreakMode.WordWrap
+            };
+            contactLabel.SetBinding(Label.TextProperty, new Binding("ContactText"));
+            rowLayout.Children.Add(contactLabel);
+
+            return new CustomViewCellRenderer { View = rowLayout };
         }
     }
 }

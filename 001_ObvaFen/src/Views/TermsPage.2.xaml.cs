@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using ObvaFen.CustomRenders;
-using ObvaFen.Helpers;
-using ObvaFen.Utils;
 using FFImageLoading.Svg.Forms;
 using FFImageLoading.Transformations;
 using FFImageLoading.Work;
@@ -10,7 +8,6 @@ using Xamarin.Forms.Xaml;
 
 namespace ObvaFen.Views
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class TermsPage : ContentPage
     {
         /// <summary>
@@ -40,11 +37,6 @@ namespace ObvaFen.Views
         private CheckBox ShowAgainCheck;
         private Button CancelCall;
         private Button CallBttn;
-
-        public TermsPage()
-        {
-            InitializeComponent();
-        }
 
         /// <summary>
         /// Root children are added grid, keyboard, popup; AbsoluteLayout draws later children on

@@ -1,7 +1,6 @@
 using ObvaFen.CustomRenders;
 using ObvaFen.Models;
 using ObvaFen.Services;
-using ObvaFen.Services.input_strategy;
 using ObvaFen.Services.singltones;
 using ObvaFen.Services.Enums;
 using ObvaFen.ViewModels;
@@ -30,6 +29,26 @@ namespace ObvaFen.Views
         public TermsPage()
         {
             InitializeComponent();
+
+			// Read after InitializeComponent so a BindingContext set in the XAML is in place; if
+			// it is not a KeyboardViewModel this is null and the swipe handlers throw.
+			_keyboardViewModel = BindingContext as KeyboardViewModel;
+
+			RecentCalls.Clicked += (sender, e) =>{
+				// IsRecentOpen is set before navigating so the phone book page can read it when it
+				// opens: false shows recent calls, true shows all contacts.
+				CustomizerOfUIElements.GetInstance().IsRecentOpen = false;
+
+				((Application.Current.MainPage as NavigationPage).RootPage as MainPage).NavigateFromMenu(PageType.PHONE_BOOK_PAGE);
+			};
+
+			AllContacts.Clicked += (sender, e) =>{
+				CustomizerOfUIElements.GetInstance().IsRecentOpen = true;
+				((Application.Current.MainPage as NavigationPage).RootPage as MainPage).NavigateFromMenu(PageType.PHONE_BOOK_PAGE);
+
+
+			};
+
             NavigationPage.SetHasNavigationBar(this, false);
             Xamarin.Forms.PlatformConfiguration.iOSSpecific.Page.SetUseSafeArea(On<Xamarin.Forms.PlatformConfiguration.iOS>(), true);
 

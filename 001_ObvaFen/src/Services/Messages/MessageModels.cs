@@ -272,4 +272,8 @@ namespace ObvaFen.Services.Messages
         public string result;
     }
 
+    public class SmsReferralMessage
+    {
+        public List<string> Referrals { get; set; }
+    }
 }

@@ -1,3 +1,5 @@
+using System;
+
 namespace ObvaFen.Services.singltones
 {
     public class ConfigManager
@@ -48,17 +50,17 @@ namespace ObvaFen.Services.singltones
                 case SystemType.Prod:
                     SupportURL = "https://m.voiceapp.example/dashboard/#SupportRequestSimple";
                     TermsOfServiceURL = "https://voiceapp.example/service/TermsOfService";
-                    UrlAddress = "https://api.voiceapp.example/";
+                    UrlAddress = Environment.GetEnvironmentVariable("OBVAFEN_API_URL") ?? "https://api.voiceapp.example/";
                     AppCenterConfig = "android=<android-app-secret>;ios=<ios-app-secret>;";
 
                     break;
                 case SystemType.Test:
-                    UrlAddress = "https://203.0.113.10:7015/";
+                    UrlAddress = Environment.GetEnvironmentVariable("OBVAFEN_API_URL") ?? "https://203.0.113.10:7015/";
                     SupportURL = "https://m.voiceapp.example/dashboard/#SupportRequestSimple";
                     TermsOfServiceURL = "https://voiceapp.example/service/TermsOfService";
                     break;
                 case SystemType.Prerelease:
-                     UrlAddress = "https://203.0.113.11:7015/"; ;
+                     UrlAddress = Environment.GetEnvironmentVariable("OBVAFEN_API_URL") ?? "https://203.0.113.11:7015/"; ;
                     SupportURL = "https://m.voiceapp.example/dashboard/#SupportRequestSimple";
                     TermsOfServiceURL = "https://voiceapp.example/service/TermsOfService";
                     AppCenterConfig = "android=<prerelease-android-app-secret>;ios=<prerelease-ios-app-secret>;";

@@ -140,10 +140,13 @@ namespace ObvaFen.Services.singltones
                             {
                                 isSendingSuccess = true;
                                 _isMsgSended = true;
+                                // Closed before sending, so a reply that comes back at once
+                                // still wakes the wait below.
+                                _resetEvent.Reset();
 
                                 SendGetRequest(message.Path, message.MessageType);
 
-                                PauseThread();
+                                _resetEvent.WaitOne();
                                 // Any code outside the accepted set sends the same request again,
                                 // with no limit and no delay.
                                 if(!CheckResponseStatus(_responseCode))
@@ -160,11 +163,12 @@ namespace ObvaFen.Services.singltones
                             {
                                 isSendingSuccess = true;
                                 _isMsgSended = true;
+                                _resetEvent.Reset();
 
                                 SendPostMessage(message.Path, message.ContentType, message.Message,
                                     message.MessageType);
 
-                                PauseThread();
+                                _resetEvent.WaitOne();
                                 if(!CheckResponseStatus(_responseCode))
                                 {
                                     isSendingSuccess = false;

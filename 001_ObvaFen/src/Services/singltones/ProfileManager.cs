@@ -1,8 +1,6 @@
 namespace ObvaFen.Services.singltones
 {
     using ObvaFen.Models;
-    using ObvaFen.Resx;
-    using ObvaFen.Services.Controllers;
     using ObvaFen.Services.Enums;
     using ObvaFen.Services.Interfaces;
     using ObvaFen.Services.Messages;

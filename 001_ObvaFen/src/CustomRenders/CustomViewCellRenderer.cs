@@ -1,0 +1,8 @@
+using Xamarin.Forms;
+
+namespace ObvaFen.CustomRenders
+{
+    public class CustomViewCellRenderer : ViewCell
+    {
+    }
+}

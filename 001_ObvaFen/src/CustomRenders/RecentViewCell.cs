@@ -1,0 +1,11 @@
+using Xamarin.Forms;
+
+namespace ObvaFen.CustomRenders
+{
+    /// <summary>
+    /// The cell of a recent call row (PhoneBookPage.LoadRecentDataTemplate).
+    /// </summary>
+    public class RecentViewCell : ViewCell
+    {
+    }
+}

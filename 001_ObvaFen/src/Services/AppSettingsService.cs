@@ -1,0 +1,46 @@
+using Xamarin.Essentials;
+
+namespace ObvaFen.Services
+{
+    /// <summary>
+    /// The phone book's stored settings for the phone's own contacts.
+    /// </summary>
+    public static class AppSettingsService
+    {
+        private const string ContactSettingsKey = "contactSettings";
+        private const string ContactSettingsRunOnceKey = "contactSettingsRunOnce";
+        private const string ContactsWithoutPrefixKey = "contactsWithoutPrefix";
+
+        /// <summary>
+        /// True while the phone's contacts are being loaded or synchronized. Clearing it after a
+        /// load or sync that set it records that one has run to the end.
+        /// </summary>
+        public static void SetContactSettings(bool value)
+        {
+            if (!value && GetContactSettings())
+                Preferences.Set(ContactSettingsRunOnceKey, true);
+            Preferences.Set(ContactSettingsKey, value);
+        }
+
+        public static bool GetContactSettings()
+        {
+            return Preferences.Get(ContactSettingsKey, false);
+        }
+
+        /// <summary>
+        /// Whether a load or sync of the phone's contacts has run to the end at least once.
+        /// </summary>
+        public static bool ContactSettingsWaRunOnce()
+        {
+            return Preferences.Get(ContactSettingsRunOnceKey, false);
+        }
+
+        /// <summary>
+        /// Whether the stored phone contacts hold numbers without an international prefix.
+        /// </summary>
+        public static void SetContactsWithoutPrefixState(bool value)
+        {
+            Preferences.Set(ContactsWithoutPrefixKey, value);
+        }
+    }
+}

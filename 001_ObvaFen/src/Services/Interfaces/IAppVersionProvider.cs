@@ -1,0 +1,7 @@
+namespace ObvaFen.Services.Interfaces
+{
+    public interface IAppVersionProvider
+    {
+        string AppVersion { get; }
+    }
+}

@@ -1,0 +1,9 @@
+using Xamarin.Forms;
+
+namespace ObvaFen.Services.Interfaces
+{
+    public interface IOriginalSize
+    {
+        Size GetImageSize(string path);
+    }
+}

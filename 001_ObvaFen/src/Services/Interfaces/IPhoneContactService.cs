@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+using System.Threading.Tasks;
+
+namespace ObvaFen.Services.Interfaces
+{
+    public interface IPhoneContactService
+    {
+        Task<IList<Plugin.ContactService.Shared.Contact>> GetContactListAsync();
+    }
+}

@@ -1,0 +1,7 @@
+namespace ObvaFen.Services.Interfaces
+{
+    public interface ISQLite
+    {
+        string GetDatabasePath(string filename);
+    }
+}

@@ -1,0 +1,7 @@
+namespace ObvaFen.Services.Interfaces
+{
+    public interface ImageStrg
+    {
+        string GetImageStrgPath(string filename);
+    }
+}

@@ -1,0 +1,9 @@
+namespace ObvaFen.Services.singltones
+{
+    public enum SystemType
+    {
+        Prod,
+        Test,
+        Prerelease
+    }
+}
