@@ -32,6 +32,7 @@ rowclick LIST INDEX NAME|TEXT  click NAME|TEXT inside that row
 alert ok|cancel     answer the oldest alert;  choose TEXT  answer the oldest action sheet
 show                print the texts on screen;  wait TEXT [SECONDS]  until the screen shows TEXT
 push KEY=VALUE...   deliver a push message;  token TOKEN  a new push token
+broadcast ACTION KEY=VALUE...  send a broadcast;  notify TEXT  post a notification
 grant|deny          answer permission prompts;  photo PATH  the photo the next pick returns
 contact NAME NUMBER add to the phone's own contacts;  online|offline
 sleep|resume        send the app to the background and back;  quit";
@@ -39,7 +40,7 @@ sleep|resume        send the app to the background and back;  quit";
     static readonly object Out = new object();
     static Activity _top;
     static string _screen, _loading;
-    static int _dialogs, _dialled, _opened, _sms, _userAlerts;
+    static int _dialogs, _dialled, _opened, _sms, _userAlerts, _notifications;
     static string _clipboard;
 
     static int Main(string[] args)
@@ -175,7 +176,8 @@ sleep|resume        send the app to the background and back;  quit";
                     return (string)null;
                 });
             case "show":
-                Print(OnMain(() => string.Join(Environment.NewLine, Texts(Top()).Select(text => "  " + text))));
+                Print(OnMain(() => string.Join(Environment.NewLine, Descendants(Top()).Where(Shows).Select(Shown)
+                    .Where(text => !string.IsNullOrEmpty(text)).Select(text => "  " + text))));
                 return null;
             case "wait":
                 double seconds = words.Length > 2 && double.TryParse(words[^1], out var s) ? s : 20;
@@ -202,6 +204,23 @@ sleep|resume        send the app to the background and back;  quit";
                 else
                 {
                     service.OnMessageReceived(new Firebase.Messaging.RemoteMessage(words.Skip(1).Select(w => w.Split('=', 2)).ToDictionary(kv => kv[0], kv => kv.Length > 1 ? kv[1] : "")));
+                }
+                return null;
+            case "broadcast":
+                var receiverType = head.GetTypes().First(t => typeof(BroadcastReceiver).IsAssignableFrom(t)
+                    && t.GetCustomAttributes<IntentFilterAttribute>().Any(f => f.Actions.Contains(words[1])));
+                var intent = new Intent();
+                foreach (var extra in words.Skip(2).Select(w => w.Split('=', 2)))
+                {
+                    intent.PutExtra(extra[0], extra.Length > 1 ? extra[1] : "");
+                }
+                var receiver = (BroadcastReceiver)Activator.CreateInstance(receiverType);
+                receiver.OnReceive(receiver, intent);
+                return null;
+            case "notify":
+                lock (NotificationManager.Posted)
+                {
+                    NotificationManager.Posted.Add(rest(1));
                 }
                 return null;
             case "grant":
@@ -293,6 +312,25 @@ sleep|resume        send the app to the background and back;  quit";
             case TextCell cell: return cell.Text;
             default: return null;
         }
+    }
+
+    /// <summary>
+    /// A line of what the screen shows: the text, an empty field's placeholder, and how a native
+    /// renderer styled the field.
+    /// </summary>
+    static string Shown(Element element)
+    {
+        string text = TextOf(element);
+        if (element is InputView input && string.IsNullOrEmpty(text))
+        {
+            text = "[" + input.Placeholder + "]";
+        }
+        var native = Platform.GetRenderer(element)?.Control;
+        if (native != null)
+        {
+            text += $" (native: {native.TextAlignment}, background {(native.Background as Android.Graphics.Drawables.GradientDrawable)?.Color.ToString("x8") ?? "default"})";
+        }
+        return text;
     }
 
     static IEnumerable<string> Texts(Element root)
@@ -395,6 +433,14 @@ sleep|resume        send the app to the background and back;  quit";
         Drain(PhoneDialer.Dialled, ref _dialled, number => "dialled: " + number);
         Drain(Launcher.Opened, ref _opened, address => "opened: " + address);
         Drain(Sms.Composed, ref _sms, sms => "sms: " + string.Join(",", sms.Recipients) + " | " + sms.Body);
+        lock (NotificationManager.Posted)
+        {
+            if (NotificationManager.Posted.Count != _notifications)
+            {
+                _notifications = NotificationManager.Posted.Count;
+                Print("notifications: " + _notifications);
+            }
+        }
         if (Clipboard.Text != _clipboard)
         {
             _clipboard = Clipboard.Text;

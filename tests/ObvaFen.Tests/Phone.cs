@@ -6,6 +6,7 @@ using System.Linq;
 using System.Threading;
 using Microsoft.AspNetCore.Builder;
 using ObvaFen.Server;
+using Xunit;
 
 namespace ObvaFen.Tests
 {
@@ -93,6 +94,15 @@ namespace ObvaFen.Tests
             lock (_lines) return string.Join("\n", _lines.Skip(from).Where(line => line.StartsWith("  ")).Select(line => line.Trim()));
         }
 
+        /// <summary>
+        /// A value the app saved in its Preferences.
+        /// </summary>
+        public string Preference(string key)
+        {
+            var file = Path.Combine(Data, "Documents", "preferences.json");
+            return File.Exists(file) ? (string)Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(file))[key] : null;
+        }
+
         public string Printed()
         {
             lock (_lines) return string.Join("\n", _lines);
@@ -120,6 +130,25 @@ namespace ObvaFen.Tests
                     Monitor.Wait(_lines, left);
                 }
             }
+        }
+
+        /// <summary>
+        /// Signs in as a user would, from number entry: picks the country row, types the number,
+        /// then the code the server sent by SMS; returns once the phone book is on screen.
+        /// </summary>
+        public Phone SignIn(string national = "2025550123", int countryRow = 0, string dialCode = "1")
+        {
+            WaitFor("Choose country");
+            Assert.Equal("ok", Do($"row ChooseCountryList {countryRow}"));
+            Assert.Equal("ok", Do($"type NumberField {national}"));
+            Assert.Equal("ok", Do("click Next"));
+            WaitFor("VerifyNumberPage");
+            var code = State.LastCode(dialCode + national);
+            Assert.NotNull(code);
+            Assert.Equal("ok", Do($"type CodeField {code}"));
+            Assert.Equal("ok", Do("click Submit"));
+            WaitFor("PhoneBookPage", 30);
+            return this;
         }
 
         /// <summary>
