@@ -361,6 +361,9 @@ namespace Xamarin.Forms.Platform.Android
             }
             if (root != null && (root != _laidOut || gone.Count > 0))
             {
+                // A new main page is no child the application reports as added.
+                if (root != _laidOut)
+                    Enable(root);
                 _laidOut = root;
                 root.Layout(new Rectangle(0, 0, ScreenWidth, ScreenHeight));
             }

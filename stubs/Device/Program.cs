@@ -35,12 +35,13 @@ push KEY=VALUE...   deliver a push message;  token TOKEN  a new push token
 broadcast ACTION KEY=VALUE...  send a broadcast;  notify TEXT  post a notification
 grant|deny          answer permission prompts;  photo PATH  the photo the next pick returns
 contact NAME NUMBER add to the phone's own contacts;  online|offline
+menu                open the side menu (the drawer toggle, or a swipe from the edge)
 sleep|resume        send the app to the background and back;  quit";
 
     static readonly object Out = new object();
     static Activity _top;
     static string _screen, _loading;
-    static int _dialogs, _dialled, _opened, _sms, _userAlerts, _notifications;
+    static int _dialogs, _dialled, _opened, _sms, _userAlerts, _notifications, _permissions;
     static string _clipboard;
 
     static int Main(string[] args)
@@ -132,7 +133,7 @@ sleep|resume        send the app to the background and back;  quit";
                     return (string)null;
                 });
             case "click":
-                return OnMain(() => Click(Find(rest(1)) ?? throw new ArgumentException("no " + rest(1) + " on screen")));
+                return OnMain(() => Click(Find(rest(1)) ?? throw new ArgumentException("no " + rest(1) + " on screen"), rest(1)));
             case "longclick":
                 return OnMain(() =>
                 {
@@ -235,6 +236,13 @@ sleep|resume        send the app to the background and back;  quit";
             case "contact":
                 Android.Provider.PhoneContacts.NamesAndNumbers.Add(new KeyValuePair<string, string>(string.Join(" ", words.Skip(1).Take(words.Length - 2)), words[^1]));
                 return null;
+            case "menu":
+                return OnMain(() =>
+                {
+                    var flyout = Platform.Shown.OfType<FlyoutPage>().LastOrDefault() ?? throw new InvalidOperationException("no side menu on screen");
+                    flyout.IsPresented = true;
+                    return (string)null;
+                });
             case "online":
             case "offline":
                 CrossConnectivity.Current.IsConnected = words[0] == "online";
@@ -377,8 +385,16 @@ sleep|resume        send the app to the background and back;  quit";
     /// A button is clicked; any other view is tapped where it, or the nearest view around it,
     /// listens for taps.
     /// </summary>
-    static string Click(Element element)
+    static string Click(Element element, string text = null)
     {
+        // On a label of several spans, the finger lands on the span showing the text.
+        var span = (element as Label)?.FormattedText?.Spans.FirstOrDefault(s => text != null && s.Text?.Contains(text) == true);
+        var spanTap = span?.GestureRecognizers.OfType<TapGestureRecognizer>().FirstOrDefault();
+        if (spanTap != null)
+        {
+            spanTap.SendTapped((View)element);
+            return null;
+        }
         if (element is Button button)
         {
             ((IButtonController)button).SendClicked();
@@ -433,6 +449,7 @@ sleep|resume        send the app to the background and back;  quit";
         Drain(PhoneDialer.Dialled, ref _dialled, number => "dialled: " + number);
         Drain(Launcher.Opened, ref _opened, address => "opened: " + address);
         Drain(Sms.Composed, ref _sms, sms => "sms: " + string.Join(",", sms.Recipients) + " | " + sms.Body);
+        Drain(CrossPermissions.Current.Asked, ref _permissions, permission => "permission: " + permission);
         lock (NotificationManager.Posted)
         {
             if (NotificationManager.Posted.Count != _notifications)

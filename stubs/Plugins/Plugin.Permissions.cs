@@ -20,6 +20,9 @@ namespace Plugin.Permissions
         /// status stays as it was (Unknown at first). An answer is kept: a later check returns it.</summary>
         public System.Func<Permission, PermissionStatus> Answer { get; set; }
 
+        /// <summary>Each permission the app has prompted for, in order, for the driver to see.</summary>
+        public List<Permission> Asked { get; } = new List<Permission>();
+
         public Task<PermissionStatus> CheckPermissionStatusAsync(Permission permission)
         {
             lock (statuses)
@@ -35,6 +38,9 @@ namespace Plugin.Permissions
                 PermissionStatus status;
                 lock (statuses)
                     status = StatusOf(permission);
+                if (status != PermissionStatus.Granted)
+                    lock (Asked)
+                        Asked.Add(permission);
                 if (status != PermissionStatus.Granted && answer != null)
                 {
                     status = answer(permission);
