@@ -325,7 +325,7 @@ namespace ObvaFen.Services.singltones
         {
             return ((status == 200) || (status == 201) || (status == 205) || (status == 400) || (status == 401)
                 || (status == 402) || (status == 426) || (status == 429) || (status == 451) || (status == 424)
-                || (status == 404) || (status == 417) || (status == 422) || (status == 410));
+                || (status == 404) || (status == 417) || (status == 422) || (status == 410) || (status == 423));
         }
 
         public void RegisterCallBack(CallBack callBack)
