@@ -94,6 +94,8 @@ namespace ObvaFen.Views
         /// </summary>
         protected async override void OnAppearing()
         {
+            // The book is open: App.OnResume refreshes the data from now on.
+            Services.singltones.MessageManager.GetInstance().IsBookOpened = true;
             base.OnAppearing();
             await LoadContacts();
             SyncContacts();
