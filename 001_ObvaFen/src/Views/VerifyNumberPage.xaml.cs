@@ -4,7 +4,6 @@ using ObvaFen.Services.Enums;
 using ObvaFen.Services.Messages;
 using ObvaFen.Services.singltones;
 using ObvaFen.ViewModels;
-using Acr.UserDialogs;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
@@ -70,10 +69,9 @@ namespace ObvaFen.Views
                 case MessageType.OAUTH:
                     if (message is bool && (bool)message)
                     {
-                        Device.BeginInvokeOnMainThread(() => UserDialogs.Instance.ShowLoading("Loading user data"));
-
-                        // A known number (AUTH_GET answered 200) fetches its profile; a new one
-                        // (205) creates it, and the PROFILE_POST reply loads its starting data.
+                        // The page stays busy (IsClicked) until GET_CONTACT_TYPES. A known number
+                        // (AUTH_GET answered 200) fetches its profile; a new one (205) creates it,
+                        // and the PROFILE_POST reply loads its starting data.
                         if (MessageManager.GetInstance().isUserExist)
                         {
                             MessageManager.GetInstance().SendMessage(RequestType.GET, MessageType.PROFILE_GET.GetEnumDescription(), ContentType.NONE, null, MessageType.PROFILE_GET);
@@ -86,19 +84,15 @@ namespace ObvaFen.Views
                     }
                     else
                     {
-                        // No token: the code was wrong or expired. The user can type it again.
-                        Device.BeginInvokeOnMainThread(async () =>
-                        {
-                            _viewModel.IsClicked = false;
-                            await DisplayAlert("Oops. Something went wrong.", "The code is not valid. Please check it and try again.", "Ok");
-                        });
+                        // No token: the code was wrong or expired; the Parser has shown the
+                        // server's text. The user can type it again.
+                        Device.BeginInvokeOnMainThread(() => _viewModel.IsClicked = false);
                     }
                     break;
 
                 case MessageType.GET_CONTACT_TYPES:
                     Device.BeginInvokeOnMainThread(async () =>
                     {
-                        UserDialogs.Instance.HideLoading();
                         _viewModel.IsClicked = false;
                         await (Application.Current as App)?.NavigateFromMenu(PageType.MAIN_PAGE);
                     });
