@@ -171,8 +171,10 @@ namespace ObvaFen.Views
 
         protected override void OnAppearing()
         {
-            _viewModel.ShowCountysCodes();
+            // Registered first: flags that arrive meanwhile either come through the callback or
+            // are already in the list.
             RegisterCallBackHandler();
+            _viewModel.ShowCountysCodes();
             // Messaging reports server failures through this handler; it is cleared again wherever
             // the page navigates away.
             MessageManager.GetInstance().ServerUnable = ResendMessageFromDialog;
