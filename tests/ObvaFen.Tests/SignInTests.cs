@@ -89,7 +89,7 @@ namespace ObvaFen.Tests
             Assert.Equal("ok", phone.Do("click Submit"));
             Saw(phone, "alert: Oops. Something went wrong. | The code is wrong. Check the SMS and try again.");
             Assert.Equal("ok", phone.Do("alert ok"));
-            phone.Do("wait nothing-to-see 1");
+            Thread.Sleep(1000);
             Assert.Single(phone.Printed().Split('\n'), line => line.StartsWith("alert: "));
             Assert.Empty(phone.Preference("accessToken") ?? "");
 
@@ -141,8 +141,8 @@ namespace ObvaFen.Tests
             Assert.Equal("ok", phone.Do("type NumberField 7700900111"));
             Assert.Equal("ok", phone.Do("click Next"));
             Saw(phone, "loading: We are confirming your number with a push message. Please wait.");
-            phone.Do("wait nothing-to-see 2");
-            Assert.Equal("NumberEnterPage", phone.Printed().Split('\n').Last(line => line.StartsWith("screen: ")).Substring(8));
+            Thread.Sleep(2000);
+            Assert.Contains("Enter your phone number", phone.Show());
             Assert.Null(phone.State.LastCode("447700900111"));
 
             Assert.Equal("ok", phone.Do("push tag=confirm-447700900111 title=ObvaFen"));
@@ -166,7 +166,7 @@ namespace ObvaFen.Tests
             Assert.Equal("ok", phone.Do("type CodeField " + phone.State.LastCode("4915112345678")));
             Assert.Equal("ok", phone.Do("click Submit"));
             phone.WaitFor("NeedConfirmPage", 30);
-            phone.Do("wait nothing-to-see 2");
+            Thread.Sleep(2000);
             Assert.Single(Requests(phone), r => r == "GET /api/profile");
 
             Assert.Equal("ok", phone.Do("click Contact Support"));
@@ -174,7 +174,7 @@ namespace ObvaFen.Tests
 
             Assert.Equal("ok", phone.Do("click Check verification status"));
             Saw(phone, "alert: Oops. Something went wrong. | The account +4915112345678 is blocked.");
-            phone.Do("wait nothing-to-see 2");
+            Thread.Sleep(2000);
             Assert.Single(Requests(phone), r => r == "POST /api/auth/refresh/4915112345678");
             Assert.Equal("ok", phone.Do("alert ok"));
 
@@ -227,15 +227,17 @@ namespace ObvaFen.Tests
             Assert.Equal("ok", phone.Do("click Submit"));
             Saw(phone, "alert: Oops. Something went wrong. | The account +33612345678 is blocked.");
             phone.WaitFor("NeedConfirmPage", 30);
-            phone.Do("wait nothing-to-see 2");
+            Thread.Sleep(2000);
             Assert.Single(Requests(phone), r => r == "POST /api/profile");
             Assert.Contains("\"blocked\":true", phone.Preference("myProfile"));
+            var loading = phone.Printed().Split('\n').LastOrDefault(line => line.StartsWith("loading: "));
+            Assert.True(loading == null || loading == "loading: -", loading);
             phone.Quit();
 
             phone.Launch();
             phone.WaitFor("NeedConfirmPage", 30);
             SpinWait.SpinUntil(() => Requests(phone).Contains("POST /api/auth/refresh/33612345678"), 20000);
-            phone.Do("wait nothing-to-see 2");
+            Thread.Sleep(2000);
             Assert.Single(Requests(phone), r => r == "POST /api/auth/refresh/33612345678");
         }
 
@@ -249,19 +251,19 @@ namespace ObvaFen.Tests
             }
             Assert.Equal("ok", phone.Do("sleep"));
             Assert.Equal("ok", phone.Do("resume"));
-            Assert.True(SpinWait.SpinUntil(() => phone.Preference("accessToken") == "" && phone.Preference("myProfile") == "", 20000));
+            Assert.True(SpinWait.SpinUntil(() => phone.Preference("accessToken") == "" && phone.Preference("myProfile") == "", 20000), phone.Printed());
             phone.Quit();
 
             phone.Launch();
+            phone.WaitFor("NumberEnterPage");
             phone.WaitFor("Choose country");
-            Assert.Equal("NumberEnterPage", phone.Printed().Split('\n').Last(line => line.StartsWith("screen: ")).Substring(8));
         }
 
         [Fact]
         public void ResumeRefreshesOnceTheBookHasBeenOpened()
         {
             using var phone = new Phone().Launch().SignIn();
-            phone.Do("wait nothing-to-see 2");
+            Thread.Sleep(2000);
             int before = phone.State.RequestLog().Length;
             Assert.Equal("ok", phone.Do("sleep"));
             Assert.Equal("ok", phone.Do("resume"));
