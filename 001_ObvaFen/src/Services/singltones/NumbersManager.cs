@@ -592,6 +592,8 @@ namespace ObvaFen.Services.singltones
             // _codes is cleared once flags are built, so this must run after SaveCountryCodes and
             // only once for each code list.
             _codes.Clear();
+            // A list read while the flags were being saved is partial: the next read builds it anew.
+            _countryFlags = null;
         }
 
         public void ParseRatesFromServer(List<CallRateModel> rates)
