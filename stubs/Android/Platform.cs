@@ -297,10 +297,6 @@ namespace Xamarin.Forms.Platform.Android
             MessagingCenter.Subscribe<Page, AlertArguments>(application, Page.AlertSignalName, (page, args) => AddDialog(args));
             MessagingCenter.Subscribe<Page, ActionSheetArguments>(application, Page.ActionSheetSignalName, (page, args) => AddDialog(args));
             application.DescendantAdded += (sender, e) => Enable(e.Element);
-            if (application.MainPage != null)
-            {
-                Enable(application.MainPage);
-            }
             Looper.Idle += Follow;
             Follow();
         }
@@ -336,20 +332,25 @@ namespace Xamarin.Forms.Platform.Android
         }
 
         /// <summary>
-        /// After each piece of main-thread work: pages that came on screen appear, pages that left
-        /// disappear, and a new screen is laid out.
+        /// After each piece of main-thread work: pages that came on screen are enabled and appear,
+        /// pages that left disappear, and a new screen is laid out.
         /// </summary>
         private static void Follow()
         {
             var root = Application?.MainPage;
             var now = new List<Page>();
             Collect(root, now);
-            List<Page> gone;
+            List<Page> gone, come;
             lock (_shown)
             {
                 gone = _shown.Where(page => !now.Contains(page)).ToList();
+                come = now.Where(page => !_shown.Contains(page)).ToList();
                 _shown.Clear();
                 _shown.AddRange(now);
+            }
+            foreach (var page in come)
+            {
+                Enable(page);
             }
             foreach (var page in gone)
             {

@@ -74,6 +74,7 @@ sleep|resume        send the app to the background and back;  quit";
             try
             {
                 string answer = Command(head, line);
+                OnMain(() => { Report(); return 0; });
                 Print("> " + (answer ?? "ok"));
             }
             catch (Exception exc)

@@ -59,8 +59,14 @@ namespace ObvaFen.Tests
         /// </summary>
         public string Do(string command)
         {
+            int from;
+            lock (_lines) from = _lines.Count;
             _process.StandardInput.WriteLine(command);
-            return Next(line => line.StartsWith("> "), TimeSpan.FromSeconds(60)).Substring(2);
+            _read = from;
+            var answer = Next(line => line.StartsWith("> "), TimeSpan.FromSeconds(60)).Substring(2);
+            // What the command made the phone print stays for Expect.
+            _read = from;
+            return answer;
         }
 
         /// <summary>
@@ -76,7 +82,7 @@ namespace ObvaFen.Tests
         }
 
         /// <summary>
-        /// Waits for a line the phone prints from now on that starts with the prefix.
+        /// Waits for a line starting with the prefix, printed since the last command was given.
         /// </summary>
         public string Expect(string prefix, int seconds = 20)
         {

@@ -18,5 +18,32 @@ namespace ObvaFen.Tests
             Assert.Contains("GET /api/flags", requests);
             Assert.Contains("POST /api/support", requests);
         }
+
+        [Fact]
+        public void PushMessagesTokensAndBroadcastsReachTheHeadsServices()
+        {
+            using var phone = new Phone().Launch();
+            phone.WaitFor("NumberEnterPage");
+
+            Assert.Equal("ok", phone.Do("push tag=sign-in-42 title=ObvaFen body=Confirm"));
+            Assert.Equal("sign-in-42", phone.Preference("notificationTag"));
+            Assert.Equal("ok", phone.Do("token fcm-token-1"));
+            Assert.Equal("fcm-token-1", phone.Preference("firebaseToken"));
+
+            Assert.Equal("ok", phone.Do("notify Incoming"));
+            phone.Expect("notifications: 1");
+            Assert.Equal("ok", phone.Do("broadcast com.xamarin.example.TEST action=cancelAction"));
+            phone.Expect("notifications: 0");
+        }
+
+        [Fact]
+        public void TheDialPadsNumberFieldIsStyledByTheHeadsRenderer()
+        {
+            using var phone = new Phone().Launch().SignIn("2025550126");
+            Assert.Equal("ok", phone.Do("click Keypad"));
+            phone.WaitFor("min available");
+
+            Assert.Contains("(native: Center, background 00000000)", phone.Show());
+        }
     }
 }
