@@ -355,6 +355,11 @@ namespace Xamarin.Forms.Platform.Android
             {
                 page.SendDisappearing();
             }
+            // A new main page is no descendant added to the app: it is enabled as it comes on screen.
+            if (root != null && root != _laidOut)
+            {
+                Enable(root);
+            }
             foreach (var page in now)
             {
                 page.SendAppearing();

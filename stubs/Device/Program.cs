@@ -35,6 +35,8 @@ push KEY=VALUE...   deliver a push message;  token TOKEN  a new push token
 broadcast ACTION KEY=VALUE...  send a broadcast;  notify TEXT  post a notification
 grant|deny          answer permission prompts;  photo PATH  the photo the next pick returns
 contact NAME NUMBER add to the phone's own contacts;  online|offline
+menu                open the side menu (the drawer toggle, or a swipe from the edge)
+back                press the phone's Back button
 sleep|resume        send the app to the background and back;  quit";
 
     static readonly object Out = new object();
@@ -235,6 +237,19 @@ sleep|resume        send the app to the background and back;  quit";
             case "contact":
                 Android.Provider.PhoneContacts.NamesAndNumbers.Add(new KeyValuePair<string, string>(string.Join(" ", words.Skip(1).Take(words.Length - 2)), words[^1]));
                 return null;
+            case "menu":
+                return OnMain(() =>
+                {
+                    var flyout = Platform.Shown.OfType<FlyoutPage>().LastOrDefault() ?? throw new InvalidOperationException("no side menu on screen");
+                    flyout.IsPresented = true;
+                    return (string)null;
+                });
+            case "back":
+                return OnMain(() =>
+                {
+                    Platform.Application.MainPage.SendBackButtonPressed();
+                    return (string)null;
+                });
             case "online":
             case "offline":
                 CrossConnectivity.Current.IsConnected = words[0] == "online";
@@ -277,7 +292,7 @@ sleep|resume        send the app to the background and back;  quit";
     {
         for (; element != null; element = element.Parent)
         {
-            if (element is VisualElement visual && !visual.IsVisible)
+            if (element is VisualElement visual && (!visual.IsVisible || visual.HeightRequest == 0))
             {
                 return false;
             }
@@ -324,6 +339,14 @@ sleep|resume        send the app to the background and back;  quit";
         if (element is InputView input && string.IsNullOrEmpty(text))
         {
             text = "[" + input.Placeholder + "]";
+        }
+        if (element is Image image && image.Source is FileImageSource file)
+        {
+            text = "[image " + file.File + "]";
+        }
+        if (element is CheckBox box)
+        {
+            text = box.IsChecked ? "[x]" : "[ ]";
         }
         var native = Platform.GetRenderer(element)?.Control;
         if (native != null)
