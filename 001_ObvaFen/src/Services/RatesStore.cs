@@ -66,11 +66,13 @@ namespace ObvaFen.Services
         }
 
         /// <summary>
-        /// forceRefresh is ignored; call RefreshItems to rebuild from NumbersManager.
+        /// forceRefresh rebuilds the list from NumbersManager first, taking rates that arrived after
+        /// the store was created.
         /// </summary>
         public async Task<IEnumerable<RatesView>> GetItemsAsync(bool forceRefresh = false)
         {
-
+            if (forceRefresh)
+                await RefreshItems();
             return await Task.FromResult(_items);
         }
     }

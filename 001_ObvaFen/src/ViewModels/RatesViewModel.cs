@@ -48,6 +48,9 @@ namespace ObvaFen.ViewModels
                     ExecuteLoadItemsCommand();
                 }));
             RefreshRates = new Command(async () => await RefresItemsCommand());
+            // Rates that arrive after the page was built (from the server or the local store)
+            // reload the list.
+            NumbersManager.GetInstance().OnRatesLoadedCallBack += () => LoadRates.Execute(null);
         }
 
 
