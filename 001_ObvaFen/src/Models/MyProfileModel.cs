@@ -140,8 +140,8 @@ namespace ObvaFen.Models
         }
 
         /// <summary>
-        /// Reloads every field from MyProfileLogic and resets the buffers to match. The avatar
-        /// falls back to my.png only when an earlier photo was recorded.
+        /// Reloads every field from MyProfileLogic and resets the buffers to match. A changed avatar
+        /// falls back to my.png when an earlier photo was recorded, or to the default picture.
         /// </summary>
         public void CancelEdit()
         {
@@ -164,6 +164,10 @@ namespace ObvaFen.Models
                 if(_oldPhoto != null)
                 {
                     Avatar = DependencyService.Get<ImageStrg>().GetImageStrgPath("my.png");
+                }
+                else if (IsDefPhoto)
+                {
+                    Avatar = DependencyService.Get<ImageStrg>().GetImageStrgPath("standart.png");
                 }
                 _oldPhoto = null;
             }
