@@ -36,6 +36,7 @@ namespace ObvaFen.Views
         private CheckBox ShowAgainCheck;
         private Button CancelCall;
         private Button CallBttn;
+        private ListView ContactsList;
 
         /// <summary>
         /// Children added later to the AbsoluteLayout draw on top, so the keyboard and the popup
@@ -258,7 +259,7 @@ namespace ObvaFen.Views
             hideKeyboardTap.Tapped += HideKeyboard;
             contactsLayout.GestureRecognizers.Add(hideKeyboardTap);
 
-            var contactsList = new ListView(ListViewCachingStrategy.RecycleElement)
+            var contactsList = ContactsList = new ListView(ListViewCachingStrategy.RecycleElement)
             {
                 HasUnevenRows = true,
                 BackgroundColor = lightGray,

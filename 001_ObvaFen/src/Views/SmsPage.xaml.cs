@@ -152,8 +152,10 @@ namespace ObvaFen.Views
             {
 			    UserDialogs.Instance.ShowLoading("Loading your contact list");
 			    var contacts = await DependencyService.Get<IPhoneContactService>().GetContactListAsync();
-			    Console.WriteLine((string.Format("Contacts {0}", contacts.Count)));
+			    Console.WriteLine((string.Format("Contacts {0}", contacts?.Count)));
 
+			    // Each visit reads the phone's contacts again, so the lists start empty.
+			    _viewModel.AllContacts.Clear();
 			    if (contacts != null)
 			    {
 				    foreach (var item in contacts)
@@ -183,6 +185,7 @@ namespace ObvaFen.Views
 			    // ContactsItems is bound to the list view, so it is filled on the main thread.
 			    Device.BeginInvokeOnMainThread(() =>
 			    {
+				    _viewModel.ContactsItems?.Clear();
 				    foreach (var item in _viewModel.AllContacts)
 				    {
 					    _viewModel.ContactsItems?.Add(item);
