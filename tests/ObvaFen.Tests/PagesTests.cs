@@ -60,6 +60,7 @@ namespace ObvaFen.Tests
         {
             using var phone = new Phone().Launch();
             phone.SignIn(Number);
+            // The last of the sign-in requests: the balance, which reloads an open rates list, is in by then.
             Served(phone, "POST /api/callhistory");
             Open(phone, 2, "RatesPage");
 
