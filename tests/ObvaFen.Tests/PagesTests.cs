@@ -63,6 +63,7 @@ namespace ObvaFen.Tests
             // The last of the sign-in requests: the balance, which reloads an open rates list, is in by then.
             Served(phone, "POST /api/callhistory");
             Open(phone, 2, "RatesPage");
+            phone.WaitFor("United States");
 
             var shown = phone.Show();
             var names = new[] { "Canada", "France", "Germany", "Israel", "Ukraine", "United Kingdom", "United States" };
@@ -98,7 +99,7 @@ namespace ObvaFen.Tests
             phone.SignIn(Number);
             phone.Quit();
             Assert.True(phone.State.SetRate("GB", "Mobile", 0.08m));
-            int started = Count(phone, "POST /api/support");
+            int rates = Count(phone, "POST /api/rates");
 
             // The restarted app shows its stored rates while the server holds its answers.
             lock (phone.State.Sync)
@@ -106,13 +107,22 @@ namespace ObvaFen.Tests
                 phone.Launch();
                 phone.WaitFor("PhoneBookPage");
                 Open(phone, 2, "RatesPage");
+                phone.WaitFor("United States");
                 Assert.Equal("ok", phone.Do("row RatesScroll 5"));
                 Assert.Contains("United Kingdom\nMobile\n$0.05", phone.Show());
             }
 
-            // The last of the start requests: the new rates and the balance are in by then.
-            Served(phone, "POST /api/support", started + 1);
-            Assert.Equal("ok", phone.Do("row RatesScroll 5"));
+            // The list reloads as the rates (and then the balance) come in, closing the country:
+            // the user opens it again.
+            Served(phone, "POST /api/rates", rates + 1);
+            for (int i = 0; i < 50 && !phone.Show().Contains("United Kingdom\nMobile\n$0.08"); i++)
+            {
+                if (!phone.Show().Contains("United Kingdom\nMobile"))
+                {
+                    Assert.Equal("ok", phone.Do("row RatesScroll 5"));
+                }
+                Thread.Sleep(200);
+            }
             Assert.Contains("United Kingdom\nMobile\n$0.08", phone.Show());
         }
 
@@ -247,7 +257,7 @@ namespace ObvaFen.Tests
             Open(phone, 2, "RatesPage");
             Open(phone, 3, "SmsPage");
             Assert.Equal("ok", phone.Do("click Send invite"));
-            phone.WaitFor("Send SMS");
+            phone.WaitFor("Zoe Ray");
 
             string[] Listed() => Lines(phone).Where(l => l == "Adam Smith" || l == "Zoe Ray").ToArray();
             Assert.Equal(new[] { "Adam Smith", "Zoe Ray" }, Listed());
@@ -274,7 +284,7 @@ namespace ObvaFen.Tests
             Assert.Equal("ok", phone.Do("contact Adam Smith +442071234567"));
             Open(phone, 3, "SmsPage");
             Assert.Equal("ok", phone.Do("click Send invite"));
-            phone.WaitFor("Send SMS");
+            phone.WaitFor("Zoe Ray");
 
             Assert.Equal("ok", phone.Do("row ContactsList 0"));
             Assert.Equal("ok", phone.Do("row ContactsList 1"));
