@@ -357,6 +357,11 @@ namespace Xamarin.Forms.Platform.Android
             }
             foreach (var page in now)
             {
+                // A page set as the app's MainPage later on comes without DescendantAdded.
+                if (!page.IsPlatformEnabled)
+                {
+                    Enable(page);
+                }
                 page.SendAppearing();
             }
             if (root != null && (root != _laidOut || gone.Count > 0))

@@ -33,8 +33,10 @@ alert ok|cancel     answer the oldest alert;  choose TEXT  answer the oldest act
 show                print the texts on screen;  wait TEXT [SECONDS]  until the screen shows TEXT
 push KEY=VALUE...   deliver a push message;  token TOKEN  a new push token
 broadcast ACTION KEY=VALUE...  send a broadcast;  notify TEXT  post a notification
+swipe NAME up|down  swipe a finger across NAME
 grant|deny          answer permission prompts;  photo PATH  the photo the next pick returns
 contact NAME NUMBER add to the phone's own contacts;  online|offline
+menu                open the side menu (the drawer toggle, or a swipe from the edge)
 sleep|resume        send the app to the background and back;  quit";
 
     static readonly object Out = new object();
@@ -140,6 +142,25 @@ sleep|resume        send the app to the background and back;  quit";
                     button.SendLongClicked();
                     return (string)null;
                 });
+            case "swipe":
+                return OnMain(() =>
+                {
+                    var view = Find(words[1]) ?? throw new ArgumentException("no " + words[1] + " on screen");
+                    var direction = (SwipeDirection)Enum.Parse(typeof(SwipeDirection), words[2], true);
+                    // The finger crosses the view and the views inside it: each that listens for
+                    // that swipe gets it.
+                    var swipes = Descendants(view).OfType<View>().Where(Shows)
+                        .SelectMany(v => v.GestureRecognizers.OfType<SwipeGestureRecognizer>().Where(r => (r.Direction & direction) != 0).Select(r => (v, r))).ToList();
+                    if (swipes.Count == 0)
+                    {
+                        throw new ArgumentException("nothing there takes that swipe");
+                    }
+                    foreach (var (swiped, recognizer) in swipes)
+                    {
+                        recognizer.SendSwiped(swiped, direction);
+                    }
+                    return (string)null;
+                });
             case "row":
             case "rowclick":
                 return OnMain(() =>
@@ -152,7 +173,7 @@ sleep|resume        send the app to the background and back;  quit";
                         list.NotifyRowTapped(index, cell);
                         return (string)null;
                     }
-                    return Click(FindIn(cell, rest(3)) ?? throw new ArgumentException("no " + rest(3) + " in that row"));
+                    return Click(FindIn(cell, rest(3)) ?? FindFurther(cell, rest(3)) ?? throw new ArgumentException("no " + rest(3) + " in that row"));
                 });
             case "alert":
             case "choose":
@@ -235,6 +256,13 @@ sleep|resume        send the app to the background and back;  quit";
             case "contact":
                 Android.Provider.PhoneContacts.NamesAndNumbers.Add(new KeyValuePair<string, string>(string.Join(" ", words.Skip(1).Take(words.Length - 2)), words[^1]));
                 return null;
+            case "menu":
+                return OnMain(() =>
+                {
+                    var flyout = Platform.Shown.OfType<FlyoutPage>().LastOrDefault() ?? throw new InvalidOperationException("no side menu on screen");
+                    flyout.IsPresented = true;
+                    return (string)null;
+                });
             case "online":
             case "offline":
                 CrossConnectivity.Current.IsConnected = words[0] == "online";
@@ -356,7 +384,7 @@ sleep|resume        send the app to the background and back;  quit";
             {
                 return named;
             }
-            var found = FindIn(page, nameOrText);
+            var found = FindIn(page, nameOrText) ?? FindFurther(page, nameOrText);
             if (found != null)
             {
                 return found;
@@ -374,6 +402,17 @@ sleep|resume        send the app to the background and back;  quit";
     }
 
     /// <summary>
+    /// An icon by its image file, or a view named inside a view that has names of its own (a
+    /// ContentView with its own XAML).
+    /// </summary>
+    static Element FindFurther(Element root, string nameOrText)
+    {
+        var shown = Descendants(root).Where(Shows).ToList();
+        return shown.FirstOrDefault(element => ((element as Image)?.Source as FileImageSource)?.File == nameOrText)
+            ?? shown.Select(element => element.FindByName(nameOrText) as Element).FirstOrDefault(named => named != null && Shows(named));
+    }
+
+    /// <summary>
     /// A button is clicked; any other view is tapped where it, or the nearest view around it,
     /// listens for taps.
     /// </summary>
@@ -388,6 +427,20 @@ sleep|resume        send the app to the background and back;  quit";
         {
             ((IButtonController)imageButton).SendClicked();
             return null;
+        }
+        if (element is CheckBox box)
+        {
+            box.IsChecked = !box.IsChecked;
+            return null;
+        }
+        // An icon that lets touches through: the tap lands on the button drawn under it.
+        if (element is View icon && icon.InputTransparent && icon.Parent is Layout<View> layout)
+        {
+            var under = layout.Children.Take(layout.Children.IndexOf(icon)).LastOrDefault(view => view is Button || view.GestureRecognizers.OfType<TapGestureRecognizer>().Any());
+            if (under != null)
+            {
+                return Click(under);
+            }
         }
         for (var view = element as View ?? element.Parent as View; view != null; view = view.Parent as View)
         {
