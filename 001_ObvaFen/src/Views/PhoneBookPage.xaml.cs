@@ -126,6 +126,7 @@ namespace ObvaFen.Views
             {
                 _keyboardViewModel.SlideOpenCommand.Execute(null);
             };
+            Keyboard.SwipeDown += (sender, e) => _keyboardViewModel.CloseTappedCommand.Execute(null);
             Keyboard.CallFromKeyboard = CallNumberFromKeyboard;
             _keyboardViewModel = new KeyboardViewModel();
             Keyboard.SetBinding(PhoneKeyboardCustom.DefaultHeightProperty, new Binding("DefaultHeight", source: _keyboardViewModel));
@@ -623,6 +624,7 @@ namespace ObvaFen.Views
             MessageManager.GetInstance().UnregisterCallBack(HandleCallCallBack);
             MessageManager.GetInstance().ServerUnable -= NoApiAccess;
             MessageManager.GetInstance().AbortSendingMessage(_sendedModel, MessageType.EVLAVIA_POST);
+            Acr.UserDialogs.UserDialogs.Instance.HideLoading();
             Device.BeginInvokeOnMainThread(AccessNumberCall);
         }
 

@@ -98,7 +98,7 @@ namespace ObvaFen.Views
                                 callableNumber = callableNumber.Remove(1, 3);
                         }
 
-                        // NoApiAccess removes this handler itself after it runs.
+                        // Removed again by NoApiAccess after it runs, or once the service answers.
                         MessageManager.GetInstance().ServerUnable += NoApiAccess;
 
                         _sendedModel = new EvlaViaPostModel()
@@ -349,6 +349,7 @@ namespace ObvaFen.Views
 
                     // Re-arms the Call button once the service has answered.
                     this._isButtonClicked = false;
+                    MessageManager.GetInstance().ServerUnable -= NoApiAccess;
                     break;
                 case MessageType.CALL_RATES_GET:
 
@@ -409,6 +410,7 @@ namespace ObvaFen.Views
         void NoApiAccess()
         {
             MessageManager.GetInstance().AbortSendingMessage(_sendedModel, MessageType.EVLAVIA_POST);
+            Acr.UserDialogs.UserDialogs.Instance.HideLoading();
             AccessNumberCall();
             MessageManager.GetInstance().ServerUnable -= NoApiAccess;
         }
