@@ -1,6 +1,7 @@
 using System.Linq;
 using System.Net;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace ObvaFen.Tests
@@ -100,7 +101,7 @@ namespace ObvaFen.Tests
         }
 
         [Fact]
-        public void OfflineOrWithoutTheServerTheCallDialsTheAccessNumberWithDestinationOwnNumberAndPin()
+        public async Task OfflineOrWithoutTheServerTheCallDialsTheAccessNumberWithDestinationOwnNumberAndPin()
         {
             using var phone = new Phone().Launch();
             phone.SignIn();
@@ -126,7 +127,7 @@ namespace ObvaFen.Tests
             WaitUntilPadGone(phone);
 
             Assert.Equal("ok", phone.Do("online"));
-            phone.Server.StopAsync().Wait();
+            await phone.Server.StopAsync();
             Assert.Equal("ok", phone.Do("click KeyboardOpen"));
             Assert.Equal("ok", phone.Do("click Call"));
             Printed(phone, $"alert:  | {dial} | Call / Cancel", 2);
