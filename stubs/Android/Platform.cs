@@ -263,7 +263,6 @@ namespace Xamarin.Forms.Platform.Android
 
         private static readonly ConditionalWeakTable<Element, EntryRenderer> _renderers = new ConditionalWeakTable<Element, EntryRenderer>();
         private static readonly List<Page> _shown = new List<Page>();
-        private static Page _laidOut;
 
         public static Application Application { get; private set; }
 
@@ -332,14 +331,13 @@ namespace Xamarin.Forms.Platform.Android
         }
 
         /// <summary>
-        /// After each piece of main-thread work: pages that came on screen are enabled and appear,
-        /// pages that left disappear, and a new screen is laid out.
+        /// After each piece of main-thread work: pages that came on screen are enabled, laid out
+        /// and appear, pages that left disappear.
         /// </summary>
         private static void Follow()
         {
-            var root = Application?.MainPage;
             var now = new List<Page>();
-            Collect(root, now);
+            Collect(Application?.MainPage, now);
             List<Page> gone, come;
             lock (_shown)
             {
@@ -356,19 +354,20 @@ namespace Xamarin.Forms.Platform.Android
             {
                 page.SendDisappearing();
             }
-            // A new main page is no descendant added to the app: it is enabled as it comes on screen.
-            if (root != null && root != _laidOut)
+            foreach (var page in come)
             {
-                Enable(root);
+                var screen = new Rectangle(0, 0, ScreenWidth, ScreenHeight);
+                if (page is FlyoutPage flyout)
+                {
+                    ((IFlyoutPageController)flyout).FlyoutBounds = new Rectangle(0, 0, ScreenWidth * 0.8, ScreenHeight);
+                    ((IFlyoutPageController)flyout).DetailBounds = screen;
+                }
+                page.Layout(page.Parent is FlyoutPage parent && parent.Flyout == page ? ((IFlyoutPageController)parent).FlyoutBounds : screen);
+                page.ForceLayout();
             }
             foreach (var page in now)
             {
                 page.SendAppearing();
-            }
-            if (root != null && (root != _laidOut || gone.Count > 0))
-            {
-                _laidOut = root;
-                root.Layout(new Rectangle(0, 0, ScreenWidth, ScreenHeight));
             }
         }
 
