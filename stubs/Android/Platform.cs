@@ -263,7 +263,6 @@ namespace Xamarin.Forms.Platform.Android
 
         private static readonly ConditionalWeakTable<Element, EntryRenderer> _renderers = new ConditionalWeakTable<Element, EntryRenderer>();
         private static readonly List<Page> _shown = new List<Page>();
-        private static Page _laidOut;
 
         public static Application Application { get; private set; }
 
@@ -337,9 +336,8 @@ namespace Xamarin.Forms.Platform.Android
         /// </summary>
         private static void Follow()
         {
-            var root = Application?.MainPage;
             var now = new List<Page>();
-            Collect(root, now);
+            Collect(Application?.MainPage, now);
             List<Page> gone, come;
             lock (_shown)
             {
@@ -356,14 +354,20 @@ namespace Xamarin.Forms.Platform.Android
             {
                 page.SendDisappearing();
             }
+            foreach (var page in come)
+            {
+                var screen = new Rectangle(0, 0, ScreenWidth, ScreenHeight);
+                if (page is FlyoutPage flyout)
+                {
+                    ((IFlyoutPageController)flyout).FlyoutBounds = new Rectangle(0, 0, ScreenWidth * 0.8, ScreenHeight);
+                    ((IFlyoutPageController)flyout).DetailBounds = screen;
+                }
+                page.Layout(page.Parent is FlyoutPage parent && parent.Flyout == page ? ((IFlyoutPageController)parent).FlyoutBounds : screen);
+                page.ForceLayout();
+            }
             foreach (var page in now)
             {
                 page.SendAppearing();
-            }
-            if (root != null && (root != _laidOut || gone.Count > 0))
-            {
-                _laidOut = root;
-                root.Layout(new Rectangle(0, 0, ScreenWidth, ScreenHeight));
             }
         }
 

@@ -25,7 +25,7 @@ using Platform = Xamarin.Forms.Platform.Android.Platform;
 static class Program
 {
     const string Help = @"type NAME TEXT      set the text of the entry, editor or search box NAME
-click NAME|TEXT     click the button, or tap the view, named NAME or showing TEXT
+click NAME|TEXT     click the button, or tap the view, named NAME or showing TEXT (TEXT#2: the second)
 longclick NAME|TEXT hold a finger on it
 row LIST INDEX      tap row INDEX of the list named LIST
 rowclick LIST INDEX NAME|TEXT  click NAME|TEXT inside that row
@@ -35,6 +35,7 @@ push KEY=VALUE...   deliver a push message;  token TOKEN  a new push token
 broadcast ACTION KEY=VALUE...  send a broadcast;  notify TEXT  post a notification
 grant|deny          answer permission prompts;  photo PATH  the photo the next pick returns
 contact NAME NUMBER add to the phone's own contacts;  online|offline
+menu                open the side menu (the toolbar's menu icon or a swipe from the edge)
 sleep|resume        send the app to the background and back;  quit";
 
     static readonly object Out = new object();
@@ -240,6 +241,12 @@ sleep|resume        send the app to the background and back;  quit";
             case "offline":
                 CrossConnectivity.Current.IsConnected = words[0] == "online";
                 return null;
+            case "menu":
+                return OnMain(() =>
+                {
+                    (Platform.Shown.OfType<FlyoutPage>().LastOrDefault() ?? throw new InvalidOperationException("no side menu on screen")).IsPresented = true;
+                    return (string)null;
+                });
             case "sleep":
             case "resume":
                 return OnMain(() =>
@@ -369,14 +376,19 @@ sleep|resume        send the app to the background and back;  quit";
     static Element FindIn(Element root, string nameOrText)
     {
         var shown = Descendants(root).Where(Shows).ToList();
-        return shown.FirstOrDefault(element => TextOf(element) == nameOrText)
+        var nth = System.Text.RegularExpressions.Regex.Match(nameOrText, "^(.*)#([0-9]+)$");
+        if (nth.Success)
+        {
+            return shown.Where(element => TextOf(element) == nth.Groups[1].Value).Skip(int.Parse(nth.Groups[2].Value) - 1).FirstOrDefault();
+        }
+        return shown.FirstOrDefault(element => TextOf(element) == nameOrText || ((element as Image)?.Source as FileImageSource)?.File == nameOrText)
             ?? shown.FirstOrDefault(element => TextOf(element)?.Contains(nameOrText) == true)
             ?? root.FindByName(nameOrText) as Element;
     }
 
     /// <summary>
     /// A button is clicked; any other view is tapped where it, or the nearest view around it,
-    /// listens for taps.
+    /// listens for taps, or else its list row is tapped.
     /// </summary>
     static string Click(Element element)
     {
@@ -390,16 +402,47 @@ sleep|resume        send the app to the background and back;  quit";
             ((IButtonController)imageButton).SendClicked();
             return null;
         }
-        for (var view = element as View ?? element.Parent as View; view != null; view = view.Parent as View)
+        for (var parent = element; parent != null; parent = parent.Parent)
         {
-            var tap = view.GestureRecognizers.OfType<TapGestureRecognizer>().FirstOrDefault();
+            var tap = (parent as View)?.GestureRecognizers.OfType<TapGestureRecognizer>().FirstOrDefault();
             if (tap != null)
             {
-                tap.SendTapped(view);
+                tap.SendTapped((View)parent);
+                return null;
+            }
+            if (parent is Cell cell && cell.Parent is ListView list)
+            {
+                list.NotifyRowTapped(((IEnumerable)list.ItemsSource).Cast<object>().ToList().IndexOf(cell.BindingContext), cell);
                 return null;
             }
         }
+        // The finger lands on whatever takes clicks under it, as for an icon drawn over a button.
+        if (element is VisualElement drawn)
+        {
+            var at = Bounds(drawn).Center;
+            var under = Descendants(Top()).Where(Shows).OfType<VisualElement>()
+                .Where(v => v != element && !v.InputTransparent && Bounds(v).Contains(at)
+                    && (v is Button || v is ImageButton || (v as View)?.GestureRecognizers.OfType<TapGestureRecognizer>().Any() == true))
+                .LastOrDefault();
+            if (under != null)
+            {
+                return Click(under);
+            }
+        }
         throw new ArgumentException("nothing there takes a click");
+    }
+
+    /// <summary>
+    /// Where the view is on the screen.
+    /// </summary>
+    static Rectangle Bounds(VisualElement view)
+    {
+        var bounds = new Rectangle(view.X + view.TranslationX, view.Y + view.TranslationY, view.Width, view.Height);
+        for (var parent = view.Parent as VisualElement; parent != null; parent = parent.Parent as VisualElement)
+        {
+            bounds = bounds.Offset(parent.X + parent.TranslationX - ((parent as ScrollView)?.ScrollX ?? 0), parent.Y + parent.TranslationY - ((parent as ScrollView)?.ScrollY ?? 0));
+        }
+        return bounds;
     }
 
     /// <summary>

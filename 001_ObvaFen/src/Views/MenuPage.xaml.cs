@@ -68,6 +68,7 @@ namespace ObvaFen.Views {
                     {
                         var page = Application.Current as App;
                         await page.MainPage.DisplayAlert("Oops. Something went wrong.", "Please check your internet connection", "Ok");
+                        ListViewMenu.SelectedItem = null;
                     }
                 }
                 else if (((HomeMenuItem)e.SelectedItem).Id == Enums.PageType.SUPPORT)
@@ -88,6 +89,7 @@ namespace ObvaFen.Views {
                     {
                         var page = Application.Current as App;
                         await page.MainPage.DisplayAlert("Oops. Something went wrong.", "Please check your internet connection", "Ok");
+                        ListViewMenu.SelectedItem = null;
                     }
                 }
                 else
