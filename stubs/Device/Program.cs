@@ -25,7 +25,7 @@ using Platform = Xamarin.Forms.Platform.Android.Platform;
 static class Program
 {
     const string Help = @"type NAME TEXT      set the text of the entry, editor or search box NAME
-click NAME|TEXT     click the button, or tap the view, named NAME or showing TEXT
+click NAME|TEXT     click the button, or tap the view, named NAME or showing TEXT (TEXT#2: the second)
 longclick NAME|TEXT hold a finger on it
 row LIST INDEX      tap row INDEX of the list named LIST
 rowclick LIST INDEX NAME|TEXT  click NAME|TEXT inside that row
@@ -412,6 +412,11 @@ sleep|resume        send the app to the background and back;  quit";
     static Element FindIn(Element root, string nameOrText)
     {
         var shown = Descendants(root).Where(Shows).ToList();
+        var nth = System.Text.RegularExpressions.Regex.Match(nameOrText, "^(.*)#([0-9]+)$");
+        if (nth.Success)
+        {
+            return shown.Where(element => TextOf(element) == nth.Groups[1].Value).Skip(int.Parse(nth.Groups[2].Value) - 1).FirstOrDefault();
+        }
         return shown.FirstOrDefault(element => TextOf(element) == nameOrText)
             ?? shown.FirstOrDefault(element => TextOf(element)?.Contains(nameOrText) == true)
             ?? root.FindByName(nameOrText) as Element;
@@ -430,7 +435,7 @@ sleep|resume        send the app to the background and back;  quit";
 
     /// <summary>
     /// A button is clicked; any other view is tapped where it, or the nearest view around it,
-    /// listens for taps.
+    /// listens for taps, or else its list row is tapped.
     /// </summary>
     static string Click(Element element)
     {
@@ -458,12 +463,17 @@ sleep|resume        send the app to the background and back;  quit";
                 return Click(under);
             }
         }
-        for (var view = element as View ?? element.Parent as View; view != null; view = view.Parent as View)
+        for (var parent = element; parent != null; parent = parent.Parent)
         {
-            var tap = view.GestureRecognizers.OfType<TapGestureRecognizer>().FirstOrDefault();
+            var tap = (parent as View)?.GestureRecognizers.OfType<TapGestureRecognizer>().FirstOrDefault();
             if (tap != null)
             {
-                tap.SendTapped(view);
+                tap.SendTapped((View)parent);
+                return null;
+            }
+            if (parent is Cell cell && cell.Parent is ListView list)
+            {
+                list.NotifyRowTapped(((IEnumerable)list.ItemsSource).Cast<object>().ToList().IndexOf(cell.BindingContext), cell);
                 return null;
             }
         }
