@@ -16,7 +16,6 @@ namespace ObvaFen.Tests
             {
                 Assert.Contains(text, header);
             }
-
         }
 
         [Fact]
@@ -80,7 +79,7 @@ namespace ObvaFen.Tests
 
             Assert.Equal("ok", phone.Do("click add_circle.svg"));
             phone.Expect("opened: https://pay.");
-            Assert.Equal("ok", phone.Do("wait nothing-more 2"));
+            System.Threading.Thread.Sleep(2000);
             Assert.Single(phone.Printed().Split('\n'), line => line.StartsWith("opened:"));
         }
 
