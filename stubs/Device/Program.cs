@@ -43,7 +43,7 @@ sleep|resume        send the app to the background and back;  quit";
     static readonly object Out = new object();
     static Activity _top;
     static string _screen, _loading;
-    static int _dialogs, _dialled, _opened, _sms, _userAlerts, _notifications;
+    static int _dialogs, _dialled, _opened, _sms, _userAlerts, _notifications, _permissions;
     static string _clipboard;
 
     static int Main(string[] args)
@@ -136,7 +136,7 @@ sleep|resume        send the app to the background and back;  quit";
                     return (string)null;
                 });
             case "click":
-                return OnMain(() => Click(Find(rest(1)) ?? throw new ArgumentException("no " + rest(1) + " on screen")));
+                return OnMain(() => Click(Find(rest(1)) ?? throw new ArgumentException("no " + rest(1) + " on screen"), rest(1)));
             case "longclick":
                 return OnMain(() =>
                 {
@@ -437,8 +437,16 @@ sleep|resume        send the app to the background and back;  quit";
     /// A button is clicked; any other view is tapped where it, or the nearest view around it,
     /// listens for taps, or else its list row is tapped.
     /// </summary>
-    static string Click(Element element)
+    static string Click(Element element, string text = null)
     {
+        // On a label of several spans, the finger lands on the span showing the text.
+        var span = (element as Label)?.FormattedText?.Spans.FirstOrDefault(s => text != null && s.Text?.Contains(text) == true);
+        var spanTap = span?.GestureRecognizers.OfType<TapGestureRecognizer>().FirstOrDefault();
+        if (spanTap != null)
+        {
+            spanTap.SendTapped((View)element);
+            return null;
+        }
         if (element is Button button)
         {
             ((IButtonController)button).SendClicked();
@@ -512,6 +520,7 @@ sleep|resume        send the app to the background and back;  quit";
         Drain(PhoneDialer.Dialled, ref _dialled, number => "dialled: " + number);
         Drain(Launcher.Opened, ref _opened, address => "opened: " + address);
         Drain(Sms.Composed, ref _sms, sms => "sms: " + string.Join(",", sms.Recipients) + " | " + sms.Body);
+        Drain(CrossPermissions.Current.Asked, ref _permissions, permission => "permission: " + permission);
         lock (NotificationManager.Posted)
         {
             if (NotificationManager.Posted.Count != _notifications)
