@@ -317,6 +317,15 @@ namespace Xamarin.Forms.Platform.Android
         {
             if (element is VisualElement visual)
             {
+                if (!visual.IsPlatformEnabled)
+                {
+                    // The view takes the focus it is asked for, as a native view would.
+                    visual.FocusChangeRequested += (sender, e) =>
+                    {
+                        ((IVisualElementController)visual).SetValueFromRenderer(VisualElement.IsFocusedPropertyKey, e.Focus);
+                        e.Result = true;
+                    };
+                }
                 visual.IsPlatformEnabled = true;
             }
             if (element is Entry entry && !_renderers.TryGetValue(entry, out _))
@@ -357,6 +366,11 @@ namespace Xamarin.Forms.Platform.Android
             }
             foreach (var page in now)
             {
+                // A page set as the app's MainPage later on comes without DescendantAdded.
+                if (!page.IsPlatformEnabled)
+                {
+                    Enable(page);
+                }
                 page.SendAppearing();
             }
             if (root != null && (root != _laidOut || gone.Count > 0))

@@ -25,10 +25,10 @@ using Platform = Xamarin.Forms.Platform.Android.Platform;
 static class Program
 {
     const string Help = @"type NAME TEXT      set the text of the entry, editor or search box NAME
-click NAME|TEXT     click the button, or tap the view, named NAME or showing TEXT
+click NAME|TEXT     click the button, or tap the view, named NAME or showing TEXT;  focus NAME|TEXT  tap into the field
 longclick NAME|TEXT hold a finger on it
 row LIST INDEX      tap row INDEX of the list named LIST
-rowclick LIST INDEX NAME|TEXT  click NAME|TEXT inside that row
+rowclick LIST INDEX NAME|TEXT  click NAME|TEXT inside that row;  refresh LIST  pull the list down to refresh it
 alert ok|cancel     answer the oldest alert;  choose TEXT  answer the oldest action sheet
 show                print the texts on screen;  wait TEXT [SECONDS]  until the screen shows TEXT
 push KEY=VALUE...   deliver a push message;  token TOKEN  a new push token
@@ -127,12 +127,25 @@ sleep|resume        send the app to the background and back;  quit";
             case "type":
                 return OnMain(() =>
                 {
-                    var view = Find(words[1]) ?? throw new ArgumentException("no " + words[1] + " on screen");
-                    view.GetType().GetProperty("Text").SetValue(view, rest(2));
+                    // A name of several words (an empty field's placeholder) takes the words it needs.
+                    int named = 2;
+                    var view = Find(words[1]) as InputView;
+                    for (; view == null && named < words.Length - 1; named++)
+                    {
+                        view = Find(string.Join(" ", words.Skip(1).Take(named))) as InputView;
+                    }
+                    view = view ?? throw new ArgumentException("no " + words[1] + " on screen");
+                    view.GetType().GetProperty("Text").SetValue(view, rest(named));
                     return (string)null;
                 });
             case "click":
                 return OnMain(() => Click(Find(rest(1)) ?? throw new ArgumentException("no " + rest(1) + " on screen")));
+            case "focus":
+                return OnMain(() =>
+                {
+                    var view = Find(rest(1)) as VisualElement ?? throw new ArgumentException("no " + rest(1) + " on screen");
+                    return view.Focus() ? null : "error: " + rest(1) + " takes no focus";
+                });
             case "longclick":
                 return OnMain(() =>
                 {
@@ -153,6 +166,17 @@ sleep|resume        send the app to the background and back;  quit";
                         return (string)null;
                     }
                     return Click(FindIn(cell, rest(3)) ?? throw new ArgumentException("no " + rest(3) + " in that row"));
+                });
+            case "refresh":
+                return OnMain(() =>
+                {
+                    var list = Find(words[1]) as ListView ?? throw new ArgumentException("no list " + words[1]);
+                    if (!list.IsPullToRefreshEnabled)
+                    {
+                        throw new ArgumentException(words[1] + " does not refresh when pulled");
+                    }
+                    ((IListViewController)list).SendRefreshing();
+                    return (string)null;
                 });
             case "alert":
             case "choose":
@@ -325,6 +349,10 @@ sleep|resume        send the app to the background and back;  quit";
         {
             text = "[" + input.Placeholder + "]";
         }
+        if (element is VisualElement visual && visual.IsFocused)
+        {
+            text += " (focused)";
+        }
         var native = Platform.GetRenderer(element)?.Control;
         if (native != null)
         {
@@ -370,6 +398,7 @@ sleep|resume        send the app to the background and back;  quit";
         var shown = Descendants(root).Where(Shows).ToList();
         return shown.FirstOrDefault(element => TextOf(element) == nameOrText)
             ?? shown.FirstOrDefault(element => TextOf(element)?.Contains(nameOrText) == true)
+            ?? shown.FirstOrDefault(element => element is InputView input && string.IsNullOrEmpty(TextOf(input)) && input.Placeholder?.Trim() == nameOrText)
             ?? root.FindByName(nameOrText) as Element;
     }
 

@@ -198,6 +198,8 @@ namespace ObvaFen.Models
                         if(num.IsDeleted == false)
                         {
                             num.IsFavourite = true;
+                            FavoriteNumber = num;
+                            break;
                         }
                     }
                 }

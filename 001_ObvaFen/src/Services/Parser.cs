@@ -831,6 +831,13 @@ namespace ObvaFen.Services
                         {
                             NumbersManager.GetInstance().IsAddresBookSended = false;
                         }
+                        // The server stores all of a post or nothing: the rejected edits are
+                        // dropped, and the whole book is fetched below to put its version back.
+                        if (responseCode == 422)
+                        {
+                            NumbersManager.GetInstance().EditedContacts.Clear();
+                            DataBaseManager.GetInstance().EditedContacts.ClearBase();
+                        }
 
                         // IsBookRequested blocks a second fetch until the ADDRESSBOOK_GET reply
                         // resets the flag.
@@ -839,7 +846,7 @@ namespace ObvaFen.Services
                             MessageManager.GetInstance().IsBookRequested = true;
                             //по умолчанию запрашиваем все адресную книгу, если был запрос на изменние адресной кники , передаем дополнительный параметр
                             var address = EnumHelper.GetEnumDescription(MessageType.ADDRESSBOOK_GET) ?? "";
-                            if (ProfileManager.GetInstance().LastGetAddressBookRequest > 0)
+                            if (ProfileManager.GetInstance().LastGetAddressBookRequest > 0 && responseCode != 422)
                             {
                                 address =
                                     $"{address}/{ProfileManager.GetInstance().LastGetAddressBookRequest}";

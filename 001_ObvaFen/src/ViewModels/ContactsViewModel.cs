@@ -416,7 +416,7 @@ namespace ObvaFen.ViewModels
         {
             // Finds the search row through ContactModel.ViewModel; nothing happens when the
             // contact is not among the found rows.
-            var item = FoundedHistory.FirstOrDefault(x => x.ContactModel.ViewModel == contactInfo);
+            var item = FoundedHistory.FirstOrDefault(x => x.ContactModel?.ViewModel == contactInfo);
             if (item != null)
                 HideOrShowMoreNumbersSearch(item);
         }

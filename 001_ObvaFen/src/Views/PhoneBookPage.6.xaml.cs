@@ -2,12 +2,14 @@ using Acr.UserDialogs;
 using ObvaFen.CustomRenders;
 using ObvaFen.Models;
 using ObvaFen.Services;
+using ObvaFen.Services.singltones;
 using ObvaFen.ViewModels;
 using FFImageLoading.Svg.Forms;
 using FFImageLoading.Transformations;
 using Plugin.Permissions.Abstractions;
 using System;
 using System.Collections.ObjectModel;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using Xamarin.Essentials;
@@ -24,13 +26,13 @@ namespace ObvaFen.Views
         public async Task LoadContacts()
         {
             var permissions = new PermissionsService();
-            // Without contacts permission the flag is cleared and the method returns after asking,
-            // so nothing loads on this pass; the next OnAppearing tries again.
+            // Without contacts permission the flag is cleared and the user is asked; refused, the
+            // method returns and nothing loads on this pass; the next OnAppearing asks again.
             if (!await permissions.CheckPermission(Plugin.Permissions.Abstractions.Permission.Contacts))
             {
                 AppSettingsService.SetContactSettings(false);
-                await permissions.RequestPermissions(Plugin.Permissions.Abstractions.Permission.Contacts, "Contact is required", "Grant Permission", "Please, give the application permission to access the contacts list. Otherwise, contact services will not work properly.");
-                return;
+                if (!await permissions.RequestPermissions(Plugin.Permissions.Abstractions.Permission.Contacts, "Contact is required", "Grant Permission", "Please, give the application permission to access the contacts list. Otherwise, contact services will not work properly."))
+                    return;
             }
             else
             {
@@ -95,6 +97,13 @@ namespace ObvaFen.Views
         protected async override void OnAppearing()
         {
             base.OnAppearing();
+            // The server's contacts and calls come through the callback while the page is shown;
+            // what came while it was not is loaded here.
+            _viewModel.RegisterCallBack();
+            _viewModel.Balance = "$" + ProfileManager.GetInstance().Balance.ToString("0.00", CultureInfo.InvariantCulture);
+            RefreshContactList();
+            _viewModel.RefreshHistoryCommand.Execute(null);
+            OpenRequestedState();
             await LoadContacts();
             SyncContacts();
             // The handler is added on every appearance and removed in OnDisappearing; both are
@@ -117,6 +126,7 @@ namespace ObvaFen.Views
         protected override void OnDisappearing()
         {
             base.OnDisappearing();
+            _viewModel.UnregisterCallBack();
             ContactServices.RefreshPhoneBookPage -= ContactServices_RefreshPhoneBookPage;
         }
 

@@ -6,6 +6,7 @@ using Xamarin.Forms.Xaml;
 using ObvaFen.Services;
 using Xamarin.Essentials;
 using ObvaFen.Services.Enums;
+using ObvaFen.Services.singltones;
 
 namespace ObvaFen.Views
 {
@@ -14,6 +15,13 @@ namespace ObvaFen.Views
         private void ContactListView_Refreshing (object sender, EventArgs e)
         {
             MessagingCenter.Send<Views.Partial.ContactListMenuView> (new Views.Partial.ContactListMenuView (), "PhoebookUpdated");
+            // The server's changes since the last fetch come back through the ADDRESSBOOK_GET
+            // callback, which reloads the list.
+            var address = EnumHelper.GetEnumDescription (MessageType.ADDRESSBOOK_GET);
+            if (ProfileManager.GetInstance ().LastGetAddressBookRequest > 0)
+                address = $"{address}/{ProfileManager.GetInstance ().LastGetAddressBookRequest}";
+            MessageManager.GetInstance ().SendMessage (RequestType.GET, address, ContentType.NONE, null, MessageType.ADDRESSBOOK_GET);
+            ContentLISTView.EndRefresh ();
         }
 
         private async void CopyNumberTapped (object sender, ItemTappedEventArgs e)

@@ -53,7 +53,6 @@ namespace ObvaFen.Views
         /// The number rows' call and long-click buttons: the parameter is the NumberItem.
         /// </summary>
         public ICommand CallAction { get; }
-        public ICommand LongClickAction { get; }
         /// <summary>
         /// The call buttons of the opened contact's numbers and of the search rows (NumberItem).
         /// </summary>
@@ -80,6 +79,7 @@ namespace ObvaFen.Views
                 if (contact == null)
                     return;
                 _viewModel.OpenedContact = contact;
+                _viewModel.IsNewNumber = false;
                 contact.LoadAllNumbers();
                 ContactView.IsVisible = true;
             });
@@ -90,14 +90,11 @@ namespace ObvaFen.Views
                 if (recent != null)
                     CallNumber(recent.TargetNumber, recent.Country, recent.ContactModel?.ViewModel);
             });
-            LongClickAction = new Command<NumberItem>(async number =>
-            {
-                if (number == null)
-                    return;
-                await Clipboard.SetTextAsync(number.ToString());
-                ToggleMessage();
-            });
 
+            // The rows of the contacts' numbers (piece .9) and of the search results' numbers (piece
+            // .4) are built in code; the XAML names them as resources.
+            Resources.Add("PhoneNumberTemplate", CreatePhoneNumberTemplate());
+            Resources.Add("SearchContactTemplate", new DataTemplate(LoadSearchContactTemplate));
             // Builds the XAML first, so the component only ever receives a fully built page.
             // Builds the markup layout; named elements are null until this runs.
             InitializeComponent();
@@ -111,15 +108,50 @@ namespace ObvaFen.Views
             ShowAgainCheck.IsChecked = dontShowHowIt;
 
             RecentList.ItemTemplate = new DataTemplate(LoadRecentDataTemplate);
+            CountryPicker.ItemTemplate = GetPhonebookLocalTemplate();
+            TypePicker.ItemTemplate = GetValueTemplate();
 
             _viewModel.CheckIfAreAnyContacts = CheckIfAreAnyContacts;
             _viewModel.CheckIfAreAnyCalls = CheckIfAreAnyCalls;
 
             BackButton.Clicked += (sender, e) => ContactView.IsVisible = false;
-            EditButton.Clicked += (sender, e) =>
+            EditButton.Clicked += (sender, e) => EditOpenedContact();
+            CancelButton.Clicked += (sender, e) =>
             {
-                _viewModel.IsEnabled = true;
-                IsVisableContactBttns(true);
+                if (_viewModel.IsNewNumber)
+                {
+                    _viewModel.OpenedContact.CancelCreate();
+                    ContactView.IsVisible = false;
+                }
+                else
+                    _viewModel.OpenedContact.CancelEdit();
+                _viewModel.IsEnabled = false;
+                IsVisableContactBttns(false);
+            };
+            AddNumberButton.Clicked += (sender, e) =>
+            {
+                _viewModel.OpenedContact.AddNewNumber(new NumberItem());
+                ShowNumbersEditView();
+            };
+
+            MenuButton.Clicked += (sender, e) => ((Application.Current.MainPage as NavigationPage).RootPage as MainPage).ShowSideMenu();
+            // The bottom bar sets the same flags as the other pages' buttons do before they come
+            // here, and the page opens the state they name.
+            AllContacts.Clicked += (sender, e) =>
+            {
+                CustomizerOfUIElements.GetInstance().IsRecentOpen = false;
+                OpenRequestedState();
+            };
+            RecentCalls.Clicked += (sender, e) =>
+            {
+                CustomizerOfUIElements.GetInstance().IsRecentOpen = true;
+                OpenRequestedState();
+            };
+            AddContact.Clicked += (sender, e) =>
+            {
+                CustomizerOfUIElements.GetInstance().IsRecentOpen = false;
+                CustomizerOfUIElements.GetInstance().IsAddClicked = true;
+                OpenRequestedState();
             };
 
             KeyboardOpen.Clicked += (sender, e) =>
@@ -437,7 +469,7 @@ namespace ObvaFen.Views
                 }
                 else
                 {
-                    var contact = (args.Item as NumberItem).ContactViewModel;
+                    var contact = (args.Item as NumberItem)?.ContactViewModel;
                     if (contact != null)
                         _viewModel.HideOrShowMoreNumbersSearch(contact);
                     else
@@ -538,19 +570,118 @@ namespace ObvaFen.Views
             }
         }
     
+        /// <summary>
+        /// A search shows the calls and contacts whose name or number holds the text, in place of
+        /// the lists; clearing the box brings the lists back.
+        /// </summary>
         private void OnTextChanged(object sender, TextChangedEventArgs e)
         {
-        
+            var text = e.NewTextValue?.Trim() ?? "";
+            if (!IsSearchOpened)
+                _viewModel.LoadSearchItems.Execute(null);
+            IsSearchOpened = text.Length > 0;
+            SearchList.IsVisible = IsSearchOpened;
+            if (!IsSearchOpened)
+            {
+                OpenRequestedState();
+                return;
+            }
+            ContentLISTView.IsVisible = ContactsTab.IsVisible = RecentView.IsVisible = false;
+            _viewModel.FoundedHistory.Clear();
+            foreach (var item in _viewModel.LogicSearchCollection)
+            {
+                var contact = item.ContactModel?.ViewModel;
+                if ((contact?.Name ?? "").IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0
+                    || (item.TargetNumber ?? "").Contains(text)
+                    || contact != null && contact._numbers.Any(number => !number.IsDeleted && number.ToString().Contains(text)))
+                    _viewModel.FoundedHistory.Add(item);
+            }
         }
 
         private void SaveButtonClicked(object sender, EventArgs e)
         {
+            var contact = _viewModel.OpenedContact;
+            // A new contact is checked before anything is stored or sent.
+            if (_viewModel.IsNewNumber)
+            {
+                var numbers = contact._numbers.Where(number => !number.IsDeleted).ToList();
+                var isNameEntered = !string.IsNullOrWhiteSpace(contact.FirstName) || !string.IsNullOrWhiteSpace(contact.LastName);
+                var isCountrySelected = numbers.All(number => number.Country != null);
+                var isNumbersValid = numbers.All(number => NumbersManager.GetInstance().IsNumberValidNew(number.ToString()));
+                if (!isNameEntered || !isCountrySelected || !isNumbersValid)
+                {
+                    ShowNewContactErrors(isNameEntered, isCountrySelected, isNumbersValid);
+                    return;
+                }
+            }
             // DeleteContact comes here too, with the contact already marked deleted.
-            _viewModel.OpenedContact.SaveThisContact();
+            contact.SaveThisContact();
             _viewModel.IsEnabled = false;
             IsVisableContactBttns(false);
-            if (_viewModel.OpenedContact.IsDeleted)
+            if (contact.IsDeleted || _viewModel.IsNewNumber)
                 ContactView.IsVisible = false;
+            RefreshContactList();
+        }
+
+        private void EditOpenedContact()
+        {
+            _viewModel.OpenedContact.EditFlagListener = number =>
+            {
+                _viewModel.NumberToEdit = number;
+                CountryPicker.IsVisible = true;
+            };
+            _viewModel.OpenedContact.EditTypeListener = number =>
+            {
+                _viewModel.NumberToEdit = number;
+                TypePicker.IsVisible = true;
+            };
+            ShowNumbersEditView();
+            DeleteButton.IsVisible = !_viewModel.IsNewNumber;
+            _viewModel.IsEnabled = true;
+            IsVisableContactBttns(true);
+        }
+
+        private void ShowNumbersEditView()
+        {
+            NumbersEditLayout.Children.Clear();
+            foreach (var view in _viewModel.OpenedContact.GetNumbersEditView())
+                NumbersEditLayout.Children.Add(view);
+        }
+
+        private void CountryPickerTapped(object sender, ItemTappedEventArgs e)
+        {
+            _viewModel.NumberToEdit.Country = e.Item as CountryFlagModel;
+            CountryPicker.IsVisible = false;
+        }
+
+        private void TypePickerTapped(object sender, ItemTappedEventArgs e)
+        {
+            _viewModel.NumberToEdit.PhoneType = ((KeyValuePair<int, string>)e.Item).Key;
+            TypePicker.IsVisible = false;
+        }
+
+        /// <summary>
+        /// Opens what the bottom bar, or another page before coming here, asked for through
+        /// CustomizerOfUIElements: the recent calls or the contacts, a new contact, the search box.
+        /// </summary>
+        private void OpenRequestedState()
+        {
+            var customizer = CustomizerOfUIElements.GetInstance();
+            ContentLISTView.IsVisible = ContactsTab.IsVisible = !customizer.IsRecentOpen && !IsSearchOpened;
+            RecentView.IsVisible = customizer.IsRecentOpen && !IsSearchOpened;
+            if (customizer.IsAddClicked)
+            {
+                customizer.IsAddClicked = false;
+                _viewModel.OpenedContact = new ContactInfo();
+                _viewModel.IsNewNumber = true;
+                EditOpenedContact();
+                ContactView.IsVisible = true;
+            }
+            if (customizer.IsSearchFocused)
+            {
+                customizer.IsSearchFocused = false;
+                Search.Focus();
+            }
         }
 
         private void CheckIfAreAnyCalls()
