@@ -50,6 +50,8 @@ sleep|resume        send the app to the background and back;  quit";
         // The app's private folder: Environment.SpecialFolder.Personal under this home.
         Directory.CreateDirectory(Path.Combine(data, "Documents"));
         Environment.SetEnvironmentVariable("HOME", data);
+        // While the phone is offline its requests reach no server.
+        System.Net.Http.HttpClient.DefaultProxy = new PhoneNetwork();
 
         var head = Assembly.Load("ObvaFen.Android");
         var launcher = head.GetTypes().First(t => t.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true);
@@ -475,6 +477,17 @@ sleep|resume        send the app to the background and back;  quit";
             _clipboard = Clipboard.Text;
             Print("clipboard: " + _clipboard);
         }
+    }
+
+    /// <summary>
+    /// The phone's network: online, requests go straight out; offline, to a port where nothing
+    /// answers, so they fail as they would without a network.
+    /// </summary>
+    sealed class PhoneNetwork : System.Net.IWebProxy
+    {
+        public System.Net.ICredentials Credentials { get; set; }
+        public Uri GetProxy(Uri destination) => new Uri("http://127.0.0.1:9/");
+        public bool IsBypassed(Uri host) => CrossConnectivity.Current.IsConnected;
     }
 
     static void Drain<T>(List<T> list, ref int printed, Func<T, string> line)

@@ -103,6 +103,7 @@ namespace ObvaFen.Views
             _viewModel.Balance = "$" + ProfileManager.GetInstance().Balance.ToString("0.00", CultureInfo.InvariantCulture);
             RefreshContactList();
             _viewModel.RefreshHistoryCommand.Execute(null);
+            CheckIfAreAnyCalls();
             OpenRequestedState();
             await LoadContacts();
             SyncContacts();

@@ -616,6 +616,9 @@ namespace ObvaFen.Views
             }
             // DeleteContact comes here too, with the contact already marked deleted.
             contact.SaveThisContact();
+            // Offline no answer comes to take the "Saving" overlay away; the contact is sent later.
+            if (!CrossConnectivity.Current.IsConnected)
+                Acr.UserDialogs.UserDialogs.Instance.HideLoading();
             _viewModel.IsEnabled = false;
             IsVisableContactBttns(false);
             if (contact.IsDeleted || _viewModel.IsNewNumber)
