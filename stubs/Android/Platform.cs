@@ -312,6 +312,15 @@ namespace Xamarin.Forms.Platform.Android
         {
             if (element is VisualElement visual)
             {
+                if (!visual.IsPlatformEnabled)
+                {
+                    // The view takes the focus it is asked for, as a native view would.
+                    visual.FocusChangeRequested += (sender, e) =>
+                    {
+                        ((IVisualElementController)visual).SetValueFromRenderer(VisualElement.IsFocusedPropertyKey, e.Focus);
+                        e.Result = true;
+                    };
+                }
                 visual.IsPlatformEnabled = true;
             }
             if (element is Entry entry && !_renderers.TryGetValue(entry, out _))
