@@ -325,7 +325,8 @@ sleep|resume        send the app to the background and back;  quit";
         IEnumerable<Element> children = ((IElementController)element).LogicalChildren;
         if (element is ListView list && list.IsVisible)
         {
-            children = children.Concat(Enumerable.Range(0, Count(list)).Select(index => (Element)RowCell(list, index)));
+            var items = Items(list);
+            children = children.Concat(Enumerable.Range(0, items.Count).Select(index => (Element)RowCell(list, items, index)));
         }
         foreach (var child in children)
         {
@@ -348,11 +349,12 @@ sleep|resume        send the app to the background and back;  quit";
         return true;
     }
 
-    static int Count(ListView list) => (list.ItemsSource as IEnumerable)?.Cast<object>().Count() ?? 0;
+    static List<object> Items(ListView list) => (list.ItemsSource as IEnumerable)?.Cast<object>().ToList() ?? new List<object>();
 
-    static Cell RowCell(ListView list, int index)
+    static Cell RowCell(ListView list, int index) => RowCell(list, Items(list), index);
+
+    static Cell RowCell(ListView list, List<object> items, int index)
     {
-        var items = (list.ItemsSource as IEnumerable)?.Cast<object>().ToList() ?? new List<object>();
         var cell = list.ItemTemplate != null
             ? (Cell)list.ItemTemplate.SelectDataTemplate(items[index], list).CreateContent()
             : new TextCell { Text = items[index]?.ToString() };

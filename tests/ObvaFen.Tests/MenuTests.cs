@@ -19,12 +19,15 @@ namespace ObvaFen.Tests
         }
 
         [Fact]
-        public void EachMenuItemOpensItsPageAndReopeningReusesIt()
+        public void EachMenuItemOpensItsPageEachPagesMenuButtonTheMenuAndReopeningReusesIt()
         {
             using var phone = new Phone().Launch().SignIn("2025550128");
+            // The phone book opens the menu from its toolbar; every other page from its own button.
+            var openMenu = "menu";
             foreach (var (item, page) in new[] { ("Profile", "ProfilePage"), ("Rates", "RatesPage"), ("Free Calling", "SmsPage"), ("Settings", "SettingsView"), ("Privacy/Legal", "TermsPage") })
             {
-                Assert.Equal("ok", phone.Do("menu"));
+                Assert.Equal("ok", phone.Do(openMenu));
+                openMenu = "click MenuButton";
                 phone.WaitFor("MenuPage");
                 Assert.Equal("ok", phone.Do("click " + item));
                 phone.WaitFor(page);
@@ -35,7 +38,8 @@ namespace ObvaFen.Tests
             }
             Assert.DoesNotContain("crash:", phone.Printed());
 
-            Assert.Equal("ok", phone.Do("menu"));
+            Assert.Equal("ok", phone.Do(openMenu));
+            phone.WaitFor("MenuPage");
             Assert.Equal("ok", phone.Do("click Rates"));
             phone.WaitFor("RatesPage");
             Assert.Contains("Germ", phone.Show());

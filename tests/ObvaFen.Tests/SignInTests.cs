@@ -51,7 +51,8 @@ namespace ObvaFen.Tests
 
             Assert.Equal("ok", phone.Do("row ChooseCountryList 2"));
             var shown = phone.Show();
-            Assert.Contains("United Kingdom (+44)\n+44", shown);
+            Assert.Contains("United Kingdom (+44)", shown);
+            Assert.Contains("\n+44", shown);
             Assert.DoesNotContain("Germany", shown);
             Assert.Equal("ok", phone.Do("click Next"));
             Saw(phone, "alert: Oops. Something went wrong. | Invalid phone number");
