@@ -2,6 +2,7 @@ using System.Linq;
 using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
+using ObvaFen.Server;
 using Xunit;
 
 namespace ObvaFen.Tests
@@ -89,6 +90,7 @@ namespace ObvaFen.Tests
             Assert.Single(phone.Printed().Split('\n'), line => line.StartsWith("opened: "));
 
             // The call is in the recent calls, and calling it again takes the same way.
+            Assert.Equal("ok", phone.Do("click RecentCalls"));
             phone.WaitFor("Unsaved Contact");
             Assert.Contains("+44 20 7183 8750", phone.Show());
             int asked = phone.State.RequestLog().Count(r => r.Path == "/api/evlavia");
@@ -136,6 +138,36 @@ namespace ObvaFen.Tests
             // Asked once, and the wait for the forwarding number ends.
             Assert.Equal(2, phone.Printed().Split('\n').Count(line => line.StartsWith("alert:  | ")));
             Assert.Equal("loading: -", phone.Printed().Split('\n').Last(line => line.StartsWith("loading: ")));
+        }
+
+        [Fact]
+        public void AContactsNumberInThePhoneBookCallsTheSameWay()
+        {
+            using var phone = new Phone().Launch();
+            phone.SignIn();
+            // A contact added to the book elsewhere; the next start fetches it.
+            lock (phone.State.Sync)
+            {
+                phone.State.FindUser(Me).Book.Add(new BookContact
+                {
+                    ID = phone.State.NextContactId(), firstname = "Alice", lastname = "Moss", lastmodified = ServerState.Now() + 60,
+                    contact = { new BookPhone { ID = phone.State.NextPhoneId(), countrycode = "GB", contact = "447700900123", type = 0, isfavourite = true } }
+                });
+            }
+            phone.Quit();
+            phone.Launch().WaitFor("Alice Moss", 30);
+
+            Assert.Equal("ok", phone.Do("rowclick ContentLISTView 0 call_bttn.svg"));
+            phone.WaitFor("How it works");
+            var popup = phone.Show();
+            Assert.Contains("Alice Moss", popup.Split('\n').Skip(popup.Split('\n').ToList().IndexOf("How it works")));
+            Assert.Contains("Tap Call and we will connect you to +44 7700 900123.", popup);
+            var call = phone.State.FindUser(Me).History.Last();
+            Assert.Equal("+447700900123", call.TargetNumber);
+            Assert.Equal("ok", phone.Do("click Call"));
+            Printed(phone, $"alert:  | {call.LocalNumber} | Call / Cancel");
+            Assert.Equal("ok", phone.Do("alert ok"));
+            Printed(phone, "opened: tel:" + WebUtility.UrlEncode(call.LocalNumber) + "#");
         }
 
         [Fact]
