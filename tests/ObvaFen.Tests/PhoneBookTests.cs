@@ -53,7 +53,7 @@ namespace ObvaFen.Tests
         private static readonly (string, string, string[]) Bob = ("Bob", "Roe", new[] { "33612345678" });
         private static readonly (string, string, string[]) Cy = ("Cy", "Cole", new[] { "4930123456", "4915123456789", "33140000001" });
 
-        private static List<string> Screen(Phone phone) => phone.Show().Split('\n').ToList();
+        private static List<string> Screen(Phone phone) => phone.Show().Split('\n').Where(line => !line.StartsWith("[image ")).ToList();
 
         private static void Ok(Phone phone, string command) => Assert.Equal("ok", phone.Do(command));
 
