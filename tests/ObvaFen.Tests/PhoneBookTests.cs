@@ -151,14 +151,14 @@ namespace ObvaFen.Tests
             Saw(phone, "alert: Error | Please select Country");
             Ok(phone, "alert ok");
             Ok(phone, "click Choose country");
-            Ok(phone, "row CountryPicker 2");
-            Ok(phone, "type Phone number 77009x0456");
+            Ok(phone, "row CountryPicker 0");
+            Ok(phone, "type Phone number 20255x0147");
             Ok(phone, "click Save");
             Saw(phone, "alert: Error | Please check the number you entered");
             Ok(phone, "alert ok");
             Assert.Equal(0, BookPosts(phone));
 
-            Ok(phone, "type 77009x0456 7700900456");
+            Ok(phone, "type 20255x0147 2025550147");
             Ok(phone, "click Choose phonetype");
             Ok(phone, "row TypePicker 2");
             Ok(phone, "click Save");
@@ -166,11 +166,11 @@ namespace ObvaFen.Tests
             var carl = Stored(phone, user, "Carl");
             Assert.Equal("Cox", carl.lastname);
             var number = Assert.Single(carl.contact);
-            Assert.Equal(("447700900456", "GB", 3, true), (number.contact, number.countrycode, number.type, number.isfavourite));
+            Assert.Equal(("12025550147", "US", 3, true), (number.contact, number.countrycode, number.type, number.isfavourite));
 
             // The list holds the server's copy (its minutes come from the server's sell type), so an
             // edit changes that contact rather than adding another.
-            phone.WaitFor("100 min. avaliable.");
+            phone.WaitFor("500 min. avaliable.");
             Ok(phone, "rowclick ContentLISTView 1 OpenContactButton");
             Ok(phone, "click EditButton");
             Ok(phone, "type LastNameEntry Cole");
@@ -190,8 +190,8 @@ namespace ObvaFen.Tests
             Ok(phone, "click AddContact");
             Ok(phone, "type FirstNameEntry Carl");
             Ok(phone, "click Choose country");
-            Ok(phone, "row CountryPicker 2");
-            Ok(phone, "type Phone number 7700900456");
+            Ok(phone, "row CountryPicker 0");
+            Ok(phone, "type Phone number 2025550147");
             Ok(phone, "click Save");
             phone.WaitFor("Carl");
             Thread.Sleep(1000);
@@ -203,8 +203,8 @@ namespace ObvaFen.Tests
             phone.Quit();
             phone.Launch();
             phone.WaitFor("PhoneBookPage", 30);
-            Until(phone, () => user.Book.Count == 1 && user.Book[0].contact.Single().contact == "447700900456", "the contact added offline");
-            phone.WaitFor("100 min. avaliable.");
+            Until(phone, () => user.Book.Count == 1 && user.Book[0].contact.Single().contact == "12025550147", "the contact added offline");
+            phone.WaitFor("500 min. avaliable.");
         }
 
         [Fact]
@@ -325,12 +325,22 @@ namespace ObvaFen.Tests
             {
                 user.History.Add(new CallRecord { CallerID = "+" + Me, TargetNumber = "+447700900123", SellType = "Mobile", CountryFromISO = "US", CountryToISO = "GB",
                     CallDateTime = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss"), Minutes = 3, Price = 0.15m });
+                user.History.Add(new CallRecord { CallerID = "+" + Me, TargetNumber = "+4930123456", SellType = "Landline", CountryFromISO = "US", CountryToISO = "DE",
+                    CallDateTime = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss"), Minutes = 4, Price = 0.08m });
             }
             phone.Launch().SignIn();
             phone.WaitFor("Bob Roe");
 
-            Ok(phone, "type Search ann");
+            // A call to a number that is no contact opens nothing, and the next tap still works.
+            Ok(phone, "type Search 4930");
             var screen = Screen(phone);
+            Assert.Contains("Unsaved Contact", screen);
+            Assert.DoesNotContain("Ann Lee", screen);
+            Assert.DoesNotContain("Bob Roe", screen);
+            Ok(phone, "row SearchList 0");
+
+            Ok(phone, "type Search ann");
+            screen = Screen(phone);
             Assert.Equal(2, screen.Count(line => line == "Ann Lee"));
             Assert.DoesNotContain("Bob Roe", screen);
             Assert.Contains("+44 7700 900123", screen);

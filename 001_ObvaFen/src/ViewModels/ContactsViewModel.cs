@@ -516,17 +516,21 @@ namespace ObvaFen.ViewModels
                         Task.Run(() => { Task.Delay(100); });
                     }
                     // Store refresh first, then the load into ContactItems; both go through the
-                    // shared IsBusy guard.
-                    RefreshContactsCommand.Execute(null);
-                    LoadContactsCommand.Execute(null);
+                    // shared IsBusy guard. The list is bound to ContactItems, so this runs on the
+                    // main thread, as RefreshHistoryCommand does.
+                    Device.BeginInvokeOnMainThread(() =>
+                    {
+                        RefreshContactsCommand.Execute(null);
+                        LoadContactsCommand.Execute(null);
 
-                    CheckIfAreAnyContacts?.Invoke();
+                        CheckIfAreAnyContacts?.Invoke();
 
-                    Console.WriteLine("CallBack handled");
-                    // The search source is rebuilt only with more than one contact; with 0 or 1 it
-                    // keeps its previous content.
-                    if (ContactItems.Count > 1)
-                        LoadSearchItems.Execute(null);
+                        Console.WriteLine("CallBack handled");
+                        // The search source is rebuilt only with more than one contact; with 0 or 1 it
+                        // keeps its previous content.
+                        if (ContactItems.Count > 1)
+                            LoadSearchItems.Execute(null);
+                    });
                     break;
                 case MessageType.REFRESH_CONTACTS:
                     RefreshContactsCommand.Execute(null);
