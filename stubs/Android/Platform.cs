@@ -263,7 +263,6 @@ namespace Xamarin.Forms.Platform.Android
 
         private static readonly ConditionalWeakTable<Element, EntryRenderer> _renderers = new ConditionalWeakTable<Element, EntryRenderer>();
         private static readonly List<Page> _shown = new List<Page>();
-        private static Page _laidOut;
 
         public static Application Application { get; private set; }
 
@@ -297,10 +296,6 @@ namespace Xamarin.Forms.Platform.Android
             MessagingCenter.Subscribe<Page, AlertArguments>(application, Page.AlertSignalName, (page, args) => AddDialog(args));
             MessagingCenter.Subscribe<Page, ActionSheetArguments>(application, Page.ActionSheetSignalName, (page, args) => AddDialog(args));
             application.DescendantAdded += (sender, e) => Enable(e.Element);
-            if (application.MainPage != null)
-            {
-                Enable(application.MainPage);
-            }
             Looper.Idle += Follow;
             Follow();
         }
@@ -317,6 +312,15 @@ namespace Xamarin.Forms.Platform.Android
         {
             if (element is VisualElement visual)
             {
+                if (!visual.IsPlatformEnabled)
+                {
+                    // The view takes the focus it is asked for, as a native view would.
+                    visual.FocusChangeRequested += (sender, e) =>
+                    {
+                        ((IVisualElementController)visual).SetValueFromRenderer(VisualElement.IsFocusedPropertyKey, e.Focus);
+                        e.Result = true;
+                    };
+                }
                 visual.IsPlatformEnabled = true;
             }
             if (element is Entry entry && !_renderers.TryGetValue(entry, out _))
@@ -336,36 +340,43 @@ namespace Xamarin.Forms.Platform.Android
         }
 
         /// <summary>
-        /// After each piece of main-thread work: pages that came on screen appear, pages that left
-        /// disappear, and a new screen is laid out.
+        /// After each piece of main-thread work: pages that came on screen are enabled, laid out
+        /// and appear, pages that left disappear.
         /// </summary>
         private static void Follow()
         {
-            var root = Application?.MainPage;
             var now = new List<Page>();
-            Collect(root, now);
-            List<Page> gone;
+            Collect(Application?.MainPage, now);
+            List<Page> gone, come;
             lock (_shown)
             {
                 gone = _shown.Where(page => !now.Contains(page)).ToList();
+                come = now.Where(page => !_shown.Contains(page)).ToList();
                 _shown.Clear();
                 _shown.AddRange(now);
+            }
+            foreach (var page in come)
+            {
+                Enable(page);
             }
             foreach (var page in gone)
             {
                 page.SendDisappearing();
             }
+            foreach (var page in come)
+            {
+                var screen = new Rectangle(0, 0, ScreenWidth, ScreenHeight);
+                if (page is FlyoutPage flyout)
+                {
+                    ((IFlyoutPageController)flyout).FlyoutBounds = new Rectangle(0, 0, ScreenWidth * 0.8, ScreenHeight);
+                    ((IFlyoutPageController)flyout).DetailBounds = screen;
+                }
+                page.Layout(page.Parent is FlyoutPage parent && parent.Flyout == page ? ((IFlyoutPageController)parent).FlyoutBounds : screen);
+                page.ForceLayout();
+            }
             foreach (var page in now)
             {
                 page.SendAppearing();
-            }
-            if (root != null && (root != _laidOut || gone.Count > 0))
-            {
-                // A new main page is no child the application reports as added.
-                if (root != _laidOut)
-                    Enable(root);
-                _laidOut = root;
-                root.Layout(new Rectangle(0, 0, ScreenWidth, ScreenHeight));
             }
         }
 

@@ -25,17 +25,20 @@ using Platform = Xamarin.Forms.Platform.Android.Platform;
 static class Program
 {
     const string Help = @"type NAME TEXT      set the text of the entry, editor or search box NAME
-click NAME|TEXT     click the button, or tap the view, named NAME or showing TEXT
+click NAME|TEXT     click the button, or tap the view, named NAME or showing TEXT (TEXT#2: the second)
+focus NAME|TEXT     tap into the field
 longclick NAME|TEXT hold a finger on it
 row LIST INDEX      tap row INDEX of the list named LIST
-rowclick LIST INDEX NAME|TEXT  click NAME|TEXT inside that row
+rowclick LIST INDEX NAME|TEXT  click NAME|TEXT inside that row;  refresh LIST  pull the list down to refresh it
 alert ok|cancel     answer the oldest alert;  choose TEXT  answer the oldest action sheet
 show                print the texts on screen;  wait TEXT [SECONDS]  until the screen shows TEXT
 push KEY=VALUE...   deliver a push message;  token TOKEN  a new push token
 broadcast ACTION KEY=VALUE...  send a broadcast;  notify TEXT  post a notification
+swipe NAME up|down  swipe a finger across NAME
 grant|deny          answer permission prompts;  photo PATH  the photo the next pick returns
 contact NAME NUMBER add to the phone's own contacts;  online|offline
 menu                open the side menu (the drawer toggle, or a swipe from the edge)
+back                press the phone's Back button
 sleep|resume        send the app to the background and back;  quit";
 
     static readonly object Out = new object();
@@ -51,6 +54,8 @@ sleep|resume        send the app to the background and back;  quit";
         // The app's private folder: Environment.SpecialFolder.Personal under this home.
         Directory.CreateDirectory(Path.Combine(data, "Documents"));
         Environment.SetEnvironmentVariable("HOME", data);
+        // While the phone is offline its requests reach no server.
+        System.Net.Http.HttpClient.DefaultProxy = new PhoneNetwork();
 
         var head = Assembly.Load("ObvaFen.Android");
         var launcher = head.GetTypes().First(t => t.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true);
@@ -75,6 +80,7 @@ sleep|resume        send the app to the background and back;  quit";
             try
             {
                 string answer = Command(head, line);
+                OnMain(() => { Report(); return 0; });
                 Print("> " + (answer ?? "ok"));
             }
             catch (Exception exc)
@@ -128,17 +134,49 @@ sleep|resume        send the app to the background and back;  quit";
             case "type":
                 return OnMain(() =>
                 {
-                    var view = Find(words[1]) ?? throw new ArgumentException("no " + words[1] + " on screen");
-                    view.GetType().GetProperty("Text").SetValue(view, rest(2));
+                    // A name of several words (an empty field's placeholder) takes the words it needs.
+                    int named = 2;
+                    var view = Find(words[1]) as InputView;
+                    for (; view == null && named < words.Length - 1; named++)
+                    {
+                        view = Find(string.Join(" ", words.Skip(1).Take(named))) as InputView;
+                    }
+                    view = view ?? throw new ArgumentException("no " + words[1] + " on screen");
+                    view.GetType().GetProperty("Text").SetValue(view, rest(named));
                     return (string)null;
                 });
             case "click":
                 return OnMain(() => Click(Find(rest(1)) ?? throw new ArgumentException("no " + rest(1) + " on screen"), rest(1)));
+            case "focus":
+                return OnMain(() =>
+                {
+                    var view = Find(rest(1)) as VisualElement ?? throw new ArgumentException("no " + rest(1) + " on screen");
+                    return view.Focus() ? null : "error: " + rest(1) + " takes no focus";
+                });
             case "longclick":
                 return OnMain(() =>
                 {
                     var button = Find(rest(1)) as ObvaFen.Controls.LongClickButton ?? throw new ArgumentException("no long-click button " + rest(1));
                     button.SendLongClicked();
+                    return (string)null;
+                });
+            case "swipe":
+                return OnMain(() =>
+                {
+                    var view = Find(words[1]) ?? throw new ArgumentException("no " + words[1] + " on screen");
+                    var direction = (SwipeDirection)Enum.Parse(typeof(SwipeDirection), words[2], true);
+                    // The finger crosses the view and the views inside it: each that listens for
+                    // that swipe gets it.
+                    var swipes = Descendants(view).OfType<View>().Where(Shows)
+                        .SelectMany(v => v.GestureRecognizers.OfType<SwipeGestureRecognizer>().Where(r => (r.Direction & direction) != 0).Select(r => (v, r))).ToList();
+                    if (swipes.Count == 0)
+                    {
+                        throw new ArgumentException("nothing there takes that swipe");
+                    }
+                    foreach (var (swiped, recognizer) in swipes)
+                    {
+                        recognizer.SendSwiped(swiped, direction);
+                    }
                     return (string)null;
                 });
             case "row":
@@ -153,7 +191,18 @@ sleep|resume        send the app to the background and back;  quit";
                         list.NotifyRowTapped(index, cell);
                         return (string)null;
                     }
-                    return Click(FindIn(cell, rest(3)) ?? throw new ArgumentException("no " + rest(3) + " in that row"));
+                    return Click(FindIn(cell, rest(3)) ?? FindFurther(cell, rest(3)) ?? throw new ArgumentException("no " + rest(3) + " in that row"));
+                });
+            case "refresh":
+                return OnMain(() =>
+                {
+                    var list = Find(words[1]) as ListView ?? throw new ArgumentException("no list " + words[1]);
+                    if (!list.IsPullToRefreshEnabled)
+                    {
+                        throw new ArgumentException(words[1] + " does not refresh when pulled");
+                    }
+                    ((IListViewController)list).SendRefreshing();
+                    return (string)null;
                 });
             case "alert":
             case "choose":
@@ -243,6 +292,12 @@ sleep|resume        send the app to the background and back;  quit";
                     flyout.IsPresented = true;
                     return (string)null;
                 });
+            case "back":
+                return OnMain(() =>
+                {
+                    Platform.Application.MainPage.SendBackButtonPressed();
+                    return (string)null;
+                });
             case "online":
             case "offline":
                 CrossConnectivity.Current.IsConnected = words[0] == "online";
@@ -270,7 +325,8 @@ sleep|resume        send the app to the background and back;  quit";
         IEnumerable<Element> children = ((IElementController)element).LogicalChildren;
         if (element is ListView list && list.IsVisible)
         {
-            children = children.Concat(Enumerable.Range(0, Count(list)).Select(index => (Element)RowCell(list, index)));
+            var items = Items(list);
+            children = children.Concat(Enumerable.Range(0, items.Count).Select(index => (Element)RowCell(list, items, index)));
         }
         foreach (var child in children)
         {
@@ -285,7 +341,7 @@ sleep|resume        send the app to the background and back;  quit";
     {
         for (; element != null; element = element.Parent)
         {
-            if (element is VisualElement visual && !visual.IsVisible)
+            if (element is VisualElement visual && (!visual.IsVisible || visual.HeightRequest == 0))
             {
                 return false;
             }
@@ -293,11 +349,12 @@ sleep|resume        send the app to the background and back;  quit";
         return true;
     }
 
-    static int Count(ListView list) => (list.ItemsSource as IEnumerable)?.Cast<object>().Count() ?? 0;
+    static List<object> Items(ListView list) => (list.ItemsSource as IEnumerable)?.Cast<object>().ToList() ?? new List<object>();
 
-    static Cell RowCell(ListView list, int index)
+    static Cell RowCell(ListView list, int index) => RowCell(list, Items(list), index);
+
+    static Cell RowCell(ListView list, List<object> items, int index)
     {
-        var items = (list.ItemsSource as IEnumerable)?.Cast<object>().ToList() ?? new List<object>();
         var cell = list.ItemTemplate != null
             ? (Cell)list.ItemTemplate.SelectDataTemplate(items[index], list).CreateContent()
             : new TextCell { Text = items[index]?.ToString() };
@@ -333,6 +390,18 @@ sleep|resume        send the app to the background and back;  quit";
         {
             text = "[" + input.Placeholder + "]";
         }
+        if (element is Image image && image.Source is FileImageSource file)
+        {
+            text = "[image " + file.File + "]";
+        }
+        if (element is CheckBox box)
+        {
+            text = box.IsChecked ? "[x]" : "[ ]";
+        }
+        if (element is VisualElement visual && visual.IsFocused)
+        {
+            text += " (focused)";
+        }
         var native = Platform.GetRenderer(element)?.Control;
         if (native != null)
         {
@@ -364,7 +433,7 @@ sleep|resume        send the app to the background and back;  quit";
             {
                 return named;
             }
-            var found = FindIn(page, nameOrText);
+            var found = FindIn(page, nameOrText) ?? FindFurther(page, nameOrText);
             if (found != null)
             {
                 return found;
@@ -376,14 +445,31 @@ sleep|resume        send the app to the background and back;  quit";
     static Element FindIn(Element root, string nameOrText)
     {
         var shown = Descendants(root).Where(Shows).ToList();
+        var nth = System.Text.RegularExpressions.Regex.Match(nameOrText, "^(.*)#([0-9]+)$");
+        if (nth.Success)
+        {
+            return shown.Where(element => TextOf(element) == nth.Groups[1].Value).Skip(int.Parse(nth.Groups[2].Value) - 1).FirstOrDefault();
+        }
         return shown.FirstOrDefault(element => TextOf(element) == nameOrText)
             ?? shown.FirstOrDefault(element => TextOf(element)?.Contains(nameOrText) == true)
+            ?? shown.FirstOrDefault(element => element is InputView input && string.IsNullOrEmpty(TextOf(input)) && input.Placeholder?.Trim() == nameOrText)
             ?? root.FindByName(nameOrText) as Element;
     }
 
     /// <summary>
+    /// An icon by its image file, or a view named inside a view that has names of its own (a
+    /// ContentView with its own XAML).
+    /// </summary>
+    static Element FindFurther(Element root, string nameOrText)
+    {
+        var shown = Descendants(root).Where(Shows).ToList();
+        return shown.FirstOrDefault(element => ((element as Image)?.Source as FileImageSource)?.File == nameOrText)
+            ?? shown.Select(element => element.FindByName(nameOrText) as Element).FirstOrDefault(named => named != null && Shows(named));
+    }
+
+    /// <summary>
     /// A button is clicked; any other view is tapped where it, or the nearest view around it,
-    /// listens for taps.
+    /// listens for taps, or else its list row is tapped.
     /// </summary>
     static string Click(Element element, string text = null)
     {
@@ -405,12 +491,31 @@ sleep|resume        send the app to the background and back;  quit";
             ((IButtonController)imageButton).SendClicked();
             return null;
         }
-        for (var view = element as View ?? element.Parent as View; view != null; view = view.Parent as View)
+        if (element is CheckBox box)
         {
-            var tap = view.GestureRecognizers.OfType<TapGestureRecognizer>().FirstOrDefault();
+            box.IsChecked = !box.IsChecked;
+            return null;
+        }
+        // An icon that lets touches through: the tap lands on the button drawn under it.
+        if (element is View icon && icon.InputTransparent && icon.Parent is Layout<View> layout)
+        {
+            var under = layout.Children.Take(layout.Children.IndexOf(icon)).LastOrDefault(view => view is Button || view.GestureRecognizers.OfType<TapGestureRecognizer>().Any());
+            if (under != null)
+            {
+                return Click(under);
+            }
+        }
+        for (var parent = element; parent != null; parent = parent.Parent)
+        {
+            var tap = (parent as View)?.GestureRecognizers.OfType<TapGestureRecognizer>().FirstOrDefault();
             if (tap != null)
             {
-                tap.SendTapped(view);
+                tap.SendTapped((View)parent);
+                return null;
+            }
+            if (parent is Cell cell && cell.Parent is ListView list)
+            {
+                list.NotifyRowTapped(((IEnumerable)list.ItemsSource).Cast<object>().ToList().IndexOf(cell.BindingContext), cell);
                 return null;
             }
         }
@@ -463,6 +568,17 @@ sleep|resume        send the app to the background and back;  quit";
             _clipboard = Clipboard.Text;
             Print("clipboard: " + _clipboard);
         }
+    }
+
+    /// <summary>
+    /// The phone's network: online, requests go straight out; offline, to a port where nothing
+    /// answers, so they fail as they would without a network.
+    /// </summary>
+    sealed class PhoneNetwork : System.Net.IWebProxy
+    {
+        public System.Net.ICredentials Credentials { get; set; }
+        public Uri GetProxy(Uri destination) => new Uri("http://127.0.0.1:9/");
+        public bool IsBypassed(Uri host) => CrossConnectivity.Current.IsConnected;
     }
 
     static void Drain<T>(List<T> list, ref int printed, Func<T, string> line)
