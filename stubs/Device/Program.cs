@@ -89,6 +89,8 @@ sleep|resume        send the app to the background and back;  quit";
             }
         }
         Print("bye");
+        // The app's own threads end with its process, as on a phone.
+        Environment.Exit(0);
         return 0;
     }
 

@@ -13,6 +13,11 @@ namespace ObvaFen.Tests
             phone.WaitFor("NumberEnterPage");
             phone.WaitFor("Choose country");
 
+            // The support request follows the flags; give it a moment to land.
+            for (int wait = 0; wait < 100 && !phone.State.RequestLog().Any(r => r.Path == "/api/support"); wait++)
+            {
+                System.Threading.Thread.Sleep(100);
+            }
             var requests = phone.State.RequestLog().Select(r => r.Method + " " + r.Path).ToList();
             Assert.Contains("GET /api/countries", requests);
             Assert.Contains("GET /api/flags", requests);
