@@ -99,7 +99,7 @@ namespace ObvaFen.Tests
             using var phone = new Phone();
             Account(phone, Ann, Bob, Cy);
             phone.Launch().SignIn();
-            phone.WaitFor("Ann Lee");
+            phone.WaitFor("250 min. avaliable.");
 
             // Each contact with its favourite number, its type and the minutes the balance ($5) buys.
             var screen = Screen(phone);
