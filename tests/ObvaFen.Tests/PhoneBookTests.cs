@@ -53,6 +53,18 @@ namespace ObvaFen.Tests
         private static readonly (string, string, string[]) Bob = ("Bob", "Roe", new[] { "33612345678" });
         private static readonly (string, string, string[]) Cy = ("Cy", "Cole", new[] { "4930123456", "4915123456789", "33140000001" });
 
+        /// <summary>
+        /// Signs in at a person's pace: the number entry page looks at the connection 300 ms after it
+        /// appears, and a sign-in finished before that takes it to the main page ahead of the
+        /// address book and the contact types.
+        /// </summary>
+        private static void SignIn(Phone phone)
+        {
+            phone.WaitFor("Choose country");
+            Thread.Sleep(1000);
+            phone.SignIn();
+        }
+
         private static List<string> Screen(Phone phone) => phone.Show().Split('\n').ToList();
 
         private static void Ok(Phone phone, string command) => Assert.Equal("ok", phone.Do(command));
@@ -98,7 +110,7 @@ namespace ObvaFen.Tests
         {
             using var phone = new Phone();
             Account(phone, Ann, Bob, Cy);
-            phone.Launch().SignIn();
+            SignIn(phone.Launch());
             phone.WaitFor("250 min. avaliable.");
 
             // Each contact with its favourite number, its type and the minutes the balance ($5) buys.
@@ -138,7 +150,7 @@ namespace ObvaFen.Tests
         {
             using var phone = new Phone();
             var user = Account(phone, Bob);
-            phone.Launch().SignIn();
+            SignIn(phone.Launch());
             phone.WaitFor("Bob Roe");
 
             Ok(phone, "click AddContact");
@@ -184,7 +196,7 @@ namespace ObvaFen.Tests
         {
             using var phone = new Phone();
             var user = Account(phone);
-            phone.Launch().SignIn();
+            SignIn(phone.Launch());
 
             Ok(phone, "offline");
             Ok(phone, "click AddContact");
@@ -214,7 +226,7 @@ namespace ObvaFen.Tests
             var user = Account(phone, Ann, Cy);
             var picture = Path.Combine(phone.Data, "picked.png");
             File.WriteAllBytes(picture, Png.Blank(300, 200));
-            phone.Launch().SignIn();
+            SignIn(phone.Launch());
             phone.WaitFor("Ann Lee");
             var ann = Stored(phone, user, "Ann");
 
@@ -266,7 +278,7 @@ namespace ObvaFen.Tests
         {
             using var phone = new Phone();
             var user = Account(phone, Ann, Bob);
-            phone.Launch().SignIn();
+            SignIn(phone.Launch());
             phone.WaitFor("Bob Roe");
 
             Ok(phone, "rowclick ContentLISTView 1 OpenContactButton");
@@ -297,7 +309,7 @@ namespace ObvaFen.Tests
                 Call("+447700900123", "US", "GB", 1, 3, 0.15m);
                 Call("+33612345678", "US", "FR", 0, 2, 0.14m);
             }
-            phone.Launch().SignIn();
+            SignIn(phone.Launch());
             phone.WaitFor("Ann Lee");
 
             Ok(phone, "click RecentCalls");
@@ -328,7 +340,7 @@ namespace ObvaFen.Tests
                 user.History.Add(new CallRecord { CallerID = "+" + Me, TargetNumber = "+4930123456", SellType = "Landline", CountryFromISO = "US", CountryToISO = "DE",
                     CallDateTime = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss"), Minutes = 4, Price = 0.08m });
             }
-            phone.Launch().SignIn();
+            SignIn(phone.Launch());
             phone.WaitFor("Bob Roe");
 
             // A call to a number that is no contact opens nothing, and the next tap still works.
@@ -369,7 +381,7 @@ namespace ObvaFen.Tests
             phone.Launch();
             Ok(phone, "deny");
             Ok(phone, "contact Zoe Zed +447700900999");
-            phone.SignIn();
+            SignIn(phone);
             Saw(phone, "alert: Contact is required: Please, give the application permission to access the contacts list.");
             phone.WaitFor("Ann Lee");
             Assert.DoesNotContain("Zoe Zed", Screen(phone));
@@ -392,7 +404,7 @@ namespace ObvaFen.Tests
         {
             using var phone = new Phone();
             var user = Account(phone, Ann);
-            phone.Launch().SignIn();
+            SignIn(phone.Launch());
             phone.WaitFor("Ann Lee");
 
             lock (phone.State.Sync)
@@ -410,7 +422,7 @@ namespace ObvaFen.Tests
         {
             using var phone = new Phone();
             Account(phone, Ann);
-            phone.Launch().SignIn();
+            SignIn(phone.Launch());
             phone.WaitFor("Ann Lee");
 
             Ok(phone, "click AddContact");
