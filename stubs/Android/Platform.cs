@@ -296,6 +296,15 @@ namespace Xamarin.Forms.Platform.Android
             MessagingCenter.Subscribe<Page, AlertArguments>(application, Page.AlertSignalName, (page, args) => AddDialog(args));
             MessagingCenter.Subscribe<Page, ActionSheetArguments>(application, Page.ActionSheetSignalName, (page, args) => AddDialog(args));
             application.DescendantAdded += (sender, e) => Enable(e.Element);
+            // A new main page gets its native views at once, as on Android, so an alert it shows
+            // straight away is delivered even if another page replaces it before it is drawn.
+            application.PropertyChanged += (sender, e) =>
+            {
+                if (e.PropertyName == nameof(Application.MainPage) && application.MainPage != null)
+                {
+                    Enable(application.MainPage);
+                }
+            };
             Looper.Idle += Follow;
             Follow();
         }
