@@ -258,8 +258,8 @@ namespace Xamarin.Forms.Platform.Android
     /// </summary>
     public static class Platform
     {
-        public const double ScreenWidth = 360;
-        public const double ScreenHeight = 640;
+        public static double ScreenWidth { get; private set; } = 360;
+        public static double ScreenHeight { get; private set; } = 640;
 
         private static readonly ConditionalWeakTable<Element, EntryRenderer> _renderers = new ConditionalWeakTable<Element, EntryRenderer>();
         private static readonly List<Page> _shown = new List<Page>();
@@ -374,19 +374,36 @@ namespace Xamarin.Forms.Platform.Android
             }
             foreach (var page in come)
             {
-                var screen = new Rectangle(0, 0, ScreenWidth, ScreenHeight);
-                if (page is FlyoutPage flyout)
-                {
-                    ((IFlyoutPageController)flyout).FlyoutBounds = new Rectangle(0, 0, ScreenWidth * 0.8, ScreenHeight);
-                    ((IFlyoutPageController)flyout).DetailBounds = screen;
-                }
-                page.Layout(page.Parent is FlyoutPage parent && parent.Flyout == page ? ((IFlyoutPageController)parent).FlyoutBounds : screen);
-                page.ForceLayout();
+                LayOut(page);
             }
             foreach (var page in now)
             {
                 page.SendAppearing();
             }
+        }
+
+        /// <summary>
+        /// The phone turns: the screen's sides swap and the pages on it are laid out again.
+        /// </summary>
+        public static void Turn()
+        {
+            (ScreenWidth, ScreenHeight) = (ScreenHeight, ScreenWidth);
+            foreach (var page in Shown)
+            {
+                LayOut(page);
+            }
+        }
+
+        private static void LayOut(Page page)
+        {
+            var screen = new Rectangle(0, 0, ScreenWidth, ScreenHeight);
+            if (page is FlyoutPage flyout)
+            {
+                ((IFlyoutPageController)flyout).FlyoutBounds = new Rectangle(0, 0, ScreenWidth * 0.8, ScreenHeight);
+                ((IFlyoutPageController)flyout).DetailBounds = screen;
+            }
+            page.Layout(page.Parent is FlyoutPage parent && parent.Flyout == page ? ((IFlyoutPageController)parent).FlyoutBounds : screen);
+            page.ForceLayout();
         }
 
         private static void Collect(Page page, List<Page> pages)

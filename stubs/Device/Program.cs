@@ -39,6 +39,7 @@ grant|deny          answer permission prompts;  photo PATH  the photo the next p
 contact NAME NUMBER add to the phone's own contacts;  online|offline
 menu                open the side menu (the drawer toggle, or a swipe from the edge)
 back                press the phone's Back button
+size NAME           print how wide and high NAME stands on screen;  turn  turn the phone
 sleep|resume        send the app to the background and back;  quit";
 
     static readonly object Out = new object();
@@ -304,6 +305,18 @@ sleep|resume        send the app to the background and back;  quit";
             case "offline":
                 CrossConnectivity.Current.IsConnected = words[0] == "online";
                 return null;
+            case "size":
+                return OnMain(() =>
+                {
+                    var view = Find(rest(1)) as VisualElement ?? throw new ArgumentException("no " + rest(1) + " on screen");
+                    return $"{view.Width} x {view.Height}";
+                });
+            case "turn":
+                return OnMain(() =>
+                {
+                    Platform.Turn();
+                    return (string)null;
+                });
             case "sleep":
             case "resume":
                 return OnMain(() =>

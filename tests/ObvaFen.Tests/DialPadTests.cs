@@ -204,6 +204,24 @@ namespace ObvaFen.Tests
             }
         }
 
+        [Fact]
+        public void ThePadTakesThePageHeightAndFollowsItWhenThePhoneTurns()
+        {
+            using var phone = new Phone().Launch();
+            phone.SignIn();
+            Assert.Equal("ok", phone.Do("click KeyboardOpen"));
+            Assert.Equal("360 x 640", phone.Do("size Keyboard"));
+
+            // At the new size the pad closes, sliding away for 550 ms; opened again, it takes the
+            // new height.
+            Assert.Equal("ok", phone.Do("turn"));
+            WaitUntilPadGone(phone);
+            Thread.Sleep(600);
+            Assert.Equal("ok", phone.Do("click KeyboardOpen"));
+            Assert.Contains("min available.", phone.Show());
+            Assert.Equal("640 x 360", phone.Do("size Keyboard"));
+        }
+
         /// <summary>
         /// Waits until the phone has printed the line so many times, before or after a command's
         /// answer.

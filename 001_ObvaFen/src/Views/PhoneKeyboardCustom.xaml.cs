@@ -429,6 +429,7 @@ namespace ObvaFen.Views
             (bindableObj as PhoneKeyboardCustom).IsVisible = false;
             (bindableObj as PhoneKeyboardCustom).TranslationY = (double)newValue;
             (bindableObj as PhoneKeyboardCustom).HeightRequest = (double)newValue;
+            (bindableObj as PhoneKeyboardCustom).IsSlideOpen = false;
         }
 
         static async void SlideOpenClose(BindableObject bindableObj, object oldValue, object newValue)
