@@ -421,7 +421,7 @@ namespace ObvaFen.Views
         }
 
         /// <summary>
-        /// A new default height hides the pad and moves it down by that amount, so it starts
+        /// A new default height closes the pad and moves it down by that amount, so it starts
         /// off-screen.
         /// </summary>
         static void DefaultHeightChanged(BindableObject bindableObj, object oldValue, object newValue)
