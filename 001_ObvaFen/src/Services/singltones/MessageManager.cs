@@ -197,7 +197,9 @@ namespace ObvaFen.Services.singltones
         private void PauseThread()
         {
             _resetEvent.Reset();
-            _resetEvent.WaitOne();
+            // A message added before the gate closed has already tried to open it.
+            if (_messageBuffer.Count < 1)
+                _resetEvent.WaitOne();
         }
 
         public void SetToken(string token)
