@@ -139,12 +139,24 @@ namespace ObvaFen.Tests
         }
 
         /// <summary>
+        /// Waits for the number entry form, then takes the second a person takes to read it: the
+        /// page looks at the connection 300 ms after it appears, and a sign-in finished before that
+        /// look goes to the main page ahead of the profile.
+        /// </summary>
+        public Phone AtNumberEntry()
+        {
+            WaitFor("Choose country");
+            Thread.Sleep(1000);
+            return this;
+        }
+
+        /// <summary>
         /// Signs in as a user would, from number entry: picks the country row, types the number,
         /// then the code the server sent by SMS; returns once the phone book is on screen.
         /// </summary>
         public Phone SignIn(string national = "2025550123", int countryRow = 0, string dialCode = "1")
         {
-            WaitFor("Choose country");
+            AtNumberEntry();
             Assert.Equal("ok", Do($"row ChooseCountryList {countryRow}"));
             Assert.Equal("ok", Do($"type NumberField {national}"));
             Assert.Equal("ok", Do("click Next"));

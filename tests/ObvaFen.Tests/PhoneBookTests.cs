@@ -53,18 +53,6 @@ namespace ObvaFen.Tests
         private static readonly (string, string, string[]) Bob = ("Bob", "Roe", new[] { "33612345678" });
         private static readonly (string, string, string[]) Cy = ("Cy", "Cole", new[] { "4930123456", "4915123456789", "33140000001" });
 
-        /// <summary>
-        /// Signs in at a person's pace: the number entry page looks at the connection 300 ms after it
-        /// appears, and a sign-in finished before that takes it to the main page ahead of the
-        /// address book and the contact types.
-        /// </summary>
-        private static void SignIn(Phone phone)
-        {
-            phone.WaitFor("Choose country");
-            Thread.Sleep(1000);
-            phone.SignIn();
-        }
-
         private static List<string> Screen(Phone phone) => phone.Show().Split('\n').Where(line => !line.StartsWith("[image ")).ToList();
 
         private static void Ok(Phone phone, string command) => Assert.Equal("ok", phone.Do(command));
@@ -110,7 +98,7 @@ namespace ObvaFen.Tests
         {
             using var phone = new Phone();
             Account(phone, Ann, Bob, Cy);
-            SignIn(phone.Launch());
+            phone.Launch().SignIn();
             phone.WaitFor("250 min. avaliable.");
 
             // Each contact with its favourite number, its type and the minutes the balance ($5) buys.
@@ -150,7 +138,7 @@ namespace ObvaFen.Tests
         {
             using var phone = new Phone();
             var user = Account(phone, Bob);
-            SignIn(phone.Launch());
+            phone.Launch().SignIn();
             phone.WaitFor("Bob Roe");
 
             Ok(phone, "click AddContact");
@@ -196,7 +184,7 @@ namespace ObvaFen.Tests
         {
             using var phone = new Phone();
             var user = Account(phone);
-            SignIn(phone.Launch());
+            phone.Launch().SignIn();
 
             Ok(phone, "offline");
             Ok(phone, "click AddContact");
@@ -226,7 +214,7 @@ namespace ObvaFen.Tests
             var user = Account(phone, Ann, Cy);
             var picture = Path.Combine(phone.Data, "picked.png");
             File.WriteAllBytes(picture, Png.Blank(300, 200));
-            SignIn(phone.Launch());
+            phone.Launch().SignIn();
             phone.WaitFor("Ann Lee");
             var ann = Stored(phone, user, "Ann");
 
@@ -278,7 +266,7 @@ namespace ObvaFen.Tests
         {
             using var phone = new Phone();
             var user = Account(phone, Ann, Bob);
-            SignIn(phone.Launch());
+            phone.Launch().SignIn();
             phone.WaitFor("Bob Roe");
 
             Ok(phone, "rowclick ContentLISTView 1 OpenContactButton");
@@ -309,7 +297,7 @@ namespace ObvaFen.Tests
                 Call("+447700900123", "US", "GB", 1, 3, 0.15m);
                 Call("+33612345678", "US", "FR", 0, 2, 0.14m);
             }
-            SignIn(phone.Launch());
+            phone.Launch().SignIn();
             phone.WaitFor("Ann Lee");
 
             Ok(phone, "click RecentCalls");
@@ -340,7 +328,7 @@ namespace ObvaFen.Tests
                 user.History.Add(new CallRecord { CallerID = "+" + Me, TargetNumber = "+4930123456", SellType = "Landline", CountryFromISO = "US", CountryToISO = "DE",
                     CallDateTime = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss"), Minutes = 4, Price = 0.08m });
             }
-            SignIn(phone.Launch());
+            phone.Launch().SignIn();
             phone.WaitFor("Bob Roe");
 
             // A call to a number that is no contact opens nothing, and the next tap still works.
@@ -381,7 +369,7 @@ namespace ObvaFen.Tests
             phone.Launch();
             Ok(phone, "deny");
             Ok(phone, "contact Zoe Zed +447700900999");
-            SignIn(phone);
+            phone.SignIn();
             Saw(phone, "alert: Contact is required: Please, give the application permission to access the contacts list.");
             phone.WaitFor("Ann Lee");
             Assert.DoesNotContain("Zoe Zed", Screen(phone));
@@ -404,7 +392,7 @@ namespace ObvaFen.Tests
         {
             using var phone = new Phone();
             var user = Account(phone, Ann);
-            SignIn(phone.Launch());
+            phone.Launch().SignIn();
             phone.WaitFor("Ann Lee");
 
             lock (phone.State.Sync)
@@ -422,7 +410,7 @@ namespace ObvaFen.Tests
         {
             using var phone = new Phone();
             Account(phone, Ann);
-            SignIn(phone.Launch());
+            phone.Launch().SignIn();
             phone.WaitFor("Ann Lee");
 
             Ok(phone, "click AddContact");

@@ -79,7 +79,7 @@ namespace ObvaFen.Tests
         public void NewNumberRetriesAWrongCodeThenLandsOnThePhoneBook()
         {
             using var phone = new Phone().Launch();
-            phone.WaitFor("Choose country");
+            phone.AtNumberEntry();
             Assert.Equal("ok", phone.Do("row ChooseCountryList 0"));
             Assert.Equal("ok", phone.Do("type NumberField 2025550123"));
             Assert.Equal("ok", phone.Do("click Next"));
@@ -137,7 +137,7 @@ namespace ObvaFen.Tests
         public void PushSignInWaitsForThePushThenGoesOn()
         {
             using var phone = new Phone().Launch();
-            phone.WaitFor("Choose country");
+            phone.AtNumberEntry();
             Assert.Equal("ok", phone.Do("row ChooseCountryList 2"));
             Assert.Equal("ok", phone.Do("type NumberField 7700900111"));
             Assert.Equal("ok", phone.Do("click Next"));
@@ -159,7 +159,7 @@ namespace ObvaFen.Tests
         public void BlockedAccountWaitsOnNeedConfirmUntilTheServerUnblocksIt()
         {
             using var phone = new Phone().Launch();
-            phone.WaitFor("Choose country");
+            phone.AtNumberEntry();
             Assert.Equal("ok", phone.Do("row ChooseCountryList 3"));
             Assert.Equal("ok", phone.Do("type NumberField 15112345678"));
             Assert.Equal("ok", phone.Do("click Next"));
@@ -218,7 +218,7 @@ namespace ObvaFen.Tests
         public void ANumberBlockedBeforeItsCodeStaysOnNeedConfirmAfterARestart()
         {
             using var phone = new Phone().Launch();
-            phone.WaitFor("Choose country");
+            phone.AtNumberEntry();
             Assert.Equal("ok", phone.Do("row ChooseCountryList 4"));
             Assert.Equal("ok", phone.Do("type NumberField 612345678"));
             Assert.Equal("ok", phone.Do("click Next"));
