@@ -129,6 +129,7 @@ namespace ObvaFen.Tests
             WaitUntilPadGone(phone);
 
             Assert.Equal("ok", phone.Do("online"));
+            var url = phone.Server.BaseUrl();
             await phone.Server.StopAsync();
             Assert.Equal("ok", phone.Do("click KeyboardOpen"));
             Assert.Equal("ok", phone.Do("click Call"));
@@ -138,6 +139,40 @@ namespace ObvaFen.Tests
             // Asked once, and the wait for the forwarding number ends.
             Assert.Equal(2, phone.Printed().Split('\n').Count(line => line.StartsWith("alert:  | ")));
             Assert.Equal("loading: -", phone.Printed().Split('\n').Last(line => line.StartsWith("loading: ")));
+
+            // Once a server answers there again, the next request goes out.
+            WaitUntilPadGone(phone);
+            var back = ServerHost.Start(url, output: line => { });
+            Assert.Equal("ok", phone.Do("click KeyboardOpen"));
+            Assert.Equal("ok", phone.Do("type NumberField +49309876543"));
+            for (int i = 0; i < 100 && back.StateOf().RequestLog().Length == 0; i++)
+            {
+                Thread.Sleep(100);
+            }
+            await back.StopAsync();
+            Assert.Contains(back.StateOf().RequestLog(), r => r.Path == "/api/rates/49309876543");
+        }
+
+        [Fact]
+        public void ARequestThatFailedOfflineIsSentAgainOnceThePhoneIsOnlineAndTheQueueGoesOn()
+        {
+            using var phone = new Phone().Launch();
+            phone.SignIn();
+            Assert.Equal("ok", phone.Do("offline"));
+            Assert.Equal("ok", phone.Do("click KeyboardOpen"));
+            Assert.Equal("ok", phone.Do("type NumberField +33 6 11 22 33 44"));
+            phone.Expect("Connection refused");
+            Assert.Equal("ok", phone.Do("swipe Keyboard down"));
+            WaitUntilPadGone(phone);
+
+            Assert.Equal("ok", phone.Do("online"));
+            Assert.Equal("ok", phone.Do("click KeyboardOpen"));
+            Assert.Equal("ok", phone.Do("type NumberField +49 30 9876543"));
+            // A Berlin landline, $0.02, asked after the French number's rate.
+            phone.WaitFor("250 min available.");
+            Assert.Equal("ok", phone.Do("click Call"));
+            phone.WaitFor("How it works");
+            Assert.Single(phone.State.RequestLog(), r => r.Path == "/api/rates/33611223344");
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 using ObvaFen.Services.Enums;
 using ObvaFen.Services.singltones;
+using Plugin.Connectivity;
 using System;
 using System.Collections.Generic;
 using System.Net.Http;
@@ -13,11 +14,13 @@ namespace ObvaFen.Services
     /// <summary>
     /// Sends MessageManager's requests to ConfigManager.UrlAddress + path in the background and
     /// hands every reply, with its status, to MessageManager.GetMessage; a server that cannot be
-    /// reached raises MessageManager.ServerUnable instead.
+    /// reached raises MessageManager.ServerUnable instead, and the request is sent again unless a
+    /// handler deals with it.
     /// </summary>
     public class HttpUtil
     {
         private static readonly HttpClient _client = new HttpClient();
+        private const int ResendPause = 5000;
         // Static, so the token outlives the HttpUtil that CancelSending replaces.
         private static string _token = "";
         private readonly CancellationTokenSource _cancellation = new CancellationTokenSource();
@@ -75,9 +78,28 @@ namespace ObvaFen.Services
                 catch (Exception exc)
                 {
                     Console.WriteLine(exc.Message);
+                    if (cancellation.IsCancellationRequested)
+                    {
+                        return;
+                    }
+                    var messageManager = MessageManager.GetInstance();
+                    var serverUnable = messageManager.ServerUnable;
+                    serverUnable?.Invoke();
+                    // Number entry's "Try again" sends the request again itself, and the pad and
+                    // the phone book drop their own call request. Any other request is sent again
+                    // once the phone is connected, after a pause, so a server that is down is not
+                    // hammered.
+                    if (messageManager.ServerUnable != null || serverUnable != null && type == MessageType.EVLAVIA_POST)
+                    {
+                        return;
+                    }
+                    do
+                    {
+                        await Task.Delay(ResendPause);
+                    } while (!CrossConnectivity.Current.IsConnected);
                     if (!cancellation.IsCancellationRequested)
                     {
-                        MessageManager.GetInstance().ServerUnable?.Invoke();
+                        messageManager.ResetSendingThread();
                     }
                     return;
                 }

@@ -283,6 +283,8 @@ namespace ObvaFen.Services.singltones
                                     if (_messageBuffer[0].Message.Equals(model))
                                     {
                                         _responseCode = 200;
+                                        // As a reply would, so the next message wakes the loop.
+                                        _isMsgSended = false;
                                         _resetEvent.Set();
                                     }
                                 }
