@@ -145,12 +145,13 @@ namespace ObvaFen.Tests
             var back = ServerHost.Start(url, output: line => { });
             Assert.Equal("ok", phone.Do("click KeyboardOpen"));
             Assert.Equal("ok", phone.Do("type NumberField +49309876543"));
-            for (int i = 0; i < 100 && back.StateOf().RequestLog().Length == 0; i++)
+            bool Asked() => back.StateOf().RequestLog().Any(r => r.Path == "/api/rates/49309876543");
+            for (int i = 0; i < 100 && !Asked(); i++)
             {
                 Thread.Sleep(100);
             }
             await back.StopAsync();
-            Assert.Contains(back.StateOf().RequestLog(), r => r.Path == "/api/rates/49309876543");
+            Assert.True(Asked());
         }
 
         [Fact]
@@ -161,7 +162,8 @@ namespace ObvaFen.Tests
             Assert.Equal("ok", phone.Do("offline"));
             Assert.Equal("ok", phone.Do("click KeyboardOpen"));
             Assert.Equal("ok", phone.Do("type NumberField +33 6 11 22 33 44"));
-            phone.Expect("Connection refused");
+            // The rate's request, or one of the sign-in's still queued ahead of it, fails.
+            Printed(phone, "Connection refused (127.0.0.1:9)");
             Assert.Equal("ok", phone.Do("swipe Keyboard down"));
             WaitUntilPadGone(phone);
 
