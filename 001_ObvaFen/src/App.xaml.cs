@@ -70,10 +70,12 @@ namespace ObvaFen
             {
                 ProfileManager.GetInstance().MyProfileLogic = JsonConvert.DeserializeObject<Services.Messages.ProfileModel>(profile, MessageManager.JsonSerialSettings);
                 MessageManager.GetInstance().MyNumber = JsonConvert.DeserializeObject<MyNumberModel>(localnumber, MessageManager.JsonSerialSettings);
-                // Relies on the country table already holding the saved ISO code. The flag image
-                // path is taken from the first entry of that table, not from the saved number
-                // JSON.
-                MessageManager.GetInstance().MyNumber.Country.ImagePath = NumbersManager.GetInstance().GetCountries()[MessageManager.GetInstance().MyNumber.Country.ISO][0].ImagePath;
+                // When the country table holds the saved ISO code, the flag image path is taken
+                // from the first entry of that table; otherwise the saved number JSON's path stays.
+                if (NumbersManager.GetInstance().GetCountries()?.ContainsKey(MessageManager.GetInstance().MyNumber.Country.ISO) == true)
+                {
+                    MessageManager.GetInstance().MyNumber.Country.ImagePath = NumbersManager.GetInstance().GetCountries()[MessageManager.GetInstance().MyNumber.Country.ISO][0].ImagePath;
+                }
 
                 MessageManager.GetInstance().SetToken(token);
 
@@ -295,7 +297,7 @@ namespace ObvaFen
                     // Going back to number entry drops the cached main page, so the next sign-in
                     // builds a new one.
                     case PageType.NUMBER_ENTER_PAGE:
-                        Task.Run(() =>
+                        Device.BeginInvokeOnMainThread(() =>
                         {
                             Pages.Remove(PageType.MAIN_PAGE);
                         });
@@ -311,7 +313,7 @@ namespace ObvaFen
                         // Reaching the main page drops the cached entry and verify pages, so a
                         // later sign-out starts them fresh.
                         Pages.Add(pageType, new NavigationPage(new MainPage()));
-                        Task.Run(() =>
+                        Device.BeginInvokeOnMainThread(() =>
                         {
                             Pages.Remove(PageType.NUMBER_ENTER_PAGE);
                             Pages.Remove(PageType.NUMBER_VERIFY_PAGE);
@@ -328,7 +330,7 @@ namespace ObvaFen
                 }
             }
 
-            var popPage = Pages[pageType];
+            Pages.TryGetValue(pageType, out var popPage);
             // The root page is replaced only when the target differs from the current one.
             if (popPage != null && popPage != MainPage)
             {

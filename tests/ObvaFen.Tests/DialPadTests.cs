@@ -47,6 +47,10 @@ namespace ObvaFen.Tests
             Assert.Contains("+011447700900123", screen.Split('\n').Select(line => line.Split(' ')[0]));
             Assert.Contains("United Kingdom", screen);
             Assert.Contains(phone.State.RequestLog(), r => r.Path == "/api/rates/447700900123");
+
+            // Pasted without its "+", the number still finds its country.
+            Assert.Equal("ok", phone.Do("type NumberField 4930123456"));
+            phone.WaitFor("Germany");
         }
 
         [Fact]
@@ -152,6 +156,28 @@ namespace ObvaFen.Tests
             }
             await back.StopAsync();
             Assert.True(Asked());
+        }
+
+        [Fact]
+        public void OfflineWithoutAnAccessNumberTheCallButtonStillWorksOnceOnline()
+        {
+            using var phone = new Phone();
+            lock (phone.State.Sync)
+            {
+                phone.State.Data.Countries.ForEach(country => country.AccessNumbers.Clear());
+            }
+            phone.Launch().SignIn();
+            Assert.Equal("ok", phone.Do("click KeyboardOpen"));
+            Assert.Equal("ok", phone.Do("type NumberField +442071838750"));
+            Assert.Equal("ok", phone.Do("offline"));
+            Assert.Equal("ok", phone.Do("click Call"));
+            Assert.Equal("ok", phone.Do("online"));
+            Assert.Equal("ok", phone.Do("click Call"));
+            for (int i = 0; i < 100 && !phone.State.RequestLog().Any(r => r.Path == "/api/evlavia"); i++)
+            {
+                Thread.Sleep(100);
+            }
+            Assert.Contains(phone.State.RequestLog(), r => r.Path == "/api/evlavia");
         }
 
         [Fact]

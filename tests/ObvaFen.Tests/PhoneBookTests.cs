@@ -177,6 +177,23 @@ namespace ObvaFen.Tests
             Ok(phone, "click Save");
             Until(phone, () => carl.lastname == "Cole", "the edit");
             Assert.Equal(2, user.Book.Count);
+
+            // A new contact's first number deleted before the save: the other is its favourite.
+            Ok(phone, "click Back");
+            Ok(phone, "click AddContact");
+            Ok(phone, "type FirstNameEntry Dee");
+            Ok(phone, "click Choose country");
+            Ok(phone, "row CountryPicker 0");
+            Ok(phone, "type Phone number 2025550148");
+            Ok(phone, "click AddNumberButton");
+            Ok(phone, "click Choose country");
+            Ok(phone, "row CountryPicker 0");
+            Ok(phone, "type Phone number 2025550149");
+            Ok(phone, "click Delete number");
+            Ok(phone, "click Save");
+            Until(phone, () => Stored(phone, user, "Dee") != null, "the second new contact");
+            number = Assert.Single(Stored(phone, user, "Dee").contact);
+            Assert.Equal(("12025550149", true), (number.contact, number.isfavourite));
         }
 
         [Fact]
@@ -314,6 +331,17 @@ namespace ObvaFen.Tests
             screen = Screen(phone);
             Assert.Contains("100 min. avaliable.", screen);
             Assert.DoesNotContain("Today", screen);
+
+            // An edited contact keeps its calls.
+            Ok(phone, "rowclick ContentLISTView 1 OpenContactButton");
+            Ok(phone, "click EditButton");
+            Ok(phone, "type LastNameEntry Rowe");
+            Ok(phone, "click Save");
+            Until(phone, () => Stored(phone, user, "Bob").lastname == "Rowe", "the edit");
+            Ok(phone, "click Back");
+            Ok(phone, "click RecentCalls");
+            screen = Screen(phone);
+            Assert.Single(screen, line => line == "Unsaved Contact");
         }
 
         [Fact]

@@ -25,6 +25,17 @@ namespace ObvaFen.Tests
         }
 
         [Fact]
+        public void ASavedSessionStartsWhenTheCountryTableIsGone()
+        {
+            using var phone = new Phone().Launch().SignIn("2025550127");
+            phone.Quit();
+            System.IO.File.Delete(System.IO.Path.Combine(phone.Data, "Documents", "countrycodes.db3"));
+
+            phone.Launch();
+            phone.WaitFor("PhoneBookPage");
+        }
+
+        [Fact]
         public void PushMessagesTokensAndBroadcastsReachTheHeadsServices()
         {
             using var phone = new Phone().Launch();

@@ -238,22 +238,26 @@ namespace ObvaFen.Models
                 FavoriteNumber.IsExpandable = (countOfNums > 1);
             }
 
-            // Every history entry linked to a contact whose Id equals this _id is unlinked.
-            Task.Run(() =>
+            // When the contact is deleted, every history entry linked to a contact whose Id
+            // equals this _id is unlinked.
+            if (IsDeleted)
             {
-                int countOfHistory = NumbersManager.GetInstance().History.Count;
-                for (int i = 0; i < countOfHistory; i++)
+                Task.Run(() =>
                 {
-                    HistoryCallModel model = NumbersManager.GetInstance().History.ElementAt(i);
-
-                    if (model.ContactModel != null && model.ContactModel.Id == _id)
+                    int countOfHistory = NumbersManager.GetInstance().History.Count;
+                    for (int i = 0; i < countOfHistory; i++)
                     {
-                        model.ContactModel = null;
-                        model.ViewModel.ContactModel = null;
-                        model.ViewModel.IsExist = false;
+                        HistoryCallModel model = NumbersManager.GetInstance().History.ElementAt(i);
+
+                        if (model.ContactModel != null && model.ContactModel.Id == _id)
+                        {
+                            model.ContactModel = null;
+                            model.ViewModel.ContactModel = null;
+                            model.ViewModel.IsExist = false;
+                        }
                     }
-                }
-            });
+                });
+            }
 
             // SerializedNumbers must be filled before SaveItem so the stored row carries the
             // current number list as JSON.
@@ -288,8 +292,9 @@ namespace ObvaFen.Models
 
                     // PhotoSource is set to null first because SetProperty ignores a value equal
                     // to the current one. Without this step, a binding already showing this same
-                    // path would get no change event and could keep showing the old image.
-                    PhotoSource = null;
+                    // path would get no change event and could keep showing the old image. Both
+                    // changes are posted, in order, to the main thread that the view binds on.
+                    Device.BeginInvokeOnMainThread(() => PhotoSource = null);
                     _isDefPhoto = false;
 
                     NumbersManager.GetInstance().EditContactAvatar(new EditedAvatarDBModel()
@@ -299,7 +304,7 @@ namespace ObvaFen.Models
                         Id = _logicModel.Id
                     });
 
-                    PhotoSource = path;
+                    Device.BeginInvokeOnMainThread(() => PhotoSource = path);
                 }
 
                 // The contact update is sent after the avatar upload in the same task, so the
@@ -319,6 +324,12 @@ namespace ObvaFen.Models
             {
                 _numbers.Remove(number);
                 _logicModel.NumbersList.Remove(number.LogicModel);
+                // Saving no longer sees it, so a dropped favourite is handed on here.
+                NumberItem next = _numbers.FirstOrDefault(item => !item.IsDeleted);
+                if (number.IsFavourite && next != null)
+                {
+                    MakeFavorite(next);
+                }
             }
 
             number.IsDeleted = true;
@@ -328,8 +339,9 @@ namespace ObvaFen.Models
         {
             // AddNumber also sets ContactViewModel, so this line repeats what it does.
             number.ContactViewModel = this;
-            AddNumber(number);
+            // Shown first, so AddNumber does not show it again and sizes the list with it.
             Numbers.Add(number);
+            AddNumber(number);
         }
 
         /// <summary>
@@ -384,12 +396,13 @@ namespace ObvaFen.Models
 
         public void CancelCreate()
         {
-            PhotoSource = "";
-            _isAvatarChanged = false;
-            if (PhotoSource.Length > 0)
+            // A picked photo's file is deleted before the source is cleared.
+            if (_isAvatarChanged && PhotoSource.Length > 0)
             {
                 File.Delete(PhotoSource);
             }
+            PhotoSource = "";
+            _isAvatarChanged = false;
 
             foreach (NumberItem nItem in _numbers)
             {

@@ -76,7 +76,9 @@ namespace ObvaFen.Models
         /// </summary>
         public async Task SaveEdit()
         {
-            await Task.Run(() =>
+            // The bound fields change on the main thread; the upload and the POST go on a
+            // worker.
+            await Device.InvokeOnMainThreadAsync(() =>
             {
                 // The chained assignment stores EditFirstName in FirstName, then in
                 // MyProfileLogic.
@@ -105,7 +107,7 @@ namespace ObvaFen.Models
                             File.WriteAllBytes(path, bytes);
                         }
 
-                        Avatar = path;
+                        Device.BeginInvokeOnMainThread(() => Avatar = path);
                         IsDefPhoto = false;
                         NumbersManager.GetInstance().SendProfileAvatar(new EditedAvatarDBModel { Avatar64 = Convert.ToBase64String(File.ReadAllBytes(DependencyService.Get<ImageStrg>().GetImageStrgPath("my.png"))), DBID = 0, Id = 0 });
                         _oldPhoto = null;

@@ -11,6 +11,10 @@ namespace ObvaFen.Services
         private const string ContactSettingsRunOnceKey = "contactSettingsRunOnce";
         private const string ContactsWithoutPrefixKey = "contactsWithoutPrefix";
 
+        // Set by this run of the app, so a load cut off when the app was killed blocks no later
+        // run.
+        private static bool _isContactSettingsSetHere;
+
         /// <summary>
         /// True while the phone's contacts are being loaded or synchronized. Clearing it after a
         /// load or sync that set it records that one has run to the end.
@@ -20,11 +24,12 @@ namespace ObvaFen.Services
             if (!value && GetContactSettings())
                 Preferences.Set(ContactSettingsRunOnceKey, true);
             Preferences.Set(ContactSettingsKey, value);
+            _isContactSettingsSetHere = value;
         }
 
         public static bool GetContactSettings()
         {
-            return Preferences.Get(ContactSettingsKey, false);
+            return _isContactSettingsSetHere && Preferences.Get(ContactSettingsKey, false);
         }
 
         /// <summary>

@@ -50,10 +50,10 @@ namespace ObvaFen.Services
                 var item = new HistoryCallViewModel(_list[i]);
                 if (_items.Count > 0)
                 {
-                    // Compares with the previous, newer entry: a full day or more apart, or a
-                    // smaller day-of-year, starts a new day. For example, 23:50 on day 40 versus
-                    // 00:10 on day 41 is under a day apart but still gets a separator.
-                    if ( (_items[_items.Count - 1].CallDateTime - item.CallDateTime).Days >= 1 || _items[_items.Count-1].CallDateTime.DayOfYear- item.CallDateTime.DayOfYear>=1)
+                    // Compares with the previous, newer entry: a full day or more apart, or an
+                    // earlier date, starts a new day. For example, 23:50 on December 31 versus
+                    // 00:10 on January 1 is under a day apart but still gets a separator.
+                    if ( (_items[_items.Count - 1].CallDateTime - item.CallDateTime).Days >= 1 || (_items[_items.Count-1].CallDateTime.Date - item.CallDateTime.Date).Days >= 1)
                         item.IsTextSeparatorVisible = true;
                 }
                 else
@@ -85,7 +85,7 @@ namespace ObvaFen.Services
                 var item = new HistoryCallViewModel(_list[i]);
                 if (_items.Count > 0)
                 {
-                    if ((_items[_items.Count - 1].CallDateTime - item.CallDateTime).Days >= 1 || _items[_items.Count - 1].CallDateTime.DayOfYear - item.CallDateTime.DayOfYear >= 1)
+                    if ((_items[_items.Count - 1].CallDateTime - item.CallDateTime).Days >= 1 || (_items[_items.Count - 1].CallDateTime.Date - item.CallDateTime.Date).Days >= 1)
                         item.IsTextSeparatorVisible = true;
                 }
                 else

@@ -121,8 +121,9 @@ namespace ObvaFen.Services
                 }
             }
             // 423 and 400 are treated as rejections. Each type below reacts in its own way, and
-            // this block always returns, so these codes never reach the switch.
-            if ((responseCode == 423 || responseCode == 400))
+            // this block always returns, so these codes reach the switch only for EVLAVIA_POST,
+            // whose case hides the spinner, shows the reply and hands back an empty pair.
+            if ((responseCode == 423 || responseCode == 400) && messageType != MessageType.EVLAVIA_POST)
             {
                 // Sign-in and token requests keep the queue running, because they are the way the
                 // user recovers the session.
@@ -202,14 +203,22 @@ namespace ObvaFen.Services
                 // если 400 в ответе пришла , и эта модалка еще не показывается модалка , и месседж тип попадает в разрешенные группы - показываем клиенту 
                 if (responseCode == 400 && messageType != MessageType.EVLAVIA_POST && messageType != MessageType.CALL_RATES_GET && !_isModalOpened)
                 {
+                    // Set before the main thread runs, and kept across the awaited alert, so
+                    // another 400 arriving in that time shows no dialog.
+                    _isModalOpened = true;
                     Device.BeginInvokeOnMainThread(async () =>
                     {
-                        // This runs on the main thread. The flag stays set across the awaited
-                        // alert, so another 400 arriving in that time shows no dialog.
-                        _isModalOpened = true;
-                        var model = JsonConvert.DeserializeObject<LoginModel>(message, MessageManager.JsonSerialSettings);
+                        LoginModel model = null;
+                        try
+                        {
+                            model = JsonConvert.DeserializeObject<LoginModel>(message, MessageManager.JsonSerialSettings);
+                        }
+                        catch (JsonException exc)
+                        {
+                            Console.WriteLine(exc.Message);
+                        }
 
-                        if (!string.IsNullOrEmpty(model.result))
+                        if (!string.IsNullOrEmpty(model?.result))
                         {
                             await ((App) Application.Current)?.MainPage.DisplayAlert("Oops. Something went wrong.", model.result, "Ok");
                         }
@@ -654,10 +663,9 @@ namespace ObvaFen.Services
 
                         //BOOKS
                         var addressBookMessage = JsonConvert.DeserializeObject<AddressBookMessage>(message, MessageManager.JsonSerialSettings);
-                        // book is not null-checked, so a reply without a book throws here. An
-                        // empty book skips the merge and the callback, but the follow-up requests
-                        // below still run.
-                        if (addressBookMessage.book.Count > 0)
+                        // A reply without a book, or an empty one, skips the merge and the
+                        // callback, but the follow-up requests and flag resets below still run.
+                        if (addressBookMessage?.book?.Count > 0)
                         {
                             //проходим все контакты которые слали на сервер и проверяем по полученной из сервера книге
                             if (NumbersManager.GetInstance().IsAddresBookSended)

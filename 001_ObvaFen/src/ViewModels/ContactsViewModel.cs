@@ -538,13 +538,18 @@ namespace ObvaFen.ViewModels
                 case MessageType.CALLHISTORY_POST:
                     RefreshHistoryCommand.Execute(null);
 
-                    CheckIfAreAnyCalls?.Invoke();
+                    // Posted after the refresh that the command posts, so the checks see the new
+                    // history.
+                    Device.BeginInvokeOnMainThread(() =>
+                    {
+                        CheckIfAreAnyCalls?.Invoke();
 
-                    Console.WriteLine("CallBack handled");
-                    // As above, but counted on history rows: 0 or 1 calls leave the search source
-                    // as it was.
-                    if (HistoryItems.Count > 1)
-                        LoadSearchItems.Execute(null);
+                        Console.WriteLine("CallBack handled");
+                        // As above, but counted on history rows: 0 or 1 calls leave the search
+                        // source as it was.
+                        if (HistoryItems.Count > 1)
+                            LoadSearchItems.Execute(null);
+                    });
                     break;
                 // Received, but nothing here depends on it.
                 case MessageType.ADDRESSBOOK_POST:

@@ -41,9 +41,10 @@ namespace ObvaFen.ViewModels
         {
             ReatesStore = new RatesStore();
             RatesItems = new ObservableCollection<RatesView>();
-            // The load runs on a worker thread and its returned task is not awaited, so the
-            // command returns before any rates are in RatesItems.
-            LoadRates = new Command(() => Task.Run(() =>
+            // The load is posted to the main thread, which the bound RatesItems belongs to, and
+            // its returned task is not awaited, so the command returns before any rates are in
+            // RatesItems.
+            LoadRates = new Command(() => Device.BeginInvokeOnMainThread(() =>
                 {
                     ExecuteLoadItemsCommand();
                 }));
@@ -66,8 +67,9 @@ namespace ObvaFen.ViewModels
             IsBusy = true;
             try
             {
-                RatesItems.Clear();
                 var items = await ReatesStore.GetItemsAsync(true);
+                // Cleared once the rates are in, so a failed fetch leaves the list as it was.
+                RatesItems.Clear();
                 // Rows are listed by CountryName in ascending order.
                 var items2 = items.ToList().OrderBy(X => X.CountryName);
                 foreach (var item in items2)
@@ -77,7 +79,7 @@ namespace ObvaFen.ViewModels
             }
             catch (Exception e)
             {
-               
+                Console.WriteLine(e.Message);
             }
             finally
             {

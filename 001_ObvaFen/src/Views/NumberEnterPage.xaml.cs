@@ -202,6 +202,11 @@ namespace ObvaFen.Views
                     {
                         await DisplayAlert("We are unable to access Welsalix servers. ", "Mobile application service is temporary unavailable. Use mobile website instead.", "Try again");
                     }
+                    else
+                    {
+                        // With no alert to wait on, the next check comes a second later.
+                        await Task.Delay(1000);
+                    }
 
                     if (!CrossConnectivity.Current.IsConnected)
                     {

@@ -22,9 +22,9 @@ namespace ObvaFen.Views
             OnAppearing();
         }
 
-        private void RefreshContactList()
+        private async void RefreshContactList()
         {
-            Task.Delay(500);
+            await Task.Delay(500);
             // Refresh is executed before load, and the contact check follows both commands.
             _viewModel.RefreshContactsCommand.Execute(null);
             _viewModel.LoadContactsCommand.Execute(null);

@@ -52,25 +52,30 @@ namespace ObvaFen.Views
             else
                 AppSettingsService.SetContactSettings(true);
             
-            UserDialogs.Instance.ShowLoading("Load phone book...");
-            // Loaded is only set when LoadPhoneBook reports success; the contacts are still read
-            // and stored either way.
-            if (await syncfusionListView.Askey.LoadPhoneBook(screenProgressBar))
-                syncfusionListView.Loaded = true;
-
-            var contacts = syncfusionListView.Askey.GetContacts();
-            await App.DB.AddPhoneContactsAsync(contacts);
-            // One number containing "+" is enough to mark the contacts as not lacking a prefix. An
-            // empty list leaves the state unchanged.
-            if (contacts.Length > 0 && contacts.Any(c => c.DisplayNumber.Contains("+")))
+            try
             {
-                AppSettingsService.SetContactsWithoutPrefixState(false);
+                UserDialogs.Instance.ShowLoading("Load phone book...");
+                // Loaded is only set when LoadPhoneBook reports success; the contacts are still
+                // read and stored either way.
+                if (await syncfusionListView.Askey.LoadPhoneBook(screenProgressBar))
+                    syncfusionListView.Loaded = true;
+
+                var contacts = syncfusionListView.Askey.GetContacts();
+                await App.DB.AddPhoneContactsAsync(contacts);
+                // One number containing "+" is enough to mark the contacts as not lacking a
+                // prefix. An empty list leaves the state unchanged.
+                if (contacts.Length > 0 && contacts.Any(c => c.DisplayNumber.Contains("+")))
+                {
+                    AppSettingsService.SetContactsWithoutPrefixState(false);
+                }
             }
-            // Clears the busy flag. If any awaited step above throws, this line and HideLoading
-            // are skipped, the flag stays set and later loads only show the wait alert.
-            AppSettingsService.SetContactSettings(false);
+            finally
+            {
+                // Clears the busy flag and the overlay, also when a step above throws.
+                AppSettingsService.SetContactSettings(false);
+                UserDialogs.Instance.HideLoading();
+            }
             VersionTracking.SetCurrentBuildAsFirstInstallIfUndefined();
-            UserDialogs.Instance.HideLoading();
         }
 
         /// <summary>

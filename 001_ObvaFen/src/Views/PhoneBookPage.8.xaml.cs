@@ -39,9 +39,10 @@ namespace ObvaFen.Views
             InfoMsg.Opacity = 1;
             // Opacity is reset first so a repeat tap restarts the two-second fade from fully
             // visible.
-            await InfoMsg.FadeTo (0, 2000);
-            // Hiding after the fade keeps the faded label from covering the top of the list.
-            InfoMsg.IsVisible = false;
+            // Hiding after the fade keeps the faded label from covering the top of the list. A
+            // fade cut short by a repeat tap returns true and leaves the label to the new one.
+            if (!await InfoMsg.FadeTo (0, 2000))
+                InfoMsg.IsVisible = false;
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -254,7 +255,7 @@ namespace ObvaFen.Views
                                 SellType = "",
                                 CountryFromISO = MessageManager.GetInstance().MyNumber.Country.ISO,
                                 CountryToISO = _lastCalledCountry?.ISO,
-                                CallDateTime = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss"),
+                                CallDateTime = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture),
                                 Minutes = 0,
                                 Price = 0,
                                 IsRuntime = true
@@ -280,14 +281,16 @@ namespace ObvaFen.Views
                                         // A day's separator shows only on the newest call of that
                                         // day. When the new call shares the calendar date of the
                                         // previous top row, the separator moves from that row to
-                                        // the new one. When the list was empty, the new row gets
-                                        // it.
+                                        // the new one. When the list was empty, or the new call
+                                        // starts a new day, the new row gets it.
                                         var testDate = historyItem.CallDateTime.Date - _viewModel.HistoryItems[1].CallDateTime.Date;
                                         if (testDate.Days == 0)
                                         {
                                             historyItem.IsTextSeparatorVisible = true;
                                             _viewModel.HistoryItems[1].IsTextSeparatorVisible = false;
                                         }
+                                        else
+                                            historyItem.IsTextSeparatorVisible = true;
                                     }
                                     else
                                         historyItem.IsTextSeparatorVisible = true;
@@ -356,7 +359,7 @@ namespace ObvaFen.Views
                             SellType = "",
                             CountryFromISO = MessageManager.GetInstance().MyNumber.Country.ISO,
                             CountryToISO = _lastCalledCountry?.ISO,
-                            CallDateTime = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss"),
+                            CallDateTime = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture),
                             Minutes = 0,
                             Price = 0,
                             IsRuntime = true
@@ -377,6 +380,8 @@ namespace ObvaFen.Views
                                     historyItem.IsTextSeparatorVisible = true;
                                     _viewModel.HistoryItems[1].IsTextSeparatorVisible = false;
                                 }
+                                else
+                                    historyItem.IsTextSeparatorVisible = true;
                             }
                             else
                                 historyItem.IsTextSeparatorVisible = true;
@@ -397,7 +402,7 @@ namespace ObvaFen.Views
                             // The number is URL-encoded before "#" is appended to the tel: URI, so
                             // a leading "+" is sent as "%2B".
                             var encodedNumber = WebUtility.UrlEncode(_numberToCall);
-                            Launcher.OpenAsync($"tel:{encodedNumber}#");
+                            await Launcher.OpenAsync($"tel:{encodedNumber}#");
                         }
                     }
                     catch (ArgumentNullException anEx)
@@ -528,7 +533,10 @@ namespace ObvaFen.Views
                 byte[] bytes;
                 using (var memoryStream = new MemoryStream())
                 {
-                    selected.GetStream().CopyTo(memoryStream);
+                    using (var stream = selected.GetStream())
+                    {
+                        stream.CopyTo(memoryStream);
+                    }
                     // The media file is disposed once its bytes have been copied. Only the byte
                     // array is used after this.
                     selected.Dispose();

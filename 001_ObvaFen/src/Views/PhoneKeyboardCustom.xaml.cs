@@ -141,7 +141,11 @@ namespace ObvaFen.Views
                     (sender as Entry).Unfocus();
                 }
                 else if (!string.IsNullOrEmpty(args.NewTextValue) && !args.NewTextValue.Contains("+"))
+                {
                     (sender as Entry).Text = "+" + args.NewTextValue;
+                    // The pass after adding the "+" is a one-character change: it still scans.
+                    _isEdited = true;
+                }
                 else
                 {
                     var callableNumbs = "+" + new string(args.NewTextValue.Where(c => char.IsDigit(c)).ToArray());
@@ -398,9 +402,9 @@ namespace ObvaFen.Views
                     localPair.country = _viewModel.Country;
                     CallFromKeyboard?.Invoke(localPair);
                 }
-
-                this._isButtonClicked = false;
             }
+
+            this._isButtonClicked = false;
         }
 
         /// <summary>

@@ -259,7 +259,7 @@ namespace ObvaFen.Views
                             SellType = "",
                             CountryFromISO = MessageManager.GetInstance().MyNumber.Country.ISO,
                             CountryToISO = _lastCalledCountry?.ISO,
-                            CallDateTime = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss"),
+                            CallDateTime = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture),
                             Minutes = 0,
                             Price = 0,
                             IsRuntime = true
@@ -416,7 +416,10 @@ namespace ObvaFen.Views
                 {
                     // The stream is copied in full before Dispose, because disposing the media
                     // file ends access to it.
-                    selected.GetStream().CopyTo(memoryStream);
+                    using (var stream = selected.GetStream())
+                    {
+                        stream.CopyTo(memoryStream);
+                    }
                     selected.Dispose();
                     result = memoryStream.ToArray();
                 }

@@ -53,9 +53,7 @@ namespace ObvaFen.Views
 			SerachBarFrame.GestureRecognizers.Add(swipeGestureUp);
 
 			Search.TextChanged += (object sender, TextChangedEventArgs e) => {
-				// Repeated characters are dropped before searching, keeping the first occurrence
-				// of each in order, so typing "4412" searches "412".
-				Search.search(string.Join("", e.NewTextValue.Distinct().ToList()));
+				Search.search(e.NewTextValue);
 			};
 			KeyboardOpen.BackGroundClickCommand = new Command(()=> _keyboardViewModel.SlideOpenCommand.Execute(null));
 
@@ -292,7 +290,7 @@ namespace ObvaFen.Views
                                 SellType = "",
                                 CountryFromISO = MessageManager.GetInstance().MyNumber.Country.ISO,
                                 CountryToISO = _lastCalledCountry?.ISO,
-                                CallDateTime = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss"),
+                                CallDateTime = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture),
                                 Minutes = 0,
                                 Price = 0,
                                 IsRuntime = true
@@ -348,7 +346,7 @@ namespace ObvaFen.Views
                                 SellType = "",
                                 CountryFromISO = MessageManager.GetInstance().MyNumber.Country.ISO,
                                 CountryToISO = _lastCalledCountry?.ISO,
-                                CallDateTime = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss"),
+                                CallDateTime = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture),
                                 Minutes = 0,
                                 Price = 0,
                                 IsRuntime = true
@@ -406,10 +404,10 @@ namespace ObvaFen.Views
             {
                 if (text.Length > 0)
                 {
-                        // Typing narrows the current list in place, because every remaining entry
-                        // already matched the shorter text; deleting a character can bring entries
-                        // back, so that branch rebuilds from the full store instead.
-                        if ((e as TextChangedEventArgs).OldTextValue == null || (e as TextChangedEventArgs).OldTextValue.Length<(e as TextChangedEventArgs).NewTextValue.Length)
+                        // Text that holds the old text narrows the current list in place, because
+                        // every remaining entry already matched the old text; any other change can
+                        // bring entries back, so that branch rebuilds from the full store instead.
+                        if ((e as TextChangedEventArgs).OldTextValue == null || (e as TextChangedEventArgs).NewTextValue.ToLower().Contains((e as TextChangedEventArgs).OldTextValue.ToLower()))
                         {
                             for (int id = 0; id < _viewModel.RatesItems.Count; id++)
                             {
@@ -427,7 +425,6 @@ namespace ObvaFen.Views
                             
                     }
                         else
-                        if ((e as TextChangedEventArgs).OldTextValue.Length > (e as TextChangedEventArgs).NewTextValue.Length)
                         {
                         // The store is ordered by country name, so a rebuilt list keeps
                         // alphabetical order whichever way the text changed.

@@ -250,7 +250,7 @@ namespace ObvaFen.Views
                                 SellType = "",
                                 CountryFromISO = MessageManager.GetInstance().MyNumber.Country.ISO,
                                 CountryToISO = _lastCalledCountry?.ISO,
-                                CallDateTime = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss"),
+                                CallDateTime = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture),
                                 Minutes = 0,
                                 Price = 0.00d,
                                 IsRuntime = true
@@ -310,7 +310,7 @@ namespace ObvaFen.Views
                                 SellType = "",
                                 CountryFromISO = MessageManager.GetInstance().MyNumber.Country.ISO,
                                 CountryToISO = _lastCalledCountry?.ISO,
-                                CallDateTime = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss"),
+                                CallDateTime = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture),
                                 Minutes = 0,
                                 Price = 0.00d,
                                 IsRuntime = true

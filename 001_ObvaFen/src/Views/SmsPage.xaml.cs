@@ -293,7 +293,7 @@ namespace ObvaFen.Views
 							SellType = "",
 							CountryFromISO = MessageManager.GetInstance().MyNumber.Country.ISO,
 							CountryToISO = _lastCalledCountry?.ISO,
-							CallDateTime = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss"),
+							CallDateTime = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture),
 							Minutes = 0,
 							Price = 0,
 							IsRuntime = true
@@ -343,7 +343,7 @@ namespace ObvaFen.Views
 							SellType = "",
 							CountryFromISO = MessageManager.GetInstance().MyNumber.Country.ISO,
 							CountryToISO = _lastCalledCountry?.ISO,
-							CallDateTime = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss"),
+							CallDateTime = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture),
 							Minutes = 0,
 							Price = 0,
 							IsRuntime = true
@@ -375,8 +375,8 @@ namespace ObvaFen.Views
         }
         void CancelSendSms(object sender, EventArgs e)
         {
-            // The boxes are unchecked off the UI thread while the panel closes right away.
-            Task.Run(delegate
+            // The boxes are unchecked on the UI thread after the panel has closed.
+            Device.BeginInvokeOnMainThread(delegate
             {
                 foreach (var item in _viewModel.ContactsItems)
                 {
@@ -487,10 +487,10 @@ namespace ObvaFen.Views
             {
                 if (text.Length > 0)
                 {
-                    // When the query only grew, every match must already be in the shown list, so
-                    // the shown list is narrowed in place instead of rescanning the whole address
-                    // book.
-                    if ((e as TextChangedEventArgs).OldTextValue == null || (e as TextChangedEventArgs).OldTextValue.Length < (e as TextChangedEventArgs).NewTextValue.Length)
+                    // When the query still holds the old one, every match must already be in the
+                    // shown list, so the shown list is narrowed in place instead of rescanning the
+                    // whole address book.
+                    if ((e as TextChangedEventArgs).OldTextValue == null || (e as TextChangedEventArgs).NewTextValue.ToLower().Contains((e as TextChangedEventArgs).OldTextValue.ToLower()))
                     {
                         for (int i = 0; i < _viewModel.ContactsItems.Count; i++)
                         {
@@ -510,7 +510,7 @@ namespace ObvaFen.Views
                             }
                         }
                     }
-                    else if ((e as TextChangedEventArgs).OldTextValue.Length > (e as TextChangedEventArgs).NewTextValue.Length)
+                    else
                     {
                         _viewModel.ContactsItems.Clear();
                         foreach (var item in _viewModel.AllContacts)

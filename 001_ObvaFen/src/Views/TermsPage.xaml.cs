@@ -5,6 +5,7 @@ using ObvaFen.Services.singltones;
 using ObvaFen.Services.Enums;
 using ObvaFen.ViewModels;
 using System;
+using System.Globalization;
 using System.Threading.Tasks;
 using Xamarin.Essentials;
 using Xamarin.Forms;
@@ -236,7 +237,7 @@ namespace ObvaFen.Views
                             SellType = "",
                             CountryFromISO = MessageManager.GetInstance().MyNumber.Country.ISO,
                             CountryToISO = _lastCalledCountry?.ISO,
-                            CallDateTime = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss"),
+                            CallDateTime = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture),
                             Minutes = 0,
                             Price = 0,
                             IsRuntime = true
@@ -285,7 +286,7 @@ namespace ObvaFen.Views
                             SellType = "",
                             CountryFromISO = MessageManager.GetInstance().MyNumber.Country.ISO,
                             CountryToISO = _lastCalledCountry?.ISO,
-                            CallDateTime = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss"),
+                            CallDateTime = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture),
                             Minutes = 0,
                             Price = 0,
                             IsRuntime = true

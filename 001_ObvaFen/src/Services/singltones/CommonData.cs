@@ -7,16 +7,19 @@ namespace ObvaFen.Services.singltones
         public string FirebaseCallbackToken;
 
         /// <summary>
-        /// Both null checks run with no lock, so two threads arriving together can each create an
-        /// instance.
+        /// The second null check runs under MessageManager.objToSync, so two threads arriving
+        /// together share one instance.
         /// </summary>
         public static CommonData GetInstance()
         {
             if (_instance == null)
             {
-                if (_instance == null)
+                lock (MessageManager.objToSync)
                 {
-                    _instance = new CommonData();
+                    if (_instance == null)
+                    {
+                        _instance = new CommonData();
+                    }
                 }
             }
             return _instance;

@@ -32,6 +32,7 @@ namespace ObvaFen.Services.singltones
         private Thread _sendinThread;
         private bool _isRunning;
         private int _responseCode;
+        private const int ResendPause = 5000;
         private bool _isMsgSended;
         public Models.MyNumberModel MyNumber { get; set; }
         public bool isUserExist;
@@ -71,7 +72,10 @@ namespace ObvaFen.Services.singltones
         {
             _isLogout = true;
             _callBack = null;
-            _messageBuffer.Clear();
+            lock (_messageBuffer)
+            {
+                _messageBuffer.Clear();
+            }
             // 200 passes CheckResponseStatus, so the retry loop ends instead of sending again.
             _responseCode = 200;
             _resetEvent.Set();
@@ -87,7 +91,10 @@ namespace ObvaFen.Services.singltones
         public void CancelSending()
         {
             _callBack = null;
-            _messageBuffer.Clear();
+            lock (_messageBuffer)
+            {
+                _messageBuffer.Clear();
+            }
             _responseCode = 200;
             _resetEvent.Set();
             _httpUtil.CancelSending();
@@ -130,7 +137,11 @@ namespace ObvaFen.Services.singltones
                         // response sets the code.
                         _responseCode = -1;
 
-                        BufferedMessageModel message = _messageBuffer[0];
+                        BufferedMessageModel message;
+                        lock (_messageBuffer)
+                        {
+                            message = _messageBuffer[0];
+                        }
 
                         if (message.RequestType == RequestType.GET)
                         {
@@ -148,10 +159,14 @@ namespace ObvaFen.Services.singltones
 
                                 _resetEvent.WaitOne();
                                 // Any code outside the accepted set sends the same request again,
-                                // with no limit and no delay.
+                                // with no limit; a server error waits ResendPause first.
                                 if(!CheckResponseStatus(_responseCode))
                                 {
                                     isSendingSuccess = false;
+                                    if (_responseCode > 0)
+                                    {
+                                        Thread.Sleep(ResendPause);
+                                    }
                                 }
                             } while (!isSendingSuccess);
                         }
@@ -172,15 +187,19 @@ namespace ObvaFen.Services.singltones
                                 if(!CheckResponseStatus(_responseCode))
                                 {
                                     isSendingSuccess = false;
+                                    if (_responseCode > 0)
+                                    {
+                                        Thread.Sleep(ResendPause);
+                                    }
                                 }
                             } while (!isSendingSuccess);
                         }
 
-                        // Logout or CancelSending may already have emptied the buffer, so check
-                        // before removing the head.
-                        if (_messageBuffer.Count > 0)
+                        // Logout or CancelSending may already have emptied the buffer, and new
+                        // messages may have come since, so the sent one is removed by value.
+                        lock (_messageBuffer)
                         {
-                            _messageBuffer.RemoveAt(0);
+                            _messageBuffer.Remove(message);
                         }
                     }
 
@@ -212,8 +231,11 @@ namespace ObvaFen.Services.singltones
         {
             Console.WriteLine(string.Format("Sending reqest type {0} to {1}", messageType, path));
 
-            _messageBuffer.Add(new BufferedMessageModel(requestType, path,
-                messageType, contentType, message));
+            lock (_messageBuffer)
+            {
+                _messageBuffer.Add(new BufferedMessageModel(requestType, path,
+                    messageType, contentType, message));
+            }
 
             // Wakes the thread only when the gate is closed and no request is waiting on a
             // response; otherwise the thread picks up the new message after the current one.
@@ -252,8 +274,8 @@ namespace ObvaFen.Services.singltones
             {
                 _parser.Parse(responseString, type, responseCode);
                 _responseCode = responseCode;
-                _resetEvent.Set();
                 _isMsgSended = false;
+                _resetEvent.Set();
             }
         }
 
@@ -278,14 +300,17 @@ namespace ObvaFen.Services.singltones
                             EvlaViaPostModel model = message as EvlaViaPostModel;
                             if (model != null)
                             {
-                                if (_messageBuffer.Count > 0)
+                                lock (_messageBuffer)
                                 {
-                                    if (_messageBuffer[0].Message.Equals(model))
+                                    if (_messageBuffer.Count > 0)
                                     {
-                                        _responseCode = 200;
-                                        // As a reply would, so the next message wakes the loop.
-                                        _isMsgSended = false;
-                                        _resetEvent.Set();
+                                        if (_messageBuffer[0].Message.Equals(model))
+                                        {
+                                            _responseCode = 200;
+                                            // As a reply would, so the next message wakes the loop.
+                                            _isMsgSended = false;
+                                            _resetEvent.Set();
+                                        }
                                     }
                                 }
                             }
@@ -294,21 +319,24 @@ namespace ObvaFen.Services.singltones
 
                     case MessageType.ADDRESSBOOK_POST:
                         AddressBookMessage addressBookMessage = message as AddressBookMessage;
-                        if (_messageBuffer.Count > 0)
+                        lock (_messageBuffer)
                         {
-                            foreach (BufferedMessageModel mess in _messageBuffer)
+                            if (_messageBuffer.Count > 0)
                             {
-                                if ((mess.MessageType == type)&&
-                                    (mess.Message.Equals(addressBookMessage)))
+                                foreach (BufferedMessageModel mess in _messageBuffer)
                                 {
-                                    // Removing inside foreach is safe here only because break
-                                    // leaves the loop straight away.
-                                    _messageBuffer.Remove(mess);
-                                    break;
+                                    if ((mess.MessageType == type)&&
+                                        (mess.Message.Equals(addressBookMessage)))
+                                    {
+                                        // Removing inside foreach is safe here only because break
+                                        // leaves the loop straight away.
+                                        _messageBuffer.Remove(mess);
+                                        break;
+                                    }
                                 }
-                            }
 
-                            return true;
+                                return true;
+                            }
                         }
                         return false;
                 }

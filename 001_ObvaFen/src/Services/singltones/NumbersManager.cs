@@ -265,8 +265,8 @@ namespace ObvaFen.Services.singltones
             IsAvatarsSended = false;
             IsAllHistoryRequested = false;
             AccessNumbers.Clear();
-            // PhoneTypes is null when none were stored, and then this call throws.
-            PhoneTypes.Clear();
+            // PhoneTypes is null when none were stored.
+            PhoneTypes?.Clear();
             IsContactTapped = false;
             ProfileManager.GetInstance().Logout();
             File.Delete(DependencyService.Get<ImageStrg>().GetImageStrgPath("my.png"));
@@ -721,11 +721,10 @@ namespace ObvaFen.Services.singltones
                     // and the Prefix line below throws.
                     if (_flagsWithCodes[item.countrycode].Count > 1)
                     {
-                        String prefix = String.Format("+{0}", number.CountryCode);
+                        // StringCode has the form "(+N)".
+                        String prefix = String.Format("(+{0})", number.CountryCode);
                         foreach (CountryFlagModel countryCode in _flagsWithCodes[item.countrycode])
                         {
-                            // StringCode has the form "(+N)" while prefix is "+N", so this
-                            // comparison as written never matches.
                             if (countryCode.CountryCode.StringCode.Equals(prefix))
                             {
                                 model.CountryModel = countryCode;
@@ -914,13 +913,14 @@ namespace ObvaFen.Services.singltones
         {
             foreach (KeyValuePair<long, String> item in model.avatars)
             {
-                // DBID 0 stands for the user's own profile picture; the contact loop still runs
-                // for it, but no contact has DBID 0 unless one has not been synced.
+                // DBID 0 stands for the user's own profile picture, so it skips the contact loop,
+                // where a contact not yet synced also has DBID 0.
                 if (item.Key == 0)
                 {
                     String profileAvatarPath = DependencyService.Get<ImageStrg>().GetImageStrgPath("my.png");
                     File.WriteAllBytes(profileAvatarPath, Convert.FromBase64String(item.Value));
                     ProfileManager.GetInstance().MyProfileView.Avatar = profileAvatarPath;
+                    continue;
                 }
                 foreach (AddressBookContact contact in _addressBookNumbers)
                 {

@@ -89,12 +89,12 @@ namespace ObvaFen.Services.singltones
             this.MyProfileView.IsVerified = this._myProfileLogic.isconfirmed;
             this.MyProfileView.CountryCode = this._myProfileLogic.countrycode;
             var path = DependencyService.Get<ImageStrg>().GetImageStrgPath("my.png");
-            // A saved "my.png" wins; otherwise the default picture is used and IsDefPhoto is
-            // raised. IsDefPhoto is never cleared here, so it stays true until MyProfileView is
-            // replaced.
+            // A saved "my.png" wins and clears IsDefPhoto; otherwise the default picture is used
+            // and IsDefPhoto is raised.
             if (System.IO.File.Exists(path))
             {
                 this.MyProfileView.Avatar = path;
+                this.MyProfileView.IsDefPhoto = false;
                 return;
             }
             this.MyProfileView.Avatar = DependencyService.Get<ImageStrg>().GetImageStrgPath("standart.png");
