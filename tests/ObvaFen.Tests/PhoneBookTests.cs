@@ -98,6 +98,9 @@ namespace ObvaFen.Tests
         {
             using var phone = new Phone();
             Account(phone, Ann, Bob, Cy);
+            // Germany has a second dialling code, so its numbers choose their flag by code.
+            lock (phone.State.Sync)
+                phone.State.Data.Countries.Single(c => c.ISO == "DE").Codes.Add(999);
             phone.Launch().SignIn();
             phone.WaitFor("250 min. avaliable.");
 
