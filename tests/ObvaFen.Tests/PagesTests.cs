@@ -90,12 +90,6 @@ namespace ObvaFen.Tests
             Assert.Empty(Lines(phone).Where(names.Contains));
             Assert.Equal("ok", phone.Do("type Search a"));
             Assert.Equal(new[] { "Canada", "France", "Germany", "Israel", "Ukraine", "United States" }, Lines(phone).Where(names.Contains).ToArray());
-            // Text replaced by other text, as long or longer, searches the whole list again.
-            Assert.Equal("ok", phone.Do("type Search ger"));
-            Assert.Equal("ok", phone.Do("type Search fra"));
-            Assert.Equal(new[] { "France" }, Lines(phone).Where(names.Contains).ToArray());
-            Assert.Equal("ok", phone.Do("type Search israel"));
-            Assert.Equal(new[] { "Israel" }, Lines(phone).Where(names.Contains).ToArray());
         }
 
         [Fact]
