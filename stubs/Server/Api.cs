@@ -1,5 +1,5 @@
 // Stand-in for the app's backend (not available here): every path a MessageType description names
-// (001_ObvaFen/src/Services/Enums/Enums.cs), each reply computed from the request and the state,
+// (ObvaFen/Services/Enums/Enums.cs), each reply computed from the request and the state,
 // in the shapes and statuses Parser.cs reads.
 using System.Text;
 using System.Text.Json;
