@@ -22,6 +22,12 @@ using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using DevicePlatform = Xamarin.Essentials.DevicePlatform;
+using ObvaFen.Helpers.SQL;
+using Plugin.ContactService;
+using Plugin.ContactService.Shared;
+using System.Collections.Concurrent;
+using FFImageLoading.Forms;
+using System.Runtime.CompilerServices;
 
 namespace ObvaFen.Views
 {
@@ -92,12 +98,12 @@ namespace ObvaFen.Views
                     CallNumber(recent.TargetNumber, recent.Country, recent.ContactModel?.ViewModel);
             });
 
-            // The rows of the contacts' numbers (piece .9) and of the search results' numbers (piece
-            // .4) are built in code; the XAML names them as resources.
+            // The rows of the contacts' numbers and of the search results' numbers are built in
+            // code; the XAML names them as resources.
             Resources.Add("PhoneNumberTemplate", CreatePhoneNumberTemplate());
             Resources.Add("SearchContactTemplate", new DataTemplate(LoadSearchContactTemplate));
-            // Builds the XAML first, so the component only ever receives a fully built page.
-            // Builds the markup layout; named elements are null until this runs.
+            // Builds the XAML first, so the component only ever receives a fully built page; named
+            // elements are null until this runs.
             InitializeComponent();
             // Skipped when no shared component exists yet; each new page replaces the previous
             // ParentPage link.

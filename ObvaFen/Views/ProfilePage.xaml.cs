@@ -12,6 +12,15 @@ using System.IO;
 using System.Threading.Tasks;
 using System.Globalization;
 using ObvaFen.Models;
+using System.Timers;
+using Plugin.Connectivity;
+using Plugin.Media.Abstractions;
+using Plugin.Permissions;
+using Plugin.Permissions.Abstractions;
+using Plugin.ContactService;
+using Plugin.ContactService.Shared;
+using Application = Xamarin.Forms.Application;
+using FFImageLoading.Forms;
 
 namespace ObvaFen.Views
 {

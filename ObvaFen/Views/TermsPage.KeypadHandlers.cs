@@ -13,14 +13,14 @@ namespace ObvaFen.Views
 	public partial class TermsPage : ContentPage
 	{
 		/// <summary>
-		/// Swipe handler that opens the keypad.
+		/// Opens the keypad.
 		/// </summary>
-		private void sw(object sender, EventArgs e)
+		private void SlideBttn_OnClicked(object sender, EventArgs e)
 		{
 			_keyboardViewModel.SlideOpenCommand.Execute(null);
 		}
 
-		private void sx(object sender, SwipedEventArgs e)
+		private void CloseSwiped(object sender, SwipedEventArgs e)
 		{
 			_keyboardViewModel.CloseTappedCommand.Execute(null);
 		}

@@ -1,6 +1,0 @@
-namespace ObvaFen.Views
-{
-    public partial class PhoneBookPage
-    {
-    }
-}

@@ -1,9 +1,0 @@
-using Xamarin.Forms;
-using Xamarin.Forms.Xaml;
-
-namespace ObvaFen.Views
-{
-    public partial class PhoneBookPage : ContentPage
-    {
-    }
-}
