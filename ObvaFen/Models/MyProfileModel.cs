@@ -89,7 +89,7 @@ namespace ObvaFen.Models
                 ProfileManager.GetInstance().MyProfileLogic.pin = Pin;
                 ProfileManager.GetInstance().MyProfileLogic.countrycode = CountryCode;
                 ProfileManager.GetInstance().MyProfileLogic.isconfirmed = IsVerified;
-                Task.Run((Action)(() =>
+                Task.Run(() =>
                 {
                     if(_isAvatarChanged)
                     {
@@ -120,7 +120,7 @@ namespace ObvaFen.Models
                         ContentType.JSON,
                         new ProfileWrapModel { profile = ProfileManager.GetInstance().MyProfileLogic },
                         MessageType.PROFILE_POST);
-                }));
+                });
             });
         }
 

@@ -49,7 +49,7 @@ namespace ObvaFen.Services
                     // Set before the alert so that later 404/418 replies in the same session skip
                     // this block.
                     ConfigManager.GetInstance().IsNotified = true;
-                    Xamarin.Forms.Device.BeginInvokeOnMainThread(async () => { ((App)Xamarin.Forms.Application.Current)?.MainPage.DisplayAlert("Oops. Something went wrong.", "Mobile application service is temporary unavailable. Use mobile website instead.", "Ok"); });
+                    Xamarin.Forms.Device.BeginInvokeOnMainThread(async () => { Xamarin.Forms.Application.Current?.MainPage.DisplayAlert("Oops. Something went wrong.", "Mobile application service is temporary unavailable. Use mobile website instead.", "Ok"); });
                     MessageManager.GetInstance().IsMessageSended = false;
                     MessageManager.GetInstance().InvokeCallBack(messageType, false);
                     // Cancels queued requests after the callback has reported failure, so the
@@ -147,7 +147,7 @@ namespace ObvaFen.Services
                     MessageManager.GetInstance().IsTokenRefreshSended = false;
                     Device.BeginInvokeOnMainThread(async () =>
                     {
-                        ((App) Application.Current)?.MainPage.DisplayAlert("Oops. Something went wrong.",wrapModel.result ,"Ok");
+                        Application.Current?.MainPage.DisplayAlert("Oops. Something went wrong.",wrapModel.result ,"Ok");
                         
                         ((App) Application.Current).NavigateFromMenu(PageType.NEED_CONFIRM_PAGE);
                     });
@@ -160,7 +160,7 @@ namespace ObvaFen.Services
                     Device.BeginInvokeOnMainThread(async () =>
                     {
                         UserDialogs.Instance.HideLoading();
-                        ((App) Application.Current).MainPage = new NeedConfirmPage();
+                        Application.Current.MainPage = new NeedConfirmPage();
                     });
                 }
 
@@ -178,7 +178,7 @@ namespace ObvaFen.Services
 
                     Device.BeginInvokeOnMainThread(async () =>
                     {
-                        ((App) Application.Current)?.MainPage.DisplayAlert("Oops. Something went wrong.", refreshModel.error,
+                        Application.Current?.MainPage.DisplayAlert("Oops. Something went wrong.", refreshModel.error,
                             "Ok");
                     });
                     MessageManager.GetInstance().InvokeCallBack(messageType, false);
@@ -192,7 +192,7 @@ namespace ObvaFen.Services
                     var callRates = JsonConvert.DeserializeObject<CallRatesMessage>(message, MessageManager.JsonSerialSettings);
                     Device.BeginInvokeOnMainThread(async () =>
                     {
-                        ((App) Application.Current)?.MainPage.DisplayAlert("Oops. Something went wrong.", callRates.result,
+                        Application.Current?.MainPage.DisplayAlert("Oops. Something went wrong.", callRates.result,
                             "Ok");
                         
                         ((App) Application.Current).NavigateFromMenu(PageType.NEED_CONFIRM_PAGE);
@@ -220,7 +220,7 @@ namespace ObvaFen.Services
 
                         if (!string.IsNullOrEmpty(model?.result))
                         {
-                            await ((App) Application.Current)?.MainPage.DisplayAlert("Oops. Something went wrong.", model.result, "Ok");
+                            await Application.Current?.MainPage.DisplayAlert("Oops. Something went wrong.", model.result, "Ok");
                         }
 
                         // The failure callback fires only after the user closes the alert. For
@@ -252,7 +252,7 @@ namespace ObvaFen.Services
                         var model = JsonConvert.DeserializeObject<LoginModel>(message, MessageManager.JsonSerialSettings);
                         if (!string.IsNullOrEmpty(model.result))
                         {
-                            await ((App)Application.Current)?.MainPage.DisplayAlert("Oops. Something went wrong.", model.result, "Ok");
+                            await Application.Current?.MainPage.DisplayAlert("Oops. Something went wrong.", model.result, "Ok");
                         }
 
                         MessageManager.GetInstance().InvokeCallBack(messageType, false);
@@ -476,7 +476,7 @@ namespace ObvaFen.Services
                             {
                                 Device.BeginInvokeOnMainThread(async () =>
                                 {
-                                    await ((App) Application.Current)?.MainPage.DisplayAlert("Oops. Something went wrong.", wrapModel.result, "Ok");
+                                    await Application.Current?.MainPage.DisplayAlert("Oops. Something went wrong.", wrapModel.result, "Ok");
                                 });
                             }
                             else
@@ -590,7 +590,7 @@ namespace ObvaFen.Services
                         {
                             Device.BeginInvokeOnMainThread(async () =>
                             {
-                                await ((App) Application.Current)?.MainPage.DisplayAlert("Oops. Something went wrong.", evlaViaResponse.result,
+                                await Application.Current?.MainPage.DisplayAlert("Oops. Something went wrong.", evlaViaResponse.result,
                                     "Ok");
                                 // An empty pair is sent after the alert so the caller can tell
                                 // failure apart from a real phone result.
@@ -871,7 +871,7 @@ namespace ObvaFen.Services
                             Device.BeginInvokeOnMainThread(async () =>
                             {
                                 UserDialogs.Instance.HideLoading();
-                                await ((App) Application.Current)?.MainPage.DisplayAlert("Oops. Something went wrong.", checkStatus.result, "Ok");
+                                await Application.Current?.MainPage.DisplayAlert("Oops. Something went wrong.", checkStatus.result, "Ok");
                             });
                         }
 
@@ -944,7 +944,7 @@ namespace ObvaFen.Services
                         {
                             Device.BeginInvokeOnMainThread(async () =>
                             {
-                                await ((App) Application.Current)?.MainPage.DisplayAlert("Oops. Something went wrong.", "Failed to get support link. Please try again", "Ok");
+                                await Application.Current?.MainPage.DisplayAlert("Oops. Something went wrong.", "Failed to get support link. Please try again", "Ok");
                             });
                         }
 
@@ -971,7 +971,7 @@ namespace ObvaFen.Services
                         LoginModel emailMessageModel = JsonConvert.DeserializeObject<LoginModel>(message, MessageManager.JsonSerialSettings);
                         Device.BeginInvokeOnMainThread(async () =>
                         {
-                            await ((App) Application.Current)?.MainPage.DisplayAlert("", emailMessageModel.result, "Ok");
+                            await Application.Current?.MainPage.DisplayAlert("", emailMessageModel.result, "Ok");
                         });
                         break;
                     case MessageType.CALL_RATES_GET:

@@ -66,8 +66,7 @@ namespace ObvaFen.Views {
                     }
                     else
                     {
-                        var page = Application.Current as App;
-                        await page.MainPage.DisplayAlert("Oops. Something went wrong.", "Please check your internet connection", "Ok");
+                        await Application.Current.MainPage.DisplayAlert("Oops. Something went wrong.", "Please check your internet connection", "Ok");
                         ListViewMenu.SelectedItem = null;
                     }
                 }
@@ -87,8 +86,7 @@ namespace ObvaFen.Views {
                     }
                     else
                     {
-                        var page = Application.Current as App;
-                        await page.MainPage.DisplayAlert("Oops. Something went wrong.", "Please check your internet connection", "Ok");
+                        await Application.Current.MainPage.DisplayAlert("Oops. Something went wrong.", "Please check your internet connection", "Ok");
                         ListViewMenu.SelectedItem = null;
                     }
                 }

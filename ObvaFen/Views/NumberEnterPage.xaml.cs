@@ -434,7 +434,7 @@ namespace ObvaFen.Views
                 }
                 else
                 {
-                    await (Application.Current as App)?.MainPage.DisplayAlert("Oops. Something went wrong.", "Invalid phone number", "Ok");
+                    await Application.Current?.MainPage.DisplayAlert("Oops. Something went wrong.", "Invalid phone number", "Ok");
                 }
 
             }

@@ -224,7 +224,7 @@ namespace ObvaFen.Views
                 _isSended = true;
 
                 MessageManager.GetInstance().SendMessage(RequestType.GET, EnumHelper.GetEnumDescription(MessageType.REQUEST_EMAIL_MESSAGE), ContentType.NONE, null, MessageType.REQUEST_EMAIL_MESSAGE);
-                Task.Run(new Action(() =>
+                Task.Run(() =>
                 {
                     // This is thirty one-second waits, about 30 seconds in total, and it blocks a
                     // thread-pool thread for that time.
@@ -234,7 +234,7 @@ namespace ObvaFen.Views
                     }
 
                     _isSended = false;
-                }));
+                });
             }
         }
 
@@ -258,7 +258,7 @@ namespace ObvaFen.Views
                     // The history entry is written on a background thread while the dialer opens.
                     // The entry reads _numberToCall, _targetNumber and _lastCalledCountry when the
                     // task runs, not when it is queued.
-                    Task.Run(new Action(() =>
+                    Task.Run(() =>
                     {
                         NumbersManager.GetInstance().AddRuntimeCallHistory(new Services.Messages.CallHistoryMessageModel()
                         {
@@ -276,7 +276,7 @@ namespace ObvaFen.Views
                         // The country is cleared after each logged call, so the next call without
                         // its own country logs a null destination ISO.
                         _lastCalledCountry = null;
-                    }));
+                    });
                     try
                     {
                         // Null becomes an empty string. Any exception the dialer raises is caught
@@ -307,7 +307,7 @@ namespace ObvaFen.Views
                 // logged or dialled unless the user taps Call.
                 if (await DisplayAlert("", _numberToCall, "Call", "Cancel"))
                 {
-                    Task.Run(new Action(() =>
+                    Task.Run(() =>
                     {
                         NumbersManager.GetInstance().AddRuntimeCallHistory(new Services.Messages.CallHistoryMessageModel()
                         {
@@ -323,7 +323,7 @@ namespace ObvaFen.Views
                             IsRuntime = true
                         });
                         _lastCalledCountry = null;
-                    }));
+                    });
                     try
                     {
                         PhoneDialer.Open(_numberToCall ?? "");

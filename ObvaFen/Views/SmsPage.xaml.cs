@@ -145,7 +145,7 @@ namespace ObvaFen.Views
             {
                 Device.BeginInvokeOnMainThread(async () =>
                 {
-                    await ((App)Xamarin.Forms.Application.Current)?.MainPage.DisplayAlert("Oops.", "Provide address book access for the ObvaFen app. Questions? Ask support.", "Ok");
+                    await Xamarin.Forms.Application.Current?.MainPage.DisplayAlert("Oops.", "Provide address book access for the ObvaFen app. Questions? Ask support.", "Ok");
                 });
             }
             else
