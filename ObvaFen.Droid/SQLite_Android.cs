@@ -21,8 +21,7 @@ namespace ObvaFen.Droid
 		public string GetDatabasePath(string filename)
 		{
 			string path = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
-			var temppath = Path.Combine(path, filename);
-			return temppath;
+			return Path.Combine(path, filename);
 		}
 	}
 }

@@ -253,7 +253,7 @@ namespace ObvaFen.Views
                         {
                             // Runtime entries are stored with zero minutes and price. CallDateTime
                             // is UTC, formatted without an offset or fractional seconds.
-                            var res = await NumbersManager.GetInstance().AddRuntimeCallHistory(new CallHistoryMessageModel()
+                            var history = await NumbersManager.GetInstance().AddRuntimeCallHistory(new CallHistoryMessageModel()
                             {
                                 CallerID = MessageManager.GetInstance().MyNumber.ToString(),
                                 LocalNumber = _numberToCall,
@@ -266,7 +266,6 @@ namespace ObvaFen.Views
                                 Price = 0,
                                 IsRuntime = true
                             });
-                            var history = res;
                             // The country is cleared only after the record has captured it, so a
                             // later call that has no country sends a null CountryToISO.
                             _lastCalledCountry = null;
@@ -357,7 +356,7 @@ namespace ObvaFen.Views
                 if (res)
                 {
                     Task.Run(async () => {
-                        var historyCall = await NumbersManager.GetInstance().AddRuntimeCallHistory(new CallHistoryMessageModel()
+                        var history = await NumbersManager.GetInstance().AddRuntimeCallHistory(new CallHistoryMessageModel()
                         {
                             CallerID = MessageManager.GetInstance().MyNumber.ToString(),
                             LocalNumber = _numberToCall,
@@ -370,7 +369,6 @@ namespace ObvaFen.Views
                             Price = 0,
                             IsRuntime = true
                         });
-                        var history = historyCall;
                         _lastCalledCountry = null;
 
                         Device.BeginInvokeOnMainThread(() =>

@@ -259,7 +259,7 @@ namespace ObvaFen.Views
             hideKeyboardTap.Tapped += HideKeyboard;
             contactsLayout.GestureRecognizers.Add(hideKeyboardTap);
 
-            var contactsList = ContactsList = new ListView(ListViewCachingStrategy.RecycleElement)
+            ContactsList = new ListView(ListViewCachingStrategy.RecycleElement)
             {
                 HasUnevenRows = true,
                 BackgroundColor = lightGray,
@@ -267,10 +267,10 @@ namespace ObvaFen.Views
                 VerticalOptions = LayoutOptions.FillAndExpand,
                 HorizontalOptions = LayoutOptions.CenterAndExpand
             };
-            contactsList.SetBinding(ListView.ItemsSourceProperty, new Binding("ContactsItems"));
-            contactsList.ItemTapped += ContactTapped;
-            contactsList.ItemTemplate = new DataTemplate(CreateContactCell);
-            contactsLayout.Children.Add(contactsList);
+            ContactsList.SetBinding(ListView.ItemsSourceProperty, new Binding("ContactsItems"));
+            ContactsList.ItemTapped += ContactTapped;
+            ContactsList.ItemTemplate = new DataTemplate(CreateContactCell);
+            contactsLayout.Children.Add(ContactsList);
 
             var smsButtonsLayout = new StackLayout
             {
