@@ -148,17 +148,17 @@ namespace ObvaFen.Views
                 }
                 else
                 {
-                    var callableNumbs = "+" + new string(args.NewTextValue.Where(c => char.IsDigit(c)).ToArray());
+                    var callableNumber = "+" + new string(args.NewTextValue.Where(c => char.IsDigit(c)).ToArray());
 
                     // A leading "011" after the "+" is dropped, so "+011442" is looked up as
                     // "+442". The length check keeps at least one digit after it.
-                    if (!string.IsNullOrEmpty(callableNumbs) && callableNumbs.Contains("011"))
+                    if (!string.IsNullOrEmpty(callableNumber) && callableNumber.Contains("011"))
                     {
-                        if (callableNumbs.IndexOf("011") == 1 && callableNumbs.Length > 4)
-                            callableNumbs = callableNumbs.Remove(1, 3);
+                        if (callableNumber.IndexOf("011") == 1 && callableNumber.Length > 4)
+                            callableNumber = callableNumber.Remove(1, 3);
                     }
 
-                    if (string.IsNullOrEmpty(callableNumbs))
+                    if (string.IsNullOrEmpty(callableNumber))
                     {
                         _viewModel.Country = null;
                         _viewModel.MinutesAvailable = "0 min available.";
@@ -171,9 +171,9 @@ namespace ObvaFen.Views
                             _viewModel.Country = null;
                             _viewModel.MinutesAvailable = "0 min available.";
                         }
-                        else if (NumbersManager.GetInstance().CachedRates.ContainsKey(callableNumbs))
+                        else if (NumbersManager.GetInstance().CachedRates.ContainsKey(callableNumber))
                         {
-                            var rateItem = NumbersManager.GetInstance().CachedRates[callableNumbs];
+                            var rateItem = NumbersManager.GetInstance().CachedRates[callableNumber];
                             // Whole minutes only: a balance of 10 at a cost of 0.3 gives 33.
                             int amount = (int)(ProfileManager.GetInstance().Balance / rateItem.Cost);
 
@@ -181,23 +181,22 @@ namespace ObvaFen.Views
                                 _viewModel.Country = NumbersManager.GetInstance().GetCountries()[rateItem.ISO][0];
 
                             _viewModel.MinutesAvailable = string.Format("{0} min available.", amount);
-                            _viewModel.LastSentNumber = callableNumbs;
+                            _viewModel.LastSentNumber = callableNumber;
                         }
-                        else if (NumbersManager.GetInstance().SortedCodeIso.ContainsKey(callableNumbs))
+                        else if (NumbersManager.GetInstance().SortedCodeIso.ContainsKey(callableNumber))
                         {
-                            var key = callableNumbs;
-                            _viewModel.Country = NumbersManager.GetInstance().GetCountries()[NumbersManager.GetInstance().SortedCodeIso[key]][0];
+                            _viewModel.Country = NumbersManager.GetInstance().GetCountries()[NumbersManager.GetInstance().SortedCodeIso[callableNumber]][0];
 
                             var subscribedCode = 0;
                             // Strips the "+" for the request path, so "+44" requests code 44.
-                            if (callableNumbs.Contains("+"))
-                                subscribedCode = Int32.Parse(key.Split('+')[1]);
+                            if (callableNumber.Contains("+"))
+                                subscribedCode = Int32.Parse(callableNumber.Split('+')[1]);
                             else
-                                subscribedCode = Int32.Parse(key);
+                                subscribedCode = Int32.Parse(callableNumber);
 
                             // The requested code and its country are recorded in RequestedCodes
                             // before the rate request goes out.
-                            NumbersManager.GetInstance().RequestedCodes.Add(new CachedRateModel { ISO = _viewModel.Country?.ISO, Code = callableNumbs });
+                            NumbersManager.GetInstance().RequestedCodes.Add(new CachedRateModel { ISO = _viewModel.Country?.ISO, Code = callableNumber });
 
                             MessageManager.GetInstance().SendMessage(
                                 RequestType.GET,
@@ -206,7 +205,7 @@ namespace ObvaFen.Views
                                 null,
                                 MessageType.CALL_RATES_GET);
                         }
-                        else if (callableNumbs.Length > 5)
+                        else if (callableNumber.Length > 5)
                         {
                             // A paste, a pass that stripped formatting, or a first entry can carry
                             // a full number, so the country is found by trying the longest prefix
@@ -215,43 +214,42 @@ namespace ObvaFen.Views
                             if (_isEdited ||
                                 string.IsNullOrEmpty(args.OldTextValue) || args.NewTextValue.Length - args.OldTextValue.Length > 1)
                             {
-                                var callableNumb = callableNumbs;
+                                var prefix = callableNumber;
                                 // The scan starts at "+" plus five digits and drops one character
                                 // per pass, down to "+" and one digit. For "+442071" it tries
                                 // "+44207", "+4420", "+442", then "+44".
-                                callableNumb = callableNumb.Substring(0, 6);
-                                int length = callableNumb.Length;
+                                prefix = prefix.Substring(0, 6);
+                                int length = prefix.Length;
                                 while (length > 1)
                                 {
-                                    if (NumbersManager.GetInstance().SortedCodeIso.ContainsKey(callableNumb))
+                                    if (NumbersManager.GetInstance().SortedCodeIso.ContainsKey(prefix))
                                     {
-                                        _viewModel.Country = NumbersManager.GetInstance().GetCountries()[NumbersManager.GetInstance().SortedCodeIso[callableNumb]][0];
+                                        _viewModel.Country = NumbersManager.GetInstance().GetCountries()[NumbersManager.GetInstance().SortedCodeIso[prefix]][0];
                                         break;
                                     }
-                                    if (NumbersManager.GetInstance().CachedRates.ContainsKey(callableNumb))
+                                    if (NumbersManager.GetInstance().CachedRates.ContainsKey(prefix))
                                     {
-                                        var rat = NumbersManager.GetInstance().CachedRates[callableNumb];
-                                        if (rat.ISO != null)
-                                            _viewModel.Country = NumbersManager.GetInstance().GetCountries()[rat.ISO][0];
+                                        var prefixRate = NumbersManager.GetInstance().CachedRates[prefix];
+                                        if (prefixRate.ISO != null)
+                                            _viewModel.Country = NumbersManager.GetInstance().GetCountries()[prefixRate.ISO][0];
 
-                                        int amount = (int)(ProfileManager.GetInstance().Balance / rat.Cost);
+                                        int amount = (int)(ProfileManager.GetInstance().Balance / prefixRate.Cost);
 
                                         _viewModel.MinutesAvailable = string.Format("{0} min available.", amount);
-                                        _viewModel.LastSentNumber = callableNumbs;
+                                        _viewModel.LastSentNumber = callableNumber;
                                         break;
                                     }
 
-                                    callableNumb = callableNumb.Substring(0, --length);
+                                    prefix = prefix.Substring(0, --length);
                                 }
 
-                                var subscribeCode = callableNumbs;
                                 var code = "";
-                                if (callableNumbs.Contains("+"))
-                                    code = subscribeCode.Split('+')[1];
+                                if (callableNumber.Contains("+"))
+                                    code = callableNumber.Split('+')[1];
                                 else
-                                    code = subscribeCode;
+                                    code = callableNumber;
 
-                                NumbersManager.GetInstance().RequestedCodes.Add(new CachedRateModel { ISO = _viewModel.Country?.ISO, Code = callableNumbs });
+                                NumbersManager.GetInstance().RequestedCodes.Add(new CachedRateModel { ISO = _viewModel.Country?.ISO, Code = callableNumber });
 
                                 MessageManager.GetInstance().SendMessage(
                                 RequestType.GET,
@@ -265,14 +263,13 @@ namespace ObvaFen.Views
                             }
                             else
                             {
-                                var subscribeCode = callableNumbs;
                                 string code = "";
-                                if (callableNumbs.Contains("+"))
-                                    code = subscribeCode.Split('+')[1];
+                                if (callableNumber.Contains("+"))
+                                    code = callableNumber.Split('+')[1];
                                 else
-                                    code = subscribeCode;
+                                    code = callableNumber;
 
-                                NumbersManager.GetInstance().RequestedCodes.Add(new CachedRateModel { ISO = _viewModel.Country?.ISO, Code = callableNumbs });
+                                NumbersManager.GetInstance().RequestedCodes.Add(new CachedRateModel { ISO = _viewModel.Country?.ISO, Code = callableNumber });
 
                                 MessageManager.GetInstance().SendMessage(
                                 RequestType.GET,
@@ -373,26 +370,26 @@ namespace ObvaFen.Views
             var localPhone = NumbersManager.GetInstance().GetAccessNumberToCall();
             if (localPhone != null)
             {
-                string NumberField1 = "+" + new string(NumberField.Text.Where(c => char.IsDigit(c)).ToArray());
+                string destinationDigits = "+" + new string(NumberField.Text.Where(c => char.IsDigit(c)).ToArray());
                 // The same "011" normalisation as in the lookup, then the "+" is removed, because
                 // the digits are keyed in after the access number.
-                if (NumberField1.Contains("011") && NumberField1.IndexOf("011") == 1 && NumberField1.Length > 4)
-                    NumberField1 = NumberField1.Remove(1, 3);
+                if (destinationDigits.Contains("011") && destinationDigits.IndexOf("011") == 1 && destinationDigits.Length > 4)
+                    destinationDigits = destinationDigits.Remove(1, 3);
 
-                if (NumberField1.Contains("+"))
-                    NumberField1 = NumberField1.Split('+')[1];
+                if (destinationDigits.Contains("+"))
+                    destinationDigits = destinationDigits.Split('+')[1];
 
-                var MyNumber = MessageManager.GetInstance().MyNumber.GetUrlNumber();
+                var myNumber = MessageManager.GetInstance().MyNumber.GetUrlNumber();
                 // Only the last 10 digits of the own number are sent. "12025550123" becomes
                 // "2025550123".
-                if (MyNumber.Length > 10)
-                    MyNumber = MyNumber.Substring(MyNumber.Length - 10);
+                if (myNumber.Length > 10)
+                    myNumber = myNumber.Substring(myNumber.Length - 10);
 
                 if (CallFromKeyboard != null)
                 {
                     // The dial string is the access number, two "," pauses, the destination
                     // digits, "*", the own number, the PIN, then "#".
-                    var simNumber = localPhone.Phones[0] + ",," + NumberField1 + "*" + MyNumber + ProfileManager.GetInstance().MyProfileLogic.pin + "#";
+                    var simNumber = localPhone.Phones[0] + ",," + destinationDigits + "*" + myNumber + ProfileManager.GetInstance().MyProfileLogic.pin + "#";
 
                     var localPair = new LocalPhonePair();
                     localPair.local = simNumber;
