@@ -41,11 +41,11 @@ namespace ObvaFen
             var token = Preferences.Get("accessToken", "");
             var profile = Preferences.Get("myProfile", "");
             var localnumber = Preferences.Get("myNumber", "");
-            long degfaultTime = 0;
+            long defaultTime = 0;
             // Missing timestamps default to 0. That value is sent to the rates request and decides
             // the address book path.
-            ProfileManager.GetInstance().LastGetAddressBookRequest = Preferences.Get("updateTime", degfaultTime);
-            ProfileManager.GetInstance().LastCallRatesRequest = Preferences.Get("ratesRequestTime", degfaultTime);
+            ProfileManager.GetInstance().LastGetAddressBookRequest = Preferences.Get("updateTime", defaultTime);
+            ProfileManager.GetInstance().LastCallRatesRequest = Preferences.Get("ratesRequestTime", defaultTime);
             double defaultbalance = 0;
             // The stored balance is shown until the balance request answers.
             ProfileManager.GetInstance().Balance = Preferences.Get("balance", defaultbalance);

@@ -21,7 +21,7 @@ namespace ObvaFen.Models
         private bool _isFavourite;
         private bool _isCalculated;
         private bool _isExpandable;
-        private string _avaliableText;
+        private string _availableText;
         private double _rotate;
         private string _flag = "";
         private string _countryName = "";
@@ -76,14 +76,14 @@ namespace ObvaFen.Models
 
         public void CalculateTime()
         {
-            // Every lookup must succeed. Otherwise IsCalculated is false and AvaliableText keeps
+            // Every lookup must succeed. Otherwise IsCalculated is false and AvailableText keeps
             // its previous value.
             if(_countryModel != null && _countryModel.ISO != null && _logicModel != null && _logicModel.SellType != null && NumbersManager.GetInstance().Rates.ContainsKey(_countryModel.ISO) && NumbersManager.GetInstance().Rates[_countryModel.ISO].ContainsKey(_logicModel.SellType))
             {
                 // Balance divided by the rate for this country ISO and sell type; the int cast
                 // drops the fraction. For example, balance 10 at rate 3 gives "3 min. avaliable."
                 var minutes = (int)(ProfileManager.GetInstance().Balance / NumbersManager.GetInstance().Rates[_countryModel.ISO][_logicModel.SellType]);
-                AvaliableText = $"{minutes} min. avaliable.";
+                AvailableText = $"{minutes} min. avaliable.";
                 IsCalculated = true;
             }
             else
@@ -140,10 +140,10 @@ namespace ObvaFen.Models
             get { return _isCalculated; }
             set { SetProperty(ref _isCalculated, value); }
         }
-        public string AvaliableText
+        public string AvailableText
         {
-            get { return _avaliableText; }
-            set { SetProperty(ref _avaliableText, value); }
+            get { return _availableText; }
+            set { SetProperty(ref _availableText, value); }
         }
         public bool IsExpandable
         {

@@ -35,7 +35,7 @@ namespace ObvaFen.Services
         /// <summary>
         /// Whether a load or sync of the phone's contacts has run to the end at least once.
         /// </summary>
-        public static bool ContactSettingsWaRunOnce()
+        public static bool ContactSettingsWasRunOnce()
         {
             return Preferences.Get(ContactSettingsRunOnceKey, false);
         }

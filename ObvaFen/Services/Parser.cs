@@ -335,7 +335,7 @@ namespace ObvaFen.Services
 
                             // Marks the next address book reply as a full fetch. That reply then
                             // requests avatars and the full call history.
-                            NumbersManager.GetInstance().IsAllBookReqested = true;
+                            NumbersManager.GetInstance().IsAllBookRequested = true;
                             // Only an existing account fetches its data here. A new account waits
                             // for the PROFILE_POST reply with status 205.
                             if (MessageManager.GetInstance().isUserExist)
@@ -668,7 +668,7 @@ namespace ObvaFen.Services
                         if (addressBookMessage?.book?.Count > 0)
                         {
                             //проходим все контакты которые слали на сервер и проверяем по полученной из сервера книге
-                            if (NumbersManager.GetInstance().IsAddresBookSended)
+                            if (NumbersManager.GetInstance().IsAddressBookSended)
                             {
                                 var editedContacts = NumbersManager.GetInstance().EditedContacts;
                                 foreach (var book in addressBookMessage.book)
@@ -757,7 +757,7 @@ namespace ObvaFen.Services
 
                                 // Cleared only when the book had contacts. An empty reply leaves
                                 // the flag set.
-                                NumbersManager.GetInstance().IsAddresBookSended = false;
+                                NumbersManager.GetInstance().IsAddressBookSended = false;
                             }
 
                             //1.1добавляем все новые контакты  2.1обновляем все старые контакты 
@@ -791,7 +791,7 @@ namespace ObvaFen.Services
                             MessageManager.GetInstance().InvokeCallBack(messageType, null);
                         }
 
-                        if (NumbersManager.GetInstance().IsAllBookReqested)
+                        if (NumbersManager.GetInstance().IsAllBookRequested)
                         {
                             MessageManager.GetInstance().SendMessage(RequestType.GET, EnumHelper.GetEnumDescription(MessageType.AVATARS_GET), ContentType.NONE, null,
                                 MessageType.AVATARS_GET);
@@ -803,7 +803,7 @@ namespace ObvaFen.Services
                         {
                             int count = 0;
                             //если был запрос на все контакты необходимо подгрузить историю за все времен , иначе запрашиваем по 20 звонков
-                            if (NumbersManager.GetInstance().IsAllBookReqested)
+                            if (NumbersManager.GetInstance().IsAllBookRequested)
                             {
                                 try
                                 {
@@ -829,7 +829,7 @@ namespace ObvaFen.Services
 
                         // Both flags are reset for every reply, so only the reply that follows a
                         // full request counts as full.
-                        NumbersManager.GetInstance().IsAllBookReqested = false;
+                        NumbersManager.GetInstance().IsAllBookRequested = false;
                         MessageManager.GetInstance().IsBookRequested = false;
                         break;
                     case MessageType.ADDRESSBOOK_POST:
@@ -837,7 +837,7 @@ namespace ObvaFen.Services
                         //  если что-то пошло не так - лочим на новую отправку запроса 
                         if (!checkStatus.success)
                         {
-                            NumbersManager.GetInstance().IsAddresBookSended = false;
+                            NumbersManager.GetInstance().IsAddressBookSended = false;
                         }
                         // The server stores all of a post or nothing: the rejected edits are
                         // dropped, and the whole book is fetched below to put its version back.

@@ -125,7 +125,7 @@ namespace ObvaFen.ViewModels
         {
             LoadContactsCommand = new Command(async () => await ExecuteLoadItemsCommand());
             ReLoadContactsCommand = new Command(async () => await ExecuteReLoadItemsCommand());
-            RefreshContactsCommand = new Command(async () => await RefresItemsCommand());
+            RefreshContactsCommand = new Command(async () => await RefreshItemsCommand());
             LoadHistoryCommand = new Command(async () => await LoadHistory());
             // Runs on the main thread because RefreshHistory clears and refills HistoryItems,
             // which the list is bound to.
@@ -246,7 +246,7 @@ namespace ObvaFen.ViewModels
         /// Обновялем данные для ListView
         /// </summary>
         /// <returns>таск</returns>
-        private async Task RefresItemsCommand()
+        private async Task RefreshItemsCommand()
         {
             if (IsBusy)
                 return;

@@ -38,7 +38,7 @@ namespace ObvaFen.ViewModels
             Number.Number = "";
         }
 
-        public void ShowCountysCodes()
+        public void ShowCountryCodes()
         {
             // IsBusy ends false on both paths; a failure is only written to the console, and
             // CountryFlags keeps its previous value.

@@ -17,7 +17,7 @@ namespace ObvaFen.ViewModels
     {
 
         #region params
-        public RatesStore ReatesStore;
+        public RatesStore RatesStore;
         private RatesView _lastExpandedInfo = null;
         private string _balance;
 
@@ -39,7 +39,7 @@ namespace ObvaFen.ViewModels
 
         public RatesViewModel()
         {
-            ReatesStore = new RatesStore();
+            RatesStore = new RatesStore();
             RatesItems = new ObservableCollection<RatesView>();
             // The load is posted to the main thread, which the bound RatesItems belongs to, and
             // its returned task is not awaited, so the command returns before any rates are in
@@ -48,7 +48,7 @@ namespace ObvaFen.ViewModels
                 {
                     ExecuteLoadItemsCommand();
                 }));
-            RefreshRates = new Command(async () => await RefresItemsCommand());
+            RefreshRates = new Command(async () => await RefreshItemsCommand());
             // Rates that arrive after the page was built (from the server or the local store)
             // reload the list.
             NumbersManager.GetInstance().OnRatesLoadedCallBack += () => LoadRates.Execute(null);
@@ -67,7 +67,7 @@ namespace ObvaFen.ViewModels
             IsBusy = true;
             try
             {
-                var items = await ReatesStore.GetItemsAsync(true);
+                var items = await RatesStore.GetItemsAsync(true);
                 // Cleared once the rates are in, so a failed fetch leaves the list as it was.
                 RatesItems.Clear();
                 // Rows are listed by CountryName in ascending order.
@@ -91,7 +91,7 @@ namespace ObvaFen.ViewModels
         /// Обновялем данные для ListView
         /// </summary>
         /// <returns>таск</returns>
-        private async Task RefresItemsCommand()
+        private async Task RefreshItemsCommand()
         {
             if (IsBusy)
                 return;
@@ -100,7 +100,7 @@ namespace ObvaFen.ViewModels
 
             try
             {
-                await ReatesStore.RefreshItems();
+                await RatesStore.RefreshItems();
             }
             catch (Exception e)
             {

@@ -24,8 +24,8 @@ namespace ObvaFen.Views {
             InitializeComponent();
             _viewModel = new MenuPageViewModel();
             BindingContext = _viewModel;
-            // Replies to the link requests sent from this menu are delivered to HandelCallBack.
-            MessageManager.GetInstance().RegisterCallBack(HandelCallBack);
+            // Replies to the link requests sent from this menu are delivered to HandleCallBack.
+            MessageManager.GetInstance().RegisterCallBack(HandleCallBack);
 
         //Menu items that is displayed under Images on the side menu
             MenuItems = new List<HomeMenuItem>
@@ -57,7 +57,7 @@ namespace ObvaFen.Views {
                         if (!ProfileManager.GetInstance().IsRefRequestSended) {
                             ProfileManager.GetInstance().IsRefRequestSended = true;
                             // The server's reply does not come back here. It arrives through
-                            // HandelCallBack as DEPOSIT_REF_GET.
+                            // HandleCallBack as DEPOSIT_REF_GET.
                             MessageManager.GetInstance().SendMessage(Enums.RequestType.GET,EnumHelper.GetEnumDescription(Enums.MessageType.DEPOSIT_REF_GET),Enums.ContentType.NONE,null,Enums.MessageType.DEPOSIT_REF_GET);
                             // Resetting the selection lets the same item be tapped again, because
                             // ItemSelected only fires when the selection changes.
@@ -110,7 +110,7 @@ namespace ObvaFen.Views {
         }
 
     //Handles call backs
-        private void HandelCallBack(Enums.MessageType type, object message) {
+        private void HandleCallBack(Enums.MessageType type, object message) {
             switch (type) {
                 case Enums.MessageType.DEPOSIT_REF_GET:
                     // The callback may run off the UI thread, so the browser is launched on the

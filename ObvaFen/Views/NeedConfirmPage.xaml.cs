@@ -98,7 +98,7 @@ namespace ObvaFen.Views
             base.OnAppearing();
         }
 
-        private void VerifyButtonCliked(object sender, EventArgs e)
+        private void VerifyButtonClicked(object sender, EventArgs e)
         {
             ConfigManager.GetInstance().isRefreshButtonPressed = true;
             UserDialogs.Instance.ShowLoading("Loading user data");

@@ -174,7 +174,7 @@ namespace ObvaFen.Views
             // Registered first: flags that arrive meanwhile either come through the callback or
             // are already in the list.
             RegisterCallBackHandler();
-            _viewModel.ShowCountysCodes();
+            _viewModel.ShowCountryCodes();
             // Messaging reports server failures through this handler; it is cleared again wherever
             // the page navigates away.
             MessageManager.GetInstance().ServerUnable = ResendMessageFromDialog;
@@ -367,7 +367,7 @@ namespace ObvaFen.Views
                 case MessageType.COUNTRYFLAGS_GET:
                     Device.BeginInvokeOnMainThread(() =>
                     {
-                        _viewModel.ShowCountysCodes();
+                        _viewModel.ShowCountryCodes();
                         // While the no-connection alert is open, the splash stays visible;
                         // CheckConnection reveals the form once the alert is dismissed and the
                         // device is online.

@@ -38,7 +38,7 @@ namespace ObvaFen.Views
             {
                 // Before the first completed run the in-progress flag is reset, so a value left
                 // over from an earlier interrupted run cannot block loading.
-                if (!AppSettingsService.ContactSettingsWaRunOnce())
+                if (!AppSettingsService.ContactSettingsWasRunOnce())
                     AppSettingsService.SetContactSettings(false);
             }
 

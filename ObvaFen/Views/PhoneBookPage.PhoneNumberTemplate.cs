@@ -98,7 +98,7 @@ namespace ObvaFen.Views
 					TextColor = Color.FromRgb(150, 150, 150),
 					FontSize = 12
 				};
-				availableText.SetBinding(Label.TextProperty, "AvaliableText");
+				availableText.SetBinding(Label.TextProperty, "AvailableText");
 				// The availability text stays hidden until it has been calculated.
 				availableText.SetBinding(Label.IsVisibleProperty, "IsCalculated");
 

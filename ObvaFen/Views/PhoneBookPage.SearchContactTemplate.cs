@@ -8,7 +8,7 @@ namespace ObvaFen.Views
     {
         /// <summary>
         /// Builds the cell for one search result, bound to the row item's Flag, PhoneTypeString,
-        /// FormattedNumber, AvaliableText, IsCalculated, IsExpandable, Rotate and IsDeleted.
+        /// FormattedNumber, AvailableText, IsCalculated, IsExpandable, Rotate and IsDeleted.
         /// </summary>
         private object LoadSearchContactTemplate()
         {
@@ -96,7 +96,7 @@ namespace ObvaFen.Views
                 FontSize = 12,
                 TextColor = new Color(0.5882353186607361, 0.5882353186607361, 0.5882353186607361, 1)
             };
-            availableText.SetBinding(Label.TextProperty, "AvaliableText");
+            availableText.SetBinding(Label.TextProperty, "AvailableText");
             availableText.SetBinding(VisualElement.IsVisibleProperty, "IsCalculated");
             // The available text sits 16 below the bottom of the numbers row, measured by its
             // height. The X term multiplies by zero, so its left edge is fixed at 12.

@@ -301,9 +301,9 @@ namespace ObvaFen.Views
             if (propertyName == nameof(IsVisible))
             {
                 if (IsVisible)
-                    MessageManager.GetInstance().RegisterCallBack(new CallBack(HandelCallBack));
+                    MessageManager.GetInstance().RegisterCallBack(new CallBack(HandleCallBack));
                 else
-                    MessageManager.GetInstance().UnregisterCallBack(new CallBack(HandelCallBack));
+                    MessageManager.GetInstance().UnregisterCallBack(new CallBack(HandleCallBack));
 
                 RefreshNumberView();
             }
@@ -329,7 +329,7 @@ namespace ObvaFen.Views
             }
         }
 
-        void HandelCallBack(MessageType type, object message)
+        void HandleCallBack(MessageType type, object message)
         {
             switch (type)
             {

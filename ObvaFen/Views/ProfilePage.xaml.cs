@@ -130,7 +130,7 @@ namespace ObvaFen.Views
         {
             // The callback is registered on appearing and removed on disappearing, so only a
             // visible page handles profile and balance messages.
-            MessageManager.GetInstance().RegisterCallBack(HandelCallBack);
+            MessageManager.GetInstance().RegisterCallBack(HandleCallBack);
             // Invariant culture keeps a dot as the decimal separator in every locale, for example
             // 3.5 becomes "$3.50".
             _viewModel.Balance = "$" + ProfileManager.GetInstance().Balance.ToString("0.00", CultureInfo.InvariantCulture);
@@ -156,7 +156,7 @@ namespace ObvaFen.Views
 
         protected override void OnDisappearing()
         {
-            MessageManager.GetInstance().UnregisterCallBack(HandelCallBack);
+            MessageManager.GetInstance().UnregisterCallBack(HandleCallBack);
             base.OnDisappearing();
         }
 
@@ -358,7 +358,7 @@ namespace ObvaFen.Views
             _viewModel.IsEdit = false;
         }
 
-        private void HandelCallBack(MessageType type, object message)
+        private void HandleCallBack(MessageType type, object message)
         {
             switch (type)
             {

@@ -12,7 +12,7 @@ namespace ObvaFen.Views
         /// constructor has run it.
         /// </summary>
         private LongClickButton MenuButton;
-        private Frame SerachBarFrame;
+        private Frame SearchBarFrame;
         private GeneralSearchBar Search;
         private LongClickButton AddContact;
         private Image MyFlag;
@@ -95,7 +95,7 @@ namespace ObvaFen.Views
                 VerticalOptions = LayoutOptions.FillAndExpand
             };
             Search.TextChanged += OnTextChanged;
-            SerachBarFrame = new Frame
+            SearchBarFrame = new Frame
             {
                 Padding = 0,
                 HasShadow = false,
@@ -105,7 +105,7 @@ namespace ObvaFen.Views
                 HorizontalOptions = LayoutOptions.FillAndExpand,
                 Content = Search
             };
-            headerLayout.Children.Add(SerachBarFrame);
+            headerLayout.Children.Add(SearchBarFrame);
 
             var addContactLayout = new RelativeLayout
             {

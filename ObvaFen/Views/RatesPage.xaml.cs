@@ -42,7 +42,7 @@ namespace ObvaFen.Views
 			Keyboard.TappedCommand = _keyboardViewModel.ButtonTappedCommand;
 			Keyboard.CloseCommand = new Command(() => _keyboardViewModel.CloseTappedCommand.Execute(null));
 
-			SerachBarFrame.Scale = KeyboardCustomiz.GetInstance().GetScale();
+			SearchBarFrame.Scale = KeyboardCustomiz.GetInstance().GetScale();
 			// Only the top padding changes, to 10 percent of the height; the other sides keep
 			// their XAML values.
 			NumberLayout.Padding = new Thickness(NumberLayout.Padding.Left, SizeCustomizManager.GetInstance().PercentageToHeight(10), NumberLayout.Padding.Right, NumberLayout.Padding.Bottom);
@@ -50,7 +50,7 @@ namespace ObvaFen.Views
 			// closes it.
 			SwipeGestureRecognizer swipeGestureUp = new SwipeGestureRecognizer { Direction = SwipeDirection.Up };
 			swipeGestureUp.Swiped += (sender, e) => _keyboardViewModel.SlideOpenCommand.Execute(null);
-			SerachBarFrame.GestureRecognizers.Add(swipeGestureUp);
+			SearchBarFrame.GestureRecognizers.Add(swipeGestureUp);
 
 			Search.TextChanged += (object sender, TextChangedEventArgs e) => {
 				Search.search(e.NewTextValue);
@@ -161,7 +161,7 @@ namespace ObvaFen.Views
         {
             // The callback is registered while the page is visible and unregistered on
             // disappearing, so balance updates reach only a shown page.
-            MessageManager.GetInstance().RegisterCallBack(HandelCallBack);
+            MessageManager.GetInstance().RegisterCallBack(HandleCallBack);
 
             // The balance is formatted with the invariant culture so the decimal separator is
             // always a dot, for example 3.5 shows as "$3.50".
@@ -185,7 +185,7 @@ namespace ObvaFen.Views
 
         protected override void OnDisappearing()
         {
-            MessageManager.GetInstance().UnregisterCallBack(HandelCallBack);
+            MessageManager.GetInstance().UnregisterCallBack(HandleCallBack);
             // Clearing the search on leaving fires the text handler, which restores the full
             // sorted list.
             Search.Text = "";
@@ -193,7 +193,7 @@ namespace ObvaFen.Views
             base.OnDisappearing();
         }
 
-        private void HandelCallBack(MessageType type, object message)
+        private void HandleCallBack(MessageType type, object message)
         {
             if (type == MessageType.GET_BALANCE)
             {
@@ -429,7 +429,7 @@ namespace ObvaFen.Views
                         // The store is ordered by country name, so a rebuilt list keeps
                         // alphabetical order whichever way the text changed.
                         this._viewModel.RatesItems.Clear();
-                        foreach (RatesView country in _viewModel.ReatesStore.Items.OrderBy(x => x.CountryName))
+                        foreach (RatesView country in _viewModel.RatesStore.Items.OrderBy(x => x.CountryName))
                             {
                                 if (country.CountryName.ToLower().Contains(Search.Text.ToLower()))
                                 {
@@ -442,7 +442,7 @@ namespace ObvaFen.Views
                 else
                 {
                     _viewModel.RatesItems?.Clear();
-                    foreach (RatesView country in _viewModel.ReatesStore.Items.OrderBy(x => x.CountryName))
+                    foreach (RatesView country in _viewModel.RatesStore.Items.OrderBy(x => x.CountryName))
                     {
                         _viewModel.RatesItems?.Add(country);
                     }
@@ -451,7 +451,7 @@ namespace ObvaFen.Views
             else
             {
                 _viewModel.RatesItems?.Clear();
-                foreach (RatesView country in _viewModel.ReatesStore.Items.OrderBy(x => x.CountryName))
+                foreach (RatesView country in _viewModel.RatesStore.Items.OrderBy(x => x.CountryName))
                 {
                     _viewModel.RatesItems?.Add(country);
                 }

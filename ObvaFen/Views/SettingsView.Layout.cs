@@ -15,7 +15,7 @@ namespace ObvaFen.Views
         /// constructor has run it.
         /// </summary>
         private LongClickButton MenuButton;
-        private Frame SerachBarFrame;
+        private Frame SearchBarFrame;
         private GeneralSearchBar Search;
         private LongClickButton AddContact;
         private Image MyFlag;
@@ -77,7 +77,7 @@ namespace ObvaFen.Views
                 HorizontalOptions = LayoutOptions.FillAndExpand,
                 VerticalOptions = LayoutOptions.FillAndExpand
             };
-            SerachBarFrame = new Frame
+            SearchBarFrame = new Frame
             {
                 Padding = 0,
                 HasShadow = false,
@@ -121,7 +121,7 @@ namespace ObvaFen.Views
             {
                 Orientation = StackOrientation.Horizontal,
                 HorizontalOptions = LayoutOptions.StartAndExpand,
-                Children = { menuLayout, SerachBarFrame, addContactLayout, MyFlag }
+                Children = { menuLayout, SearchBarFrame, addContactLayout, MyFlag }
             };
             var topFrame = new Frame
             {
@@ -468,7 +468,7 @@ namespace ObvaFen.Views
             }
 
             RegisterName("MenuButton", MenuButton);
-            RegisterName("SerachBarFrame", SerachBarFrame);
+            RegisterName("SearchBarFrame", SearchBarFrame);
             RegisterName("Search", Search);
             RegisterName("AddContact", AddContact);
             RegisterName("MyFlag", MyFlag);

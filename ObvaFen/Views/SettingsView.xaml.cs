@@ -125,7 +125,7 @@ namespace ObvaFen.Views
         {
             // The callback is registered only while the page is visible and removed on
             // disappearing, so balance updates never reach a hidden page.
-            MessageManager.GetInstance().RegisterCallBack(HandelCallBack);
+            MessageManager.GetInstance().RegisterCallBack(HandleCallBack);
 
             _viewModel.IsContactsChooseOpened = false;
             // The invariant culture keeps a dot as the decimal separator whatever the device
@@ -144,11 +144,11 @@ namespace ObvaFen.Views
 
         protected override void OnDisappearing()
         {
-            MessageManager.GetInstance().UnregisterCallBack(HandelCallBack);
+            MessageManager.GetInstance().UnregisterCallBack(HandleCallBack);
             base.OnDisappearing();
         }
 
-        private void HandelCallBack(MessageType type, Object message)
+        private void HandleCallBack(MessageType type, Object message)
         {
             // Only balance responses are handled; every other message type is ignored here.
             if (type == MessageType.GET_BALANCE)

@@ -20,7 +20,7 @@ namespace ObvaFen.Views
         /// InitializeComponent; they stay null until the constructor has called it.
         /// </summary>
         private LongClickButton MenuButton;
-        private Frame SerachBarFrame;
+        private Frame SearchBarFrame;
         private GeneralSearchBar Search;
         private LongClickButton AddContact;
         private Image MyFlag;
@@ -105,7 +105,7 @@ namespace ObvaFen.Views
             menuLayout.Children.Add(menuIcon, Constraint.Constant(10), Constraint.Constant(10));
             headerLayout.Children.Add(menuLayout);
 
-            SerachBarFrame = new Frame
+            SearchBarFrame = new Frame
             {
                 Padding = new Thickness(0),
                 HasShadow = false,
@@ -123,8 +123,8 @@ namespace ObvaFen.Views
                 VerticalOptions = LayoutOptions.FillAndExpand
             };
             Search.TextChanged += OnTextChanged;
-            SerachBarFrame.Content = Search;
-            headerLayout.Children.Add(SerachBarFrame);
+            SearchBarFrame.Content = Search;
+            headerLayout.Children.Add(SearchBarFrame);
 
             var addContactLayout = new RelativeLayout
             {

@@ -127,7 +127,7 @@ namespace ObvaFen.Views
                 return;
             }
             _isAppearing = true;
-            MessageManager.GetInstance().RegisterCallBack(HandelCallBack);
+            MessageManager.GetInstance().RegisterCallBack(HandleCallBack);
             var permissions = new List<Permission>();
 
             if (await CrossPermissions.Current.CheckPermissionStatusAsync(Permission.Contacts) !=
@@ -206,7 +206,7 @@ namespace ObvaFen.Views
             _isAppearing = false;
         }
 
-        void HandelCallBack(MessageType type, object message)
+        void HandleCallBack(MessageType type, object message)
         {
             if (type == MessageType.GET_BALANCE)
             {
@@ -453,7 +453,7 @@ namespace ObvaFen.Views
         {
             // This pairs with the registration in OnAppearing, so balance updates stop while the
             // page is hidden.
-            MessageManager.GetInstance().UnregisterCallBack(HandelCallBack);
+            MessageManager.GetInstance().UnregisterCallBack(HandleCallBack);
             // Clearing the search fires OnTextChanged, which restores the full list for the next
             // visit.
             Search.Text = "";

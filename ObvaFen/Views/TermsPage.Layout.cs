@@ -21,7 +21,7 @@ namespace ObvaFen.Views
         /// constructor has run it.
         /// </summary>
         private LongClickButton MenuButton;
-        private Frame SerachBarFrame;
+        private Frame SearchBarFrame;
         private GeneralSearchBar Search;
         private LongClickButton AddContact;
         private Image MyFlag;
@@ -107,7 +107,7 @@ namespace ObvaFen.Views
             menuLayout.Children.Add(menuIcon, Constraint.Constant(10), Constraint.Constant(10));
             topBar.Children.Add(menuLayout);
 
-            SerachBarFrame = new Frame
+            SearchBarFrame = new Frame
             {
                 Padding = new Thickness(0),
                 HasShadow = false,
@@ -124,8 +124,8 @@ namespace ObvaFen.Views
                 HorizontalOptions = LayoutOptions.FillAndExpand,
                 VerticalOptions = LayoutOptions.FillAndExpand
             };
-            SerachBarFrame.Content = Search;
-            topBar.Children.Add(SerachBarFrame);
+            SearchBarFrame.Content = Search;
+            topBar.Children.Add(SearchBarFrame);
 
             var addContactLayout = new RelativeLayout
             {

@@ -127,7 +127,7 @@ namespace ObvaFen.Views
         {
             // The balance callback is registered only while the page is visible and removed in
             // OnDisappearing, so the singleton holds no handler for a hidden page.
-            MessageManager.GetInstance().RegisterCallBack(HandelCallBack);
+            MessageManager.GetInstance().RegisterCallBack(HandleCallBack);
             _viewModel.IsContactsChooseOpened = false;
             // Invariant culture keeps a dot as the decimal mark on every device locale, for
             // example "$12.50".
@@ -140,11 +140,11 @@ namespace ObvaFen.Views
         }
         protected override void OnDisappearing()
         {
-            MessageManager.GetInstance().UnregisterCallBack(HandelCallBack);
+            MessageManager.GetInstance().UnregisterCallBack(HandleCallBack);
             base.OnDisappearing();
         }
 
-        private void HandelCallBack(MessageType type, object message)
+        private void HandleCallBack(MessageType type, object message)
         {
             if (type == MessageType.GET_BALANCE)
             {

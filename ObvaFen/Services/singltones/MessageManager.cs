@@ -29,7 +29,7 @@ namespace ObvaFen.Services.singltones
         private CallBack _callBack;
         private Parser _parser;
         private List<BufferedMessageModel> _messageBuffer;
-        private Thread _sendinThread;
+        private Thread _sendingThread;
         private bool _isRunning;
         private int _responseCode;
         private const int ResendPause = 5000;
@@ -122,7 +122,7 @@ namespace ObvaFen.Services.singltones
         /// </summary>
         private void StartSendingThread()
         {
-            _sendinThread = new Thread(new ThreadStart(() =>
+            _sendingThread = new Thread(new ThreadStart(() =>
             {
                 while (_isRunning)
                 {
@@ -205,12 +205,12 @@ namespace ObvaFen.Services.singltones
 
                     Thread.Sleep(1);
                 }
-                Console.WriteLine(_sendinThread.Name + " killed");
+                Console.WriteLine(_sendingThread.Name + " killed");
             }));
 
-            _sendinThread.Name = "Sending Thread";
+            _sendingThread.Name = "Sending Thread";
             _isRunning = true;
-            _sendinThread.Start();
+            _sendingThread.Start();
         }
 
         private void PauseThread()

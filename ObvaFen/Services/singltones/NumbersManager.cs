@@ -91,11 +91,11 @@ namespace ObvaFen.Services.singltones
             }
         }
 
-        public bool IsAllBookReqested { get; set; }
+        public bool IsAllBookRequested { get; set; }
         public int PageSize { get { return 30; } }
         public List<CachedRateModel> RequestedCodes = new List<CachedRateModel>();
         public bool IsMessageSended;
-        public bool IsAddresBookSended;
+        public bool IsAddressBookSended;
         public bool IsNeedHistoryRequest = true;
         private List<EditedAvatarDBModel> _editedAvatars = new List<EditedAvatarDBModel>();
         private List<EditedAvatarDBModel> _editedAvatarsNoID = new List<EditedAvatarDBModel>();
@@ -259,7 +259,7 @@ namespace ObvaFen.Services.singltones
             RequestedCodes.Clear();
             LastSendedAvatarMessage = null;
             IsMessageSended = false;
-            IsAddresBookSended = false;
+            IsAddressBookSended = false;
             OnRatesLoadedCallBack = null;
             IsNeedHistoryRequest = true;
             IsAvatarsSended = false;
@@ -539,7 +539,7 @@ namespace ObvaFen.Services.singltones
         public void SendAddressBookMessage()
         {
             AddressBookMessage message = new AddressBookMessage { book = new List<AddressBookModel>() };
-            IsAddresBookSended = true;
+            IsAddressBookSended = true;
 
             foreach (AddressBookModel item in _editedContacts)
             {
@@ -767,7 +767,7 @@ namespace ObvaFen.Services.singltones
             // In a single-contact update the entry with the same server DBID is replaced and keeps
             // its local Id, so the avatar file named after that Id stays linked. In a full book
             // load, contacts are only added.
-            if (!IsAllBookReqested)
+            if (!IsAllBookRequested)
             {
                 foreach (AddressBookContact contact in _addressBookNumbers)
                 {

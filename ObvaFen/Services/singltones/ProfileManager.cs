@@ -56,7 +56,7 @@ namespace ObvaFen.Services.singltones
             }
         }
 
-        public bool IsPermissonsChecked { get; set; }
+        public bool IsPermissionsChecked { get; set; }
 
         ProfileManager()
         {
