@@ -18,10 +18,10 @@ namespace ObvaFen.Droid.Firebase
 
         // Saves nothing; the token is only passed to SendRegistrationToServer, which does no work,
         // so this service has no lasting effect.
-        public override async void OnNewToken(string p0)
+        public override async void OnNewToken(string token)
         {
-            base.OnNewToken(p0);
-            await SendRegistrationToServer(p0);
+            base.OnNewToken(token);
+            await SendRegistrationToServer(token);
         }
 
         public async Task SendRegistrationToServer(string token)

@@ -49,14 +49,14 @@ namespace ObvaFen.Droid.Firebase
             CommonData.GetInstance().FirebaseCallbackToken = tag;
         }
 
-		public override void OnNewToken(string p0)
+		public override void OnNewToken(string token)
         {
-            base.OnNewToken(p0);
+            base.OnNewToken(token);
 
             // An empty or null token never overwrites the last saved one.
-            if (!string.IsNullOrEmpty(p0))
+            if (!string.IsNullOrEmpty(token))
             {
-                Preferences.Set("firebaseToken", p0);
+                Preferences.Set("firebaseToken", token);
             }
         }
     }

@@ -283,10 +283,10 @@ namespace ObvaFen.Models
                     // loading constructor looks for. The picked image is read from temporary.png
                     // and copied over it.
                     string path = DependencyService.Get<ImageStrg>().GetImageStrgPath(string.Format("{0}.png", _logicModel.Id));
-                    string path1 = DependencyService.Get<ImageStrg>().GetImageStrgPath("temporary.png");
-                    if (System.IO.File.Exists(path1))
+                    string temporaryPath = DependencyService.Get<ImageStrg>().GetImageStrgPath("temporary.png");
+                    if (System.IO.File.Exists(temporaryPath))
                     {
-                        byte[] img = System.IO.File.ReadAllBytes(path1);
+                        byte[] img = System.IO.File.ReadAllBytes(temporaryPath);
                         System.IO.File.WriteAllBytes(path, img);
                     }
 
@@ -852,7 +852,7 @@ namespace ObvaFen.Models
             };
             numberLayout.Children.Add(favLayout);
 
-            SvgCachedImage grayFavImage = new SvgCachedImage()
+            SvgCachedImage favoriteImage = new SvgCachedImage()
             {
                 Source = "fav_number.svg",
                 VerticalOptions = LayoutOptions.Center,
@@ -861,7 +861,7 @@ namespace ObvaFen.Models
                 HorizontalOptions = LayoutOptions.Center
             };
 
-            SvgCachedImage yellowFavImage = new SvgCachedImage()
+            SvgCachedImage notFavoriteImage = new SvgCachedImage()
             {
                 Source = "fav_number.svg",
                 VerticalOptions = LayoutOptions.Center,
@@ -869,15 +869,15 @@ namespace ObvaFen.Models
                 HeightRequest = 19,
                 HorizontalOptions = LayoutOptions.Center
             };
-            CustomizerOfUIElements.GetInstance().ChangeSVGColor("#DCDCDC", yellowFavImage.Transformations);
+            CustomizerOfUIElements.GetInstance().ChangeSVGColor("#DCDCDC", notFavoriteImage.Transformations);
 
             // Both icons bind to IsFavourite, one directly and one through BooleanConverter, so
             // their visibility changes together with the flag.
-            yellowFavImage.SetBinding(VisualElement.IsVisibleProperty, new Binding("IsFavourite", converter: new BooleanConverter(), source: number));
-            grayFavImage.SetBinding(VisualElement.IsVisibleProperty, new Binding("IsFavourite", source: number));
+            notFavoriteImage.SetBinding(VisualElement.IsVisibleProperty, new Binding("IsFavourite", converter: new BooleanConverter(), source: number));
+            favoriteImage.SetBinding(VisualElement.IsVisibleProperty, new Binding("IsFavourite", source: number));
 
-            favLayout.Children.Add(grayFavImage);
-            favLayout.Children.Add(yellowFavImage);
+            favLayout.Children.Add(favoriteImage);
+            favLayout.Children.Add(notFavoriteImage);
 
             Label favLabel = new Label()
             {
@@ -918,12 +918,12 @@ namespace ObvaFen.Models
             };
             deleteLabel.GestureRecognizers.Add(deleteTap);
 
-            TapGestureRecognizer enTap = new TapGestureRecognizer();
-            enTap.Tapped += (sender, args) =>
+            TapGestureRecognizer flagTap = new TapGestureRecognizer();
+            flagTap.Tapped += (sender, args) =>
             {
                 EditFlagListener?.Invoke(number);
             };
-            numberContentLayout.GestureRecognizers.Add(enTap);
+            numberContentLayout.GestureRecognizers.Add(flagTap);
 
             TapGestureRecognizer typeTap = new TapGestureRecognizer();
             typeTap.Tapped += (sender, args) =>

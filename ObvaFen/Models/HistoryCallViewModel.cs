@@ -304,12 +304,12 @@ namespace ObvaFen.Models
             {
                 SetProperty(ref _isTextSeparatorVisible, value);
 
-                var isV = 0;
+                var separatorHeight = 0;
                 if(value)
                 {
-                    isV = 20;
+                    separatorHeight = 20;
                 }
-                Height = 145 + isV;
+                Height = 145 + separatorHeight;
             }
         }
 

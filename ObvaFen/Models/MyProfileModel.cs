@@ -98,12 +98,12 @@ namespace ObvaFen.Models
                         _isAvatarChanged = false;
 
                         var path = DependencyService.Get<ImageStrg>().GetImageStrgPath("my.png");
-                        var realpath = DependencyService.Get<ImageStrg>().GetImageStrgPath("temporarymy.png");
+                        var temporaryPath = DependencyService.Get<ImageStrg>().GetImageStrgPath("temporarymy.png");
                         // The picked photo is written to temporarymy.png and copied over my.png
                         // only here. Without that file, the existing my.png is uploaded.
-                        if(File.Exists(realpath))
+                        if(File.Exists(temporaryPath))
                         {
-                            var bytes = File.ReadAllBytes(realpath);
+                            var bytes = File.ReadAllBytes(temporaryPath);
                             File.WriteAllBytes(path, bytes);
                         }
 

@@ -542,10 +542,10 @@ namespace ObvaFen.Services
                     case MessageType.SUPPORT_LINK_POST:
                         if (responseCode < 400)
                         {
-                            var urlL = JsonConvert.DeserializeObject<SupportLinkWrapModel>(message, MessageManager.JsonSerialSettings);
+                            var supportLink = JsonConvert.DeserializeObject<SupportLinkWrapModel>(message, MessageManager.JsonSerialSettings);
                             // Stores the link returned by the support request that the 401/451
                             // path sends.
-                            ConfigManager.GetInstance().SupportURL = urlL.result;
+                            ConfigManager.GetInstance().SupportURL = supportLink.result;
                         }
 
                         break;

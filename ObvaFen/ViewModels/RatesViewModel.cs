@@ -123,7 +123,7 @@ namespace ObvaFen.ViewModels
             if (_lastExpandedInfo == ratesView)
             {
                 ratesView.HideOrShowRates();
-                UpdateContactView(_lastExpandedInfo);
+                UpdateRateView(_lastExpandedInfo);
                 _lastExpandedInfo = null;
             }
             else
@@ -131,11 +131,11 @@ namespace ObvaFen.ViewModels
                 if (_lastExpandedInfo != null)
                 {
                     _lastExpandedInfo.HideOrShowRates();
-                    UpdateContactView(_lastExpandedInfo);
+                    UpdateRateView(_lastExpandedInfo);
                 }
 
                 ratesView.HideOrShowRates();
-                UpdateContactView(ratesView);
+                UpdateRateView(ratesView);
                 _lastExpandedInfo = ratesView;
             }
 
@@ -155,7 +155,7 @@ namespace ObvaFen.ViewModels
             }
         }
 
-        private void UpdateContactView(RatesView rateView)
+        private void UpdateRateView(RatesView rateView)
         {
             // Removing and reinserting at the same index makes the list redraw the row; skipped
             // when the row is no longer listed.

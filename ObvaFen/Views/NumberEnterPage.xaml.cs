@@ -452,7 +452,7 @@ namespace ObvaFen.Views
             await Launcher.OpenAsync(new Uri(ConfigManager.GetInstance().SupportURL));
         }
 
-        async void TapGestureRecognizer_Tapped(object sender, EventArgs e)
+        async void TermsOfService_Tapped(object sender, EventArgs e)
         {
 			await Launcher.OpenAsync(new Uri(ConfigManager.GetInstance().TermsOfServiceURL));
 		}

@@ -57,10 +57,10 @@ namespace ObvaFen.Views
                 UserDialogs.Instance.ShowLoading("Load phone book...");
                 // Loaded is only set when LoadPhoneBook reports success; the contacts are still
                 // read and stored either way.
-                if (await syncfusionListView.Askey.LoadPhoneBook(screenProgressBar))
-                    syncfusionListView.Loaded = true;
+                if (await phoneContactsView.List.LoadPhoneBook(screenProgressBar))
+                    phoneContactsView.Loaded = true;
 
-                var contacts = syncfusionListView.Askey.GetContacts();
+                var contacts = phoneContactsView.List.GetContacts();
                 await App.DB.AddPhoneContactsAsync(contacts);
                 // One number containing "+" is enough to mark the contacts as not lacking a
                 // prefix. An empty list leaves the state unchanged.
@@ -88,7 +88,7 @@ namespace ObvaFen.Views
             var contactsWithoutPrefix = await App.DB.GetPhoneContactsWithoutPrefixAsync();
             if (contactsWithoutPrefix.Count > 0)
             {
-                syncfusionListView.Askey.ContactsList.ItemsSource = new ObservableCollection<PhoneBookItemModel>(await App.DB.GetPhoneContactsAsync());
+                phoneContactsView.List.ContactsList.ItemsSource = new ObservableCollection<PhoneBookItemModel>(await App.DB.GetPhoneContactsAsync());
                 string dialogTitle = "Synchronization allows to increase app speed";
                 string dialogDesc = "For correct work 'PhoneBook Cent' need permission 'CALL_PHONE'. Please allow permission on next screen.";
                 await UserDialogs.Instance.AlertAsync(dialogDesc, dialogTitle);
@@ -125,9 +125,9 @@ namespace ObvaFen.Views
         /// </summary>
         private async void ContactServices_RefreshPhoneBookPage()
         {
-            if (await syncfusionListView.Askey.LoadPhoneBook(screenProgressBar))
-                syncfusionListView.Loaded = true;
-            syncfusionListView.Askey.ContactsList.ItemsSource = new ObservableCollection<PhoneBookItemModel>(await App.DB.GetPhoneContactsAsync());
+            if (await phoneContactsView.List.LoadPhoneBook(screenProgressBar))
+                phoneContactsView.Loaded = true;
+            phoneContactsView.List.ContactsList.ItemsSource = new ObservableCollection<PhoneBookItemModel>(await App.DB.GetPhoneContactsAsync());
             AppSettingsService.SetContactsWithoutPrefixState(false);
         }
 
@@ -144,10 +144,10 @@ namespace ObvaFen.Views
         /// </summary>
         protected override bool OnBackButtonPressed()
         {
-            if(syncfusionListView.stackLayoutInvite.IsVisible)
+            if(phoneContactsView.stackLayoutInvite.IsVisible)
             {
-                syncfusionListView.stackLayoutInvite.IsVisible = false;
-                syncfusionListView.ShowSearch.ShowInRow = false;
+                phoneContactsView.stackLayoutInvite.IsVisible = false;
+                phoneContactsView.ShowSearch.ShowInRow = false;
                 return true;
             }
             return base.OnBackButtonPressed();

@@ -29,7 +29,7 @@ namespace ObvaFen.Views
             });
         }
 
-        private DataTemplate GetPhonebookLocalTemplate()
+        private DataTemplate GetCountryTemplate()
         {
             return new DataTemplate(() =>
             {

@@ -115,7 +115,7 @@ namespace ObvaFen.Views
             ShowAgainCheck.IsChecked = dontShowHowIt;
 
             RecentList.ItemTemplate = new DataTemplate(LoadRecentDataTemplate);
-            CountryPicker.ItemTemplate = GetPhonebookLocalTemplate();
+            CountryPicker.ItemTemplate = GetCountryTemplate();
             TypePicker.ItemTemplate = GetValueTemplate();
 
             _viewModel.CheckIfAreAnyContacts = CheckIfAreAnyContacts;
@@ -133,7 +133,7 @@ namespace ObvaFen.Views
                 else
                     _viewModel.OpenedContact.CancelEdit();
                 _viewModel.IsEnabled = false;
-                IsVisableContactBttns(false);
+                HideContactButtons(false);
             };
             AddNumberButton.Clicked += (sender, e) =>
             {
@@ -488,10 +488,10 @@ namespace ObvaFen.Views
             }
         }
 
-        private void IsVisableContactBttns(bool value)
+        private void HideContactButtons(bool hide)
         {
-            BackButton.IsVisible = !value;
-            EditButton.IsVisible = !value;
+            BackButton.IsVisible = !hide;
+            EditButton.IsVisible = !hide;
         }
         
         private async void AddPhoto(object sender, EventArgs e)
@@ -633,7 +633,7 @@ namespace ObvaFen.Views
             if (!CrossConnectivity.Current.IsConnected)
                 Acr.UserDialogs.UserDialogs.Instance.HideLoading();
             _viewModel.IsEnabled = false;
-            IsVisableContactBttns(false);
+            HideContactButtons(false);
             if (contact.IsDeleted || _viewModel.IsNewNumber)
                 ContactView.IsVisible = false;
             RefreshContactList();
@@ -654,7 +654,7 @@ namespace ObvaFen.Views
             ShowNumbersEditView();
             DeleteButton.IsVisible = !_viewModel.IsNewNumber;
             _viewModel.IsEnabled = true;
-            IsVisableContactBttns(true);
+            HideContactButtons(true);
         }
 
         private void ShowNumbersEditView()

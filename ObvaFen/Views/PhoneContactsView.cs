@@ -9,20 +9,20 @@ using Xamarin.Forms;
 namespace ObvaFen.Views
 {
     /// <summary>
-    /// The phone book's section for the phone's own contacts (the page's syncfusionListView): the
-    /// search row, the invite panel and the contact list (Askey).
+    /// The phone book's section for the phone's own contacts (the page's phoneContactsView): the
+    /// search row, the invite panel and the contact list (List).
     /// </summary>
     public class PhoneContactsView : ContentView
     {
         public PhoneContactsView()
         {
-            Askey = new PhoneContactsList();
+            List = new PhoneContactsList();
             ShowSearch = new PhoneContactsSearch();
             stackLayoutInvite = new StackLayout { IsVisible = false };
-            Content = new StackLayout { Children = { ShowSearch, stackLayoutInvite, Askey } };
+            Content = new StackLayout { Children = { ShowSearch, stackLayoutInvite, List } };
         }
 
-        public PhoneContactsList Askey { get; }
+        public PhoneContactsList List { get; }
 
         /// <summary>
         /// Set once the phone's contacts have been read.
