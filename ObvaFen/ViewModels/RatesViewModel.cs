@@ -71,8 +71,7 @@ namespace ObvaFen.ViewModels
                 // Cleared once the rates are in, so a failed fetch leaves the list as it was.
                 RatesItems.Clear();
                 // Rows are listed by CountryName in ascending order.
-                var items2 = items.ToList().OrderBy(X => X.CountryName);
-                foreach (var item in items2)
+                foreach (var item in items.ToList().OrderBy(x => x.CountryName))
                 {
                     RatesItems.Add(item);
                 }

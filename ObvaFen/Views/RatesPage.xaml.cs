@@ -46,8 +46,8 @@ namespace ObvaFen.Views
 			// Only the top padding changes, to 10 percent of the height; the other sides keep
 			// their XAML values.
 			NumberLayout.Padding = new Thickness(NumberLayout.Padding.Left, SizeCustomizManager.GetInstance().PercentageToHeight(10), NumberLayout.Padding.Right, NumberLayout.Padding.Bottom);
-			// Swiping up on the search bar opens the dial pad, and the swipe down at 44 on the pad
-			// closes it.
+			// Swiping up on the search bar opens the dial pad, and a swipe down on the pad
+			// (Keyboard.CloseCommand above) closes it.
 			SwipeGestureRecognizer swipeGestureUp = new SwipeGestureRecognizer { Direction = SwipeDirection.Up };
 			swipeGestureUp.Swiped += (sender, e) => _keyboardViewModel.SlideOpenCommand.Execute(null);
 			SearchBarFrame.GestureRecognizers.Add(swipeGestureUp);
@@ -378,8 +378,7 @@ namespace ObvaFen.Views
             // Taps on the blank area report a null item and are ignored.
             if (args.Item == null) return;
             Search.Unfocus();
-            RatesView view = (args.Item as RatesView);
-            _viewModel.HideOrShowRates(view);
+            _viewModel.HideOrShowRates(args.Item as RatesView);
         }
 
 
