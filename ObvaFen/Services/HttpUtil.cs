@@ -20,7 +20,6 @@ namespace ObvaFen.Services
     public class HttpUtil
     {
         private static readonly HttpClient _client = new HttpClient();
-        private const int ResendPause = 5000;
         // Static, so the token outlives the HttpUtil that CancelSending replaces.
         private static string _token = "";
         private readonly CancellationTokenSource _cancellation = new CancellationTokenSource();
@@ -95,7 +94,7 @@ namespace ObvaFen.Services
                     }
                     do
                     {
-                        await Task.Delay(ResendPause);
+                        await Task.Delay(MessageManager.ResendPause);
                     } while (!CrossConnectivity.Current.IsConnected);
                     if (!cancellation.IsCancellationRequested)
                     {

@@ -32,7 +32,7 @@ namespace ObvaFen.Services.singltones
         private Thread _sendingThread;
         private bool _isRunning;
         private int _responseCode;
-        private const int ResendPause = 5000;
+        internal const int ResendPause = 5000;
         private bool _isMsgSended;
         public Models.MyNumberModel MyNumber { get; set; }
         public bool isUserExist;
